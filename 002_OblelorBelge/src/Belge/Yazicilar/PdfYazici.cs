@@ -1,0 +1,147 @@
+using Oblelor.Core.Belgeler;
+using MigraDoc.DocumentObjectModel;
+using MigraDoc.DocumentObjectModel.Tables;
+using MigraDoc.Rendering;
+using PdfSharp.Fonts;
+
+namespace Oblelor.Belge.Yazicilar;
+
+/// <summary>
+/// Belge taslağını MigraDoc üzerinden PDF'e çevirir.
+/// </summary>
+public static class PdfYazici
+{
+    private static readonly object Kilit = new();
+    private static bool _fontHazir;
+
+    public static void Yaz(BelgeTaslagi taslak, string yol)
+    {
+        FontlariHazirla();
+
+        var bicim = taslak.Bicim;
+        var yaziTipi = YaziTipiSec(bicim.YaziTipi);
+
+        var doc = new Document();
+        doc.Info.Title = taslak.Baslik;
+        doc.Info.Subject = taslak.Baslik;
+        doc.Info.Author = "";
+
+        var normal = doc.Styles["Normal"];
+        normal.Font.Name = yaziTipi;
+        normal.Font.Size = Unit.FromPoint(bicim.Punto);
+        normal.ParagraphFormat.LineSpacingRule = LineSpacingRule.Multiple;
+        normal.ParagraphFormat.LineSpacing = Unit.FromPoint(bicim.SatirAraligi);
+        normal.ParagraphFormat.SpaceAfter = Unit.FromPoint(bicim.ParagrafArasi);
+
+        var section = doc.AddSection();
+        section.PageSetup.PageFormat = PageFormat.A4;
+        section.PageSetup.LeftMargin = Unit.FromCentimeter(bicim.SolKenar);
+        section.PageSetup.RightMargin = Unit.FromCentimeter(bicim.SagKenar);
+        section.PageSetup.TopMargin = Unit.FromCentimeter(bicim.UstKenar);
+        section.PageSetup.BottomMargin = Unit.FromCentimeter(bicim.AltKenar);
+        section.PageSetup.FooterDistance = Unit.FromCentimeter(1.0);
+
+        // Altbilgi: sağ alta sayfa numarası
+        var footer = section.Footers.Primary.AddParagraph();
+        footer.Format.Font.Size = Unit.FromPoint(Math.Max(7, bicim.Punto - 4));
+        footer.Format.Font.Color = Colors.Gray;
+        footer.Format.Alignment = ParagraphAlignment.Right;
+        if (taslak.AltBilgi.Length > 0)
+        {
+            footer.Format.Alignment = ParagraphAlignment.Left;
+            var genislik = Unit.FromCentimeter(21.0 - bicim.SolKenar - bicim.SagKenar);
+            footer.Format.AddTabStop(genislik, TabAlignment.Right);
+            footer.AddText(taslak.AltBilgi);
+            footer.AddTab();
+        }
+        footer.AddText("Sayfa ");
+        footer.AddPageField();
+        footer.AddText(" / ");
+        footer.AddNumPagesField();
+
+        foreach (var satir in taslak.Paragraflar)
+        {
+            var paragraf = section.AddParagraph();
+            var bicPar = paragraf.Format;
+            bicPar.Alignment = satir.Hiza switch
+            {
+                ParagrafHizasi.Ortala => ParagraphAlignment.Center,
+                ParagrafHizasi.Sag => ParagraphAlignment.Right,
+                ParagrafHizasi.Iki => ParagraphAlignment.Justify,
+                _ => ParagraphAlignment.Left,
+            };
+            var ilkSatir = satir.IlkSatirGirintisi
+                ?? (satir.Hiza == ParagrafHizasi.Iki ? bicim.IlkSatirGirintisi : 0.0);
+            paragraf.Format.LeftIndent = Unit.FromCentimeter(satir.SolGirinti);
+            paragraf.Format.FirstLineIndent = Unit.FromCentimeter(ilkSatir);
+            if (satir.SonrasiBosluk is { } sonrasi)
+            {
+                paragraf.Format.SpaceAfter = Unit.FromPoint(sonrasi);
+            }
+            if (satir.Punto is { } punto)
+            {
+                paragraf.Format.Font.Size = Unit.FromPoint(punto);
+            }
+            if (satir.SekmeDuragi is { } duruVal)
+            {
+                paragraf.Format.TabStops.AddTabStop(Unit.FromCentimeter(duruVal), TabAlignment.Left);
+            }
+
+            foreach (var parca in satir.Parcalar)
+            {
+                if (parca.Sekme)
+                {
+                    paragraf.AddTab();
+                    continue;
+                }
+                if (parca.Metin.Length == 0)
+                {
+                    continue;
+                }
+                var ft = paragraf.AddFormattedText(parca.Metin);
+                ft.Bold = parca.Kalin;
+                ft.Italic = parca.Italik;
+                if (parca.AltiCizili)
+                {
+                    ft.Underline = MigraDoc.DocumentObjectModel.Underline.Single;
+                }
+            }
+        }
+
+        var renderer = new PdfDocumentRenderer { Document = doc };
+        renderer.RenderDocument();
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(yol))!);
+        renderer.PdfDocument.Save(yol);
+    }
+
+    private static string YaziTipiSec(string istenen)
+    {
+        if (string.IsNullOrWhiteSpace(istenen))
+        {
+            return "Times New Roman";
+        }
+
+        try
+        {
+            _ = new PdfSharp.Drawing.XFont(istenen, 12);
+            return istenen;
+        }
+        catch (Exception)
+        {
+            return "Times New Roman";
+        }
+    }
+
+    private static void FontlariHazirla()
+    {
+        lock (Kilit)
+        {
+            if (_fontHazir)
+            {
+                return;
+            }
+            _ = GlobalFontSettings.FontResolver;
+            _fontHazir = true;
+        }
+    }
+}

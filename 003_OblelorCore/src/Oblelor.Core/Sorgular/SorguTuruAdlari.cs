@@ -1,0 +1,14 @@
+namespace Oblelor.Core.Sorgular;
+
+public static class SorguTuruAdlari
+{
+    public static string Ad(SorguTuru tur) => tur switch
+    {
+        SorguTuru.Mernis => "MERNİS",
+        SorguTuru.SgkSskCalisani => "SGK SSK Çalışanı",
+        SorguTuru.Egm => "EGM Araç",
+        SorguTuru.Takbis => "TAKBİS Taşınmaz",
+        SorguTuru.Banka => "Banka Hesabı",
+        _ => tur.ToString(),
+    };
+}
