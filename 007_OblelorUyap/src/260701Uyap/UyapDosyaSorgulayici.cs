@@ -113,7 +113,7 @@ public sealed class UyapDosyaSorgulayici : ISorguServisi
         // EGM ve diğer sorguların payload'ı aynı model — EGM'de yalnızca üçüncü alan ekli.
         object istek = tur switch
         {
-            SorguTuru.EgmAracBilgisi => new { d = dosyaId, kkid = borclu.KisiKurumId, aracPlakaStr = 0 },
+            SorguTuru.Egm => new { d = dosyaId, kkid = borclu.KisiKurumId, aracPlakaStr = 0 },
             _ => new { d = dosyaId, kkid = borclu.KisiKurumId },
         };
 
@@ -200,7 +200,7 @@ public sealed class UyapDosyaSorgulayici : ISorguServisi
                     var il = ilIlce.GetProperty("il").GetString();
                     return $"{mahalle}, {ilce}/{il}";
 
-                case SorguTuru.EgmAracBilgisi:
+                case SorguTuru.Egm:
                     var arac = sorguSonucDVO.GetProperty("aracBilgileri");
                     var araclar = arac.GetProperty("aracList");
                     var plakalar = araclar.EnumerateArray().Select(a => a.GetProperty("plaka").GetString()).ToArray();

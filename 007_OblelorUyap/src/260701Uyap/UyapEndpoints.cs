@@ -51,8 +51,8 @@ public static class UyapEndpoints
     {
         SorguTuru.Mernis => "borclu_bilgileri_goruntule_mernis.ajx",
         SorguTuru.Sgk => "borclu_bilgileri_goruntule_sgk_sskCalisaniBilgileri.ajx",
-        SorguTuru.EgmAracBilgisi => "borclu_bilgileri_goruntule_egm_brd.ajx",
-        SorguTuru.Tramer => "borclu_bilgileri_goruntule_takbis.ajx",
+        SorguTuru.Egm => "borclu_bilgileri_goruntule_egm_brd.ajx",
+        SorguTuru.Takbis => "borclu_bilgileri_goruntule_takbis.ajx",
         SorguTuru.Banka => "borclu_bilgileri_goruntule_banka.ajx",
         _ => throw new ArgumentOutOfRangeException(nameof(tur), tur, "Bilinmeyen sorgu türü"),
     };

@@ -38,8 +38,8 @@ public static class EvrakDeposu
                 birikim[k] = (
                     d + 1,
                     b + dosya.Length,
-                    en is null || degisim < en ? degisim : en,
-                    eski is null || degisim > eski ? degisim : eski);
+                    en is null || degisim > en ? degisim : en,
+                    eski is null || degisim < eski ? degisim : eski);
             }
         }
 

@@ -5,7 +5,7 @@ public static class SorguTuruAdlari
     public static string Ad(SorguTuru tur) => tur switch
     {
         SorguTuru.Mernis => "MERNİS",
-        SorguTuru.SgkSskCalisani => "SGK SSK Çalışanı",
+        SorguTuru.Sgk => "SGK SSK Çalışanı",
         SorguTuru.Egm => "EGM Araç",
         SorguTuru.Takbis => "TAKBİS Taşınmaz",
         SorguTuru.Banka => "Banka Hesabı",

@@ -240,7 +240,7 @@ public sealed class TopluTalepAkisi
 
     private static List<TalepBilgisi> TalepleriKur(Oblelor.Core.Sorgular.SorguSonucu sonuc) => sonuc.SorguTuru switch
     {
-        Oblelor.Core.Sorgular.SorguTuru.EgmArac =>
+        Oblelor.Core.Sorgular.SorguTuru.Egm =>
             EgmAracCikarici.Cikar(sonuc.HamVeri)
                 .Select(a => UyapTalepEvrakiServisi.AracHacziKur(a.PlakaJetonu, a.MaskeliPlaka)).ToList(),
 

@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+
+namespace Oblelor.Tests;
+
+/// <summary>Testlerin veri klasörü (UrunKimligi.VeriKlasoru) kullanıcınınkine değil, geçici bir klasöre düşsün.</summary>
+internal static class TestOrtami
+{
+    public static readonly string Kok = Path.Combine(Path.GetTempPath(), "ahg-test-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Kur()
+    {
+        Directory.CreateDirectory(Kok);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Kok, "veri"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Kok, "ev"));
+    }
+
+    public static string GeciciKlasor()
+    {
+        var yol = Path.Combine(Kok, Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(yol);
+        return yol;
+    }
+}
