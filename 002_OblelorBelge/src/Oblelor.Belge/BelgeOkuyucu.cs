@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Oblelor.Belge.Okuyucular;
 using Oblelor.Core.Belgeler;
 
@@ -102,6 +103,8 @@ public sealed class BelgeOkuyucu : IBelgeOkuyucu
                 var ad = Path.GetFileName(e.FullName.Replace('\\', '/'));
                 if (ad.Length == 0) continue;
                 var cikis = Path.Combine(hedef, ad);
+                for (var n = 2; yollar.Contains(cikis); n++) // aynı adlı ikinci girdi ayrı dosyaya
+                    cikis = Path.Combine(hedef, $"{Path.GetFileNameWithoutExtension(ad)} ({n}){Path.GetExtension(ad)}");
                 if (!File.Exists(cikis))
                     e.ExtractToFile(cikis);
                 yollar.Add(cikis);

@@ -56,7 +56,7 @@ public static class BicimTanima
         if (Baslar(bas, [0x49, 0x49, 0x2A, 0x00]) || Baslar(bas, [0x4D, 0x4D, 0x00, 0x2A])) return Bicim.Goruntu;
         if (Baslar(bas, [0xFF, 0xD8, 0xFF])) return Bicim.Goruntu;
         if (Baslar(bas, [0x89, 0x50, 0x4E, 0x47])) return Bicim.Goruntu;
-        if (Baslar(bas, "BM")) return Bicim.Goruntu;
+        if (Baslar(bas, "BM") && bas.Length > 14 && bas.AsSpan(6, 4).SequenceEqual(new byte[4])) return Bicim.Goruntu;
         if (Baslar(bas, "GIF8")) return Bicim.Goruntu;
         if (Baslar(bas, "RIFF")
             && bas.Length > 12 && System.Text.Encoding.ASCII.GetString(bas, 8, 4) == "WEBP")
@@ -98,19 +98,21 @@ public static class BicimTanima
             return Bicim.Bilinmiyor;
         }
 
-        // <!DOCTYPE html / <html / <?xml — HTML (çoğu kez giriş/hata sayfası).
         var metinMu = System.Text.Encoding.UTF8.GetString(bas).TrimStart();
-        var onUcK = metinMu.Length > 64 ? metinMu[..64].ToLowerInvariant() : metinMu.ToLowerInvariant();
-        if (onUcK.StartsWith("<!doctype") || onUcK.StartsWith("<html") || onUcK.StartsWith("<?xml") ||
-            metinMu.Contains("<html", StringComparison.OrdinalIgnoreCase))
-            return Bicim.Html;
-
-        // E-posta başlıklarıyla başlıyorsa .eml; yoksa metin sınıfına düşer.
+        // E-posta başlıklarıyla başlıyorsa .eml (gövdesi HTML olsa da).
         var onB = metinMu.Length > 400 ? metinMu[..400].ToLowerInvariant() : metinMu.ToLowerInvariant();
         if (onB.StartsWith("from:") || onB.StartsWith("return-path:") ||
             onB.StartsWith("received:") || onB.StartsWith("message-id:") ||
             onB.StartsWith("mime-version:"))
             return Bicim.Eml;
+        // İmzasız, zipsiz UDF: düz XML <template>.
+        if (onB.StartsWith("<?xml") && metinMu.Contains("<template", StringComparison.Ordinal)) return Bicim.Udf;
+
+        // <!DOCTYPE html / <html / <?xml — HTML (çoğu kez giriş/hata sayfası).
+        var onUcK = metinMu.Length > 64 ? metinMu[..64].ToLowerInvariant() : metinMu.ToLowerInvariant();
+        if (onUcK.StartsWith("<!doctype") || onUcK.StartsWith("<html") || onUcK.StartsWith("<?xml") ||
+            metinMu.Contains("<html", StringComparison.OrdinalIgnoreCase))
+            return Bicim.Html;
 
         // Sıfır bayt içeren içerik ikili sayılır ve "bilinmiyor" döner.
         if (bas.Count(b => b == 0) > 0) return Bicim.Bilinmiyor; // ikili (foto/exe vb.)

@@ -24,7 +24,7 @@ public static class DosyaKaydiExcelOkuyucu
                 Alacakli = satir.Cell(3).GetString(),
                 Borclu = satir.Cell(4).GetString(),
                 TakipId = satir.Cell(5).GetString(),
-                Infaz = satir.Cell(6).GetString() is "1" or "true" or "True",
+                Infaz = satir.Cell(6).GetString() is "1" or "true" or "True" or "TRUE",
                 Talimat = satir.Cell(7).GetString(),
                 Il = satir.Cell(8).GetString(),
             });

@@ -72,11 +72,12 @@ public static class MaasHacziTakipExcel
         var sayfa = wb.Worksheets.First();
         var basliklar = BasliklariBul(sayfa);
         var sonSutun = sayfa.LastColumnUsed()?.ColumnNumber() ?? 0;
+        var baslikSatiri = sayfa.FirstRowUsed()?.RowNumber() ?? 1;
         foreach (var baslik in sonucBasliklari)
         {
             if (basliklar.ContainsKey(Normalize(baslik))) continue;
             sonSutun++;
-            var hucre = sayfa.Cell(1, sonSutun);
+            var hucre = sayfa.Cell(baslikSatiri, sonSutun);
             hucre.Value = baslik;
             hucre.Style.Font.Bold = true;
             basliklar[Normalize(baslik)] = sonSutun;

@@ -1,8 +1,8 @@
 using Oblelor.Core.Belgeler;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace Oblelor.Belge.Yazicilar;
 
@@ -65,13 +65,13 @@ public static class PdfYazici
             var bicPar = paragraf.Format;
             bicPar.Alignment = satir.Hiza switch
             {
-                ParagrafHizasi.Ortala => ParagraphAlignment.Center,
+                ParagrafHizasi.Orta => ParagraphAlignment.Center,
                 ParagrafHizasi.Sag => ParagraphAlignment.Right,
-                ParagrafHizasi.Iki => ParagraphAlignment.Justify,
+                ParagrafHizasi.Yasla => ParagraphAlignment.Justify,
                 _ => ParagraphAlignment.Left,
             };
             var ilkSatir = satir.IlkSatirGirintisi
-                ?? (satir.Hiza == ParagrafHizasi.Iki ? bicim.IlkSatirGirintisi : 0.0);
+                ?? (satir.Hiza == ParagrafHizasi.Yasla ? bicim.IlkSatirGirintisi : 0.0);
             paragraf.Format.LeftIndent = Unit.FromCentimeter(satir.SolGirinti);
             paragraf.Format.FirstLineIndent = Unit.FromCentimeter(ilkSatir);
             if (satir.SonrasiBosluk is { } sonrasi)
@@ -103,12 +103,12 @@ public static class PdfYazici
                 ft.Italic = parca.Italik;
                 if (parca.AltiCizili)
                 {
-                    ft.Underline = MigraDoc.DocumentObjectModel.Underline.Single;
+                    ft.Underline = MigraDocCore.DocumentObjectModel.Underline.Single;
                 }
             }
         }
 
-        var renderer = new PdfDocumentRenderer { Document = doc };
+        var renderer = new PdfDocumentRenderer(true) { Document = doc };
         renderer.RenderDocument();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(yol))!);
         renderer.PdfDocument.Save(yol);
@@ -123,7 +123,7 @@ public static class PdfYazici
 
         try
         {
-            _ = new PdfSharp.Drawing.XFont(istenen, 12);
+            _ = new PdfSharpCore.Drawing.XFont(istenen, 12);
             return istenen;
         }
         catch (Exception)
@@ -140,8 +140,33 @@ public static class PdfYazici
             {
                 return;
             }
-            _ = GlobalFontSettings.FontResolver;
+            GlobalFontSettings.FontResolver = new YaziTipiCozucu();
             _fontHazir = true;
         }
+    }
+
+    /// <summary>
+    /// Sistemde olmayan aileyi sessizce ilk yazı tipine çevirmeyen çözücü: bulunamayan aile için
+    /// <c>null</c> döner, böylece <see cref="YaziTipiSec"/> Times New Roman'a düşer. Times New Roman,
+    /// Arial ve Courier New kurulu değilse ölçüleri aynı Liberation ailesi kullanılır.
+    /// </summary>
+    private sealed class YaziTipiCozucu : IFontResolver
+    {
+        private static readonly Dictionary<string, string> Esdegerler = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Times New Roman"] = "Liberation Serif",
+            ["Arial"] = "Liberation Sans",
+            ["Courier New"] = "Liberation Mono",
+        };
+
+        private readonly PdfSharpCore.Utils.FontResolver _sistem = new() { NullIfFontNotFound = true };
+
+        public string DefaultFontName => "Times New Roman";
+
+        public FontResolverInfo ResolveTypeface(string aile, bool kalin, bool italik) =>
+            _sistem.ResolveTypeface(aile, kalin, italik)
+            ?? (Esdegerler.TryGetValue(aile, out var esdeger) ? _sistem.ResolveTypeface(esdeger, kalin, italik) : null)!;
+
+        public byte[] GetFont(string yuz) => _sistem.GetFont(yuz);
     }
 }

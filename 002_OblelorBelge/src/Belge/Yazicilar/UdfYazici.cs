@@ -25,7 +25,7 @@ public static class UdfYazici
             stil.Append(" Alignment=\"").Append(Hiza(satir.Hiza)).Append('"');
             var solPt = Cm2Pt(satir.SolGirinti);
             var ilkSatirCm = satir.IlkSatirGirintisi
-                ?? (satir.Hiza == ParagrafHizasi.Iki ? bicim.IlkSatirGirintisi : 0.0);
+                ?? (satir.Hiza == ParagrafHizasi.Yasla ? bicim.IlkSatirGirintisi : 0.0);
             var ilkPt = Cm2Pt(ilkSatirCm);
             if (solPt != 0)
             {
@@ -123,9 +123,9 @@ public static class UdfYazici
 
     private static int Hiza(ParagrafHizasi h) => h switch
     {
-        ParagrafHizasi.Ortala => 1,
+        ParagrafHizasi.Orta => 1,
         ParagrafHizasi.Sag => 2,
-        ParagrafHizasi.Iki => 3,
+        ParagrafHizasi.Yasla => 3,
         _ => 0,
     };
 

@@ -17,6 +17,9 @@ internal static class OfisOkuyucular
     public static string Udf(string yol)
     {
         string xmlMetin;
+        if (BicimTanima.MetinCoz(File.ReadAllBytes(yol)).TrimStart().StartsWith("<?xml")) // zipsiz, düz XML UDF
+            xmlMetin = File.ReadAllText(yol);
+        else
         using (var arsiv = ZipFile.OpenRead(yol))
         {
             using var stream = (arsiv.GetEntry("content.xml")

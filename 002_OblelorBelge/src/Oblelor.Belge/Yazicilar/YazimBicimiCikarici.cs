@@ -258,9 +258,9 @@ public static class YazimBicimiCikarici
             foreach (var harf in harfler)
             {
                 if (char.IsWhiteSpace(harf.Value.FirstOrDefault())) continue;
-                var yazi = FontAdi(harf.FontName ?? "");
-                var punto = Math.Round(harf.PointSize * 2) / 2;
-                yaziSayac[(yazi, punto)] = yaziSayac.GetValueOrDefault((yazi, punto)) + 1;
+                var harfYazi = FontAdi(harf.FontName ?? "");
+                var harfPunto = Math.Round(harf.PointSize * 2) / 2;
+                yaziSayac[(harfYazi, harfPunto)] = yaziSayac.GetValueOrDefault((harfYazi, harfPunto)) + 1;
             }
             sol = Math.Min(sol, harfler.Min(h => h.GlyphRectangle.Left));
             sag = Math.Min(sag, sayfa.Width - harfler.Max(h => h.GlyphRectangle.Right));
