@@ -216,7 +216,7 @@ public sealed class UyapDosyaSorgulayici : ISorguServisi
                     return "Veri alındı (özet ayrıştırıcı henüz yazılmadı — HamVeri'ye bakın).";
             }
         }
-        catch (KeyNotFoundException)
+        catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException)
         {
             return "Veri alındı ama beklenen alanlar bulunamadı (HamVeri'ye bakın).";
         }

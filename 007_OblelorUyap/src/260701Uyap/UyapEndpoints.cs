@@ -8,7 +8,10 @@ namespace Oblelor.Uyap;
 /// </summary>
 public static class UyapEndpoints
 {
-    public const string TabanAdres = "https://avukat.uyap.gov.tr/";
+    /// <summary>Portalın adresi; <c>AHG_UYAP_ADRESI</c> ortam değişkeni verilirse o kullanılır.</summary>
+    public static string TabanAdres { get; } = Environment.GetEnvironmentVariable("AHG_UYAP_ADRESI") is { Length: > 0 } adres
+        ? adres.TrimEnd('/') + "/"
+        : "https://avukat.uyap.gov.tr/";
 
     // --- Kimlik ---------------------------------------------------------
     public const string KimlikBilgisi = "avukatKisiselBilgileriSorgula.ajx";

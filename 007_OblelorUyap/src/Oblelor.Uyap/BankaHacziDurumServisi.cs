@@ -498,8 +498,8 @@ public sealed class BankaHacziDurumServisi
             metin = metin.Replace(".", "").Replace(',', '.');
         else if (metin.Contains(','))
             metin = metin.Replace(',', '.');
-        else if (metin.Count(c => c == '.') > 1)
-            return null;
+        else if (Regex.IsMatch(metin, @"^\d{1,3}(\.\d{3})+$")) // "12.500", "1.250.000": nokta binlik ayıracı
+            metin = metin.Replace(".", "");
         if (!decimal.TryParse(metin, NumberStyles.AllowDecimalPoint,
                 CultureInfo.InvariantCulture, out var tutar))
             return null;

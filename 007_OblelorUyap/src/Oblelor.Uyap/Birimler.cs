@@ -86,6 +86,6 @@ public sealed class UyapBirimServisi(UyapHttpIstemcisi istemci)
 
     private IReadOnlyDictionary<string, string>? _icraAdToId;
 
-    /// <summary>Baştaki/sondaki boşlukları atar ve kültürden bağımsız büyük harfe çevirir.</summary>
-    private static string Normallestir(string s) => s.Trim().ToUpperInvariant();
+    /// <summary>Baştaki/sondaki boşlukları atar; büyük harfe çevirip Türkçe harfleri sadeleştirir ("İcra" = "ICRA").</summary>
+    private static string Normallestir(string s) => TurkceMetin.Sadelestir(s.Trim());
 }

@@ -151,7 +151,7 @@ public sealed class UyapKurumDosyaServisi
                 || kok[0].ValueKind != JsonValueKind.Array)
                 break;
 
-            toplam = kok.GetArrayLength() > 1 && kok[1].TryGetInt32(out var sayi) ? sayi : 0;
+            toplam = kok.GetArrayLength() > 1 && kok[1].TryGetInt32(out var sayi) ? sayi : int.MaxValue;
             var sayfaSatirGelen = 0;
             foreach (var d in kok[0].EnumerateArray())
             {

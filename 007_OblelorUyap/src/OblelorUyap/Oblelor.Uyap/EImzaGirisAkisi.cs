@@ -26,7 +26,7 @@ public sealed class EImzaGirisAkisi
             imzaSonucu = await eimza.GirisImzasiAsync(sertifikaId, pin, ct);
 
         var container = new CookieContainer();
-        var taban = new Uri("https://avukat.uyap.gov.tr/");
+        var taban = new Uri(UyapEndpoints.TabanAdres);
         using var handler = new HttpClientHandler { CookieContainer = container, AllowAutoRedirect = true };
         using var http = new HttpClient(handler) { BaseAddress = taban, Timeout = TimeSpan.FromSeconds(60) };
         http.DefaultRequestHeaders.Add("Cache-Control", "no-cache");

@@ -22,7 +22,7 @@ public sealed class UyapHttpIstemcisi : IDisposable
     public static async Task<UyapHttpIstemcisi> OlusturAsync(IUyapCerezSaglayici cerezSaglayici, CancellationToken ct = default)
     {
         var cerezKabi = new CookieContainer();
-        var tabanUri = new Uri("https://avukat.uyap.gov.tr/");
+        var tabanUri = new Uri(UyapEndpoints.TabanAdres);
         foreach (var (ad, deger) in await cerezSaglayici.CerezleriGetirAsync(ct))
             cerezKabi.Add(tabanUri, new Cookie(ad, deger));
 
