@@ -4,7 +4,9 @@
 Gerçek portal bu makineden erişilemediği için Oblelor.Uyap servislerinin çağırdığı
 .ajx/.uyap uç noktalarını 127.0.0.1 üzerinde, komut satırında verilen JSON veri
 dosyasından yanıtlar: dosyalar, borçlular ve sorgu kayıtları, evraklar, duruşmalar,
-safahat, tahsilat, birimler, kurumlar ve sorgu bakiyesi. İsteğin alanlarına göre
+safahat, tahsilat, birimler, kurumlar, talep türleri ve sorgu bakiyesi; talep evrakını
+gelen talep bilgilerinden UDF olarak kurar, imzalı gönderilen talebi imzasını doğrulayıp
+dosyanın evraklarına ekler. İsteğin alanlarına göre
 süzer, sorgu ücretini bakiyeden düşer. Oturum çerezi olmayan istek 401 (.ajx) ya da
 giriş sayfası (.uyap indirmeleri) alır; çerez, giriş zincirinde (/, web1.uyap,
 login.uyap) e-imzası doğrulanan oturuma verilir.
@@ -13,9 +15,11 @@ Başlatma:  python3 stubs/uyap_portali.py --port 8790 --veri veri.json
 Uygulama:  AHG_UYAP_ADRESI=http://127.0.0.1:8790/
 """
 import argparse, base64, io, json, os, secrets, subprocess, tempfile, threading, zipfile
+from email.parser import BytesParser
+from email.policy import HTTP
 from datetime import datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import urlparse, parse_qs, unquote
+from urllib.parse import urlparse, parse_qs, unquote, quote
 
 # EImzaIstemcisi.GirisImzasiAsync'in imzalattığı sabit giriş metni.
 GIRIS_METNI = base64.b64decode(
@@ -59,16 +63,17 @@ def udf(metin):
     return akis.getvalue()
 
 
-def imza_dogrula(imza_b64):
-    """İmzanın giriş metni üzerinde geçerli bir CMS imzası olduğunu openssl ile denetler."""
-    try:
-        imza = base64.b64decode(imza_b64, validate=True)
-    except ValueError:
-        return False
+def imza_dogrula(imza, metin=GIRIS_METNI):
+    """İmzanın (DER ya da base64) metin üzerinde geçerli bir ayrık CMS imzası olduğunu openssl ile denetler."""
+    if isinstance(imza, str):
+        try:
+            imza = base64.b64decode(imza, validate=True)
+        except ValueError:
+            return False
     with tempfile.TemporaryDirectory() as k:
         yol_imza, yol_metin = os.path.join(k, "imza.der"), os.path.join(k, "metin")
         open(yol_imza, "wb").write(imza)
-        open(yol_metin, "wb").write(GIRIS_METNI)
+        open(yol_metin, "wb").write(metin)
         sonuc = subprocess.run(["openssl", "cms", "-verify", "-binary", "-inform", "DER", "-in", yol_imza,
                                 "-content", yol_metin, "-noverify", "-out", os.devnull], capture_output=True)
         return sonuc.returncode == 0
@@ -194,6 +199,93 @@ class Portal:
         d = self.dosya(g.get("dosyaId")) or {}
         return istek.json({"tahsilatList": d.get("tahsilatList", []), "reddiyatList": d.get("reddiyatList", [])})
 
+    # --- talepler ve gönderim ----------------------------------------------------------
+    def maas_parametreleri(self, istek, _):
+        return istek.json(self.veri.get("calismaDurumlari", []))
+
+    def taraf_rolleri(self, istek, g):
+        """islemTuru 71 (maaş haczi) yalnızca üçüncü şahısları (işverenleri) döndürür."""
+        roller = (self.dosya(g.get("dosyaId")) or {}).get("tarafRolleri", [])
+        return istek.json([r for r in roller if str(g.get("islemTuru")) != "71" or "Şahıs" in r.get("rol", "")])
+
+    def talep_listesi(self, istek, g):
+        return istek.json(self.veri.get("talepTurleri", {}).get(str(g.get("talepGrupKodu")), []))
+
+    def talep_evraki(self, istek, g):
+        """Talep evrakını gelen talep bilgilerinden kurar (UDF)."""
+        d = self.dosya(g.get("dosyaId"))
+        if d is None:
+            return istek.json({"errorCode": "DOSYA_YOK", "error": "Dosya bulunamadı."}, 400)
+        borclu = next((b for b in d.get("borclular", []) if str(b.get("kisiKurumId")) == str(g.get("kisiKurumId"))), {})
+        kisi = borclu.get("kisiTumDVO") or borclu.get("kurumDVO") or {}
+        ad = " ".join(filter(None, [kisi.get("adi"), kisi.get("soyadi"), kisi.get("kurumAdi")]))
+        satirlar = [(self.birim(d.get("birimId")) or {}).get("birimAdi", "") + "'NE", "", f"Dosya No: {g.get('dosyaNo')}", f"Borçlu: {ad}", ""]
+        talepler = json.loads(g.get("talepBilgileri") or "[]")
+        for t in talepler:
+            satirlar.append(t.get("talepAdi", ""))
+            satirlar += [f"{a['title']}: {t.get(a['id'], '')}" for a in t.get("fields", [])]
+        kisa = (talepler[0].get("talepKisaAdi") if talepler else "Talep").replace(" ", "_")
+        ad_ = f"{str(g.get('dosyaNo')).replace('/', '_')}_{kisa}.udf"
+        return istek.yanit(200, udf("\n".join(satirlar)), "application/octet-stream",
+                           ek={"Content-Disposition": "attachment; filename*=UTF-8''" + quote(ad_)})
+
+    def gonder(self, istek, alanlar, dosyalar):
+        """İmzalı talep evrakını kabul eder: imza content.xml üzerinde doğrulanır, evrak dosyaya eklenir."""
+        d = self.dosya(alanlar.get("dosyaId"))
+        imzali = next((icerik for _, icerik in dosyalar if self.imzali_udf(icerik)), None)
+        if d is None or imzali is None:
+            return istek.json({"errorCode": "AVK_TLP_001", "error": "İmzalı talep evrakı bulunamadı ya da imza geçersiz."})
+        with self.kilit:
+            evrak_id = f"G{len(self.gonderilenler) + 1}"
+            self.gonderilenler.append(dict(alanlar, evrakId=evrak_id, dosyaAdi=dosyalar[0][0]))
+            d.setdefault("evraklar", []).append({
+                "evrakId": evrak_id, "tur": alanlar.get("evrakTuru", ""), "aciklama": ", ".join(
+                    t.get("talepAdi", "") for t in json.loads(alanlar.get("talepBilgileri") or "[]")),
+                "gonderenYerKisi": " ".join(filter(None, [self.veri.get("kullanici", {}).get(k) for k in ("adi", "soyadi")])),
+                "sistemeGonderildigiTarih": datetime.now().strftime("%d.%m.%Y %H:%M"),
+                "icerikB64": base64.b64encode(imzali).decode()})
+        return istek.json({"evrakId": evrak_id, "message": f"Talebiniz {evrak_id} evrak numarasıyla dosyaya gönderildi."})
+
+    @staticmethod
+    def imzali_udf(icerik):
+        try:
+            with zipfile.ZipFile(io.BytesIO(icerik)) as z:
+                return imza_dogrula(z.read("sign.sgn"), z.read("content.xml"))
+        except (zipfile.BadZipFile, KeyError):
+            return False
+
+    # --- kurum / kişi raporu ------------------------------------------------------------
+    def kurum_sorgula(self, istek, g):
+        return istek.json([{"kisiKurumID": k["kisiKurumID"], "kurumAdi": k["kurumAdi"]} for k in self.veri.get("kurumlar", [])
+                           if (g.get("vergiNo") and k.get("vergiNo") == g["vergiNo"]) or (g.get("mersisNo") and k.get("mersisNo") == g["mersisNo"])])
+
+    @staticmethod
+    def taraf_mi(r, g):
+        if int(g.get("tarafTuru", 0)) == 1:
+            return any(g.get(a) and r.get(a) == g[a] for a in ("vergiNo", "mersisNo")) or \
+                (g.get("kurumAdi") and katla(g["kurumAdi"]) in katla(r.get("adi")))
+        return (g.get("tcKimlikNo") and r.get("tcKimlikNo") == g["tcKimlikNo"]) or \
+            (g.get("adi") and katla(f'{g.get("adi")} {g.get("soyadi", "")}'.strip()) in katla(r.get("adi")))
+
+    def taraf_ara(self, istek, g):
+        """Tarafın dosyaları; bu portal sürümü toplam kayıt sayısını vermez, yalnızca sayfayı döndürür."""
+        secilen = [d for d in self.veri.get("dosyalar", [])
+                   if any(self.taraf_mi(r, g) for r in d.get("tarafRolleri", []))
+                   and str((self.birim(d.get("birimId")) or {}).get("yargiTuru")) == str(g.get("birimTuru2"))
+                   and bool(d.get("kapali")) == bool(int(g.get("dosyaDurumKod") or 0))]
+        boy, sayfa = int(g.get("pageSize") or 100), max(1, int(g.get("pageNumber") or 1))
+        return istek.json([[self.dosya_satiri(d) for d in secilen[(sayfa - 1) * boy: sayfa * boy]]])
+
+    def taraf_bilgileri(self, istek, g):
+        return istek.json([{k: r.get(k, "") for k in ("rol", "kisiKurum", "adi", "vekil")}
+                           for r in (self.dosya(g.get("dosyaId")) or {}).get("tarafRolleri", [])])
+
+    def hesap(self, istek, g):
+        return istek.json((self.dosya(g.get("dosyaId")) or {}).get("hesap", []))
+
+    def ayrinti(self, istek, g):
+        return istek.json((self.dosya(g.get("dosyaId")) or {}).get("ayrinti", {}))
+
     def kurum_ara(self, istek, sorgu):
         ad = katla(base64.b64decode(unquote(sorgu.get("kurumAdi", [""])[0])).decode("utf-8"))
         return istek.json([{"kisiKurumID": k["kisiKurumID"], "kurumAdi": k["kurumAdi"]}
@@ -201,6 +293,8 @@ class Portal:
 
 
 class Istek(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # bağlantı açık kalır; her yanıt Content-Length taşır
+    disable_nagle_algorithm = True
     portal: Portal = None
     JSON_UCLARI = {
         "login.uyap": "login", "kullanici_bilgileri.uyap": "kullanici", "avukatKisiselBilgileriSorgula.ajx": "kullanici",
@@ -209,6 +303,11 @@ class Istek(BaseHTTPRequestHandler):
         "avukat_durusma_sorgula_brd.ajx": "durusmalar", "list_dosya_evraklar.ajx": "evraklar",
         "ws_sorgu_bakiyesi.ajx": "bakiye", "ws_sorgu_dosya_kontrolu_brd.ajx": "dosya_kontrol",
         "dosya_safahat_bilgileri_brd.ajx": "safahat", "dosya_tahsilat_reddiyat_bilgileri_brd.ajx": "tahsilat",
+        "getMaasHacziParams_brd.ajx": "maas_parametreleri", "getDosyaTarafListesiWithTarafRol.ajx": "taraf_rolleri",
+        "getPortalAvukatTalepList.ajx": "talep_listesi", "getIcraTalepEvrakHazirla.uyap": "talep_evraki",
+        "kurumSorgula.ajx": "kurum_sorgula", "search_phrase_taraf_detayli.ajx": "taraf_ara",
+        "dosya_taraf_bilgileri_brd.ajx": "taraf_bilgileri", "dosya_hesap_bilgileri.ajx": "hesap",
+        "dosyaAyrintiBilgileri_brd.ajx": "ayrinti",
     }
     OTURUMSUZ = {"login.uyap"}
 
@@ -226,9 +325,11 @@ class Istek(BaseHTTPRequestHandler):
     def oturum_acik(self):
         return self.portal.oturumlar.get(self.cerez) == "acik"
 
-    def yanit(self, kod, govde, tur, cerez=None):
+    def yanit(self, kod, govde, tur, cerez=None, ek=None):
         self.send_response(kod)
         self.send_header("Content-Type", tur)
+        for ad, deger in (ek or {}).items():
+            self.send_header(ad, deger)
         self.send_header("Content-Length", str(len(govde)))
         if cerez:
             self.send_header("Set-Cookie", f"JSESSIONID={cerez}; Path=/; HttpOnly")
@@ -259,6 +360,12 @@ class Istek(BaseHTTPRequestHandler):
         ham = self.rfile.read(uzunluk) if uzunluk else b""
         if yol not in self.OTURUMSUZ and not self.oturum_acik():
             return self.yanit(401, GIRIS_SAYFASI, "text/html; charset=utf-8")
+        if yol == "avukatIcraTalepEvrakiGonder.ajx":
+            mesaj = BytesParser(policy=HTTP).parsebytes(b"Content-Type: " + self.headers["Content-Type"].encode() + b"\r\n\r\n" + ham)
+            parcalar = [(p.get_param("name", header="content-disposition"), p.get_filename(), p.get_payload(decode=True))
+                        for p in mesaj.iter_parts()]
+            return self.portal.gonder(self, {ad: icerik.decode("utf-8") for ad, dosya, icerik in parcalar if dosya is None},
+                                      [(dosya, icerik) for _, dosya, icerik in parcalar if dosya is not None])
         try:
             govde = json.loads(ham.decode("utf-8")) if ham.strip().startswith(b"{") else {}
         except ValueError:
@@ -277,6 +384,7 @@ def main():
     a = ap.parse_args()
     with open(a.veri, encoding="utf-8") as f:
         Istek.portal = Portal(json.load(f))
+    ThreadingHTTPServer.request_queue_size = 64
     sunucu = ThreadingHTTPServer(("127.0.0.1", a.port), Istek)
     print(f"UYAP portalı yer tutucusu http://127.0.0.1:{a.port}/ adresinde", flush=True)
     sunucu.serve_forever()

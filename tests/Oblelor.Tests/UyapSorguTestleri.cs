@@ -74,7 +74,7 @@ public class UyapSorguTestleri(UyapPortali portal)
         using var istemci = await IstemciAsync();
         var birimler = new UyapBirimServisi(istemci);
         Assert.Equal([new YargiBirimi("1101", "İcra Dairesi")], await birimler.YargiBirimleriGetirAsync(2));
-        Assert.Equal(2, (await birimler.MahkemeleriGetirAsync(2, "1101")).Count);
+        Assert.Equal(3, (await birimler.MahkemeleriGetirAsync(2, "1101")).Count);
         Assert.Equal("1001", await birimler.BirimIdBulAsync("İstanbul 5. İcra Dairesi"));
         Assert.Equal("1002", await birimler.BirimIdBulAsync("ankara 1. icra"));
         Assert.Null(await birimler.BirimIdBulAsync("İcra Dairesi"));

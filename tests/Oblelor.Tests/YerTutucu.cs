@@ -21,7 +21,7 @@ internal sealed class YerTutucu : IDisposable
     public YerTutucu(string betik, int port, params string[] argumanlar)
     {
         Port = port;
-        var bilgi = new ProcessStartInfo(Path.Combine(DepoKoku, "stubs", betik)) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var bilgi = new ProcessStartInfo(Path.Combine(DepoKoku, "stubs", betik));
         foreach (var a in new[] { "--port", port.ToString() }.Concat(argumanlar))
             bilgi.ArgumentList.Add(a);
         _surec = Process.Start(bilgi)!;
@@ -30,7 +30,7 @@ internal sealed class YerTutucu : IDisposable
             try { using var tcp = new TcpClient("127.0.0.1", port); return; }
             catch (SocketException) { Thread.Sleep(100); }
         }
-        throw new InvalidOperationException(betik + " başlamadı: " + _surec.StandardError.ReadToEnd());
+        throw new InvalidOperationException(betik + " başlamadı.");
     }
 
     public static int BosPort() => CoreTestleri.BosPort();
@@ -54,7 +54,28 @@ internal sealed class YerTutucu : IDisposable
 /// <summary>UYAP portalı yer tutucusu: testlerin hepsi aynı portala (AHG_UYAP_ADRESI) sırayla bağlanır.</summary>
 public sealed class UyapPortali : IDisposable
 {
+    public const string KartPini = "123456";
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int setenv(string ad, string deger, int ustuneYaz);
+
     private readonly YerTutucu _portal = new("uyap_portali.py", TestOrtami.UyapPortu, "--veri", YerTutucu.Veri("uyap.json"));
+    private readonly YerTutucu _eimza;
+
+    /// <summary>Portalın yanında softhsm2 kartını (stubs/kart_kur.sh) ve e-imza uygulaması yer tutucusunu kurar.</summary>
+    public UyapPortali()
+    {
+        var kart = Path.Combine(TestOrtami.Kok, "kart");
+        var kur = Process.Start(new ProcessStartInfo("bash", [Path.Combine(YerTutucu.DepoKoku, "stubs", "kart_kur.sh"), kart]) { RedirectStandardOutput = true })!;
+        foreach (var satir in kur.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var (ad, deger) = (satir["export ".Length..].Split('=', 2)[0], satir.Split('=', 2)[1]);
+            Environment.SetEnvironmentVariable(ad, deger);
+            setenv(ad, deger, 1); // softhsm2 ayarını yerel kütüphane de görsün
+        }
+        kur.WaitForExit();
+        _eimza = new YerTutucu("eimza_uygulamasi.py", 5975, "--kart", kart);
+    }
 
     /// <summary>Giriş zincirini (/, web1.uyap, login.uyap) geçici bir sertifikayla imzalanmış giriş metniyle yürütür.</summary>
     public async Task<IUyapCerezSaglayici> GirisYapAsync()
@@ -75,7 +96,11 @@ public sealed class UyapPortali : IDisposable
 
     private const string GirisMetni = "QWRhbGV0IEJha2FubMSxxJ/EsSBCaWxnaSDEsMWfbGVtIEdlbmVsIE3DvGTDvHJsw7zEn8O8IHRhcmFmxLFuZGFuIGdlbGnFn3RpcmlsZW4gdXlndWxhbWF5YSBlLWltemEgZ2lyacWfIHlhcG1hayBpc3RpeW9ydW0u";
 
-    public void Dispose() => _portal.Dispose();
+    public void Dispose()
+    {
+        _portal.Dispose();
+        _eimza.Dispose();
+    }
 }
 
 internal sealed class Cerezler(IEnumerable<(string Ad, string Deger)> cerezler) : IUyapCerezSaglayici

@@ -59,7 +59,8 @@ public static class UdfImzaDogrulayici
             sorunlar.Add("İmza içerikle uyuşmuyor: " + ex.Message);
         }
 
-        var beklenenOzet = SHA256.HashData(icerik);
+        var beklenenOzet = CryptographicOperations.HashData(   // imzanın adını verdiği özet algoritmasıyla
+            HashAlgorithmName.TryFromOid(signer.DigestAlgorithm.Value ?? "", out var ozetAdi) ? ozetAdi : HashAlgorithmName.SHA256, icerik);
         var bulunanOzet = OzniteliktenOzet(signer);
         if (bulunanOzet is null)
             sorunlar.Add("İmzada messageDigest özniteliği yok.");

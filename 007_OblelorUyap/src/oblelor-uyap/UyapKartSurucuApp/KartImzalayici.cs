@@ -11,8 +11,9 @@ namespace Oblelor.Uyap;
 /// <summary>CAdES-BES kart imzalayıcı: imza, SignedCms'e verilen karta bağlı bir RSA üzerinden donanımda atılıyor.</summary>
 public sealed class KartImzalayici
 {
-    /// <summary>Varsayılan AKİS PKCS#11 kütüphanesi.</summary>
-    public const string VarsayilanKutuphane = @"C:\Windows\System32\akisp11.dll";
+    /// <summary>Varsayılan AKİS PKCS#11 kütüphanesi; <c>AHG_PKCS11_KUTUPHANESI</c> ortam değişkeni verilirse o.</summary>
+    public static string VarsayilanKutuphane { get; } =
+        Environment.GetEnvironmentVariable("AHG_PKCS11_KUTUPHANESI") is { Length: > 0 } yol ? yol : @"C:\Windows\System32\akisp11.dll";
 
     /// <summary>Süreç genelinde aynı anda en fazla bir kart işlemi yürütülür; kilit süresi içinde alınamazsa "meşgul" hatası verilir.</summary>
     private static readonly SemaphoreSlim Kilit = new(1, 1);
