@@ -9,6 +9,8 @@ uygulamanın biçimindedir: metadata.STATUS = "ERROR", MESSAGE.
 Başlatma:  python3 stubs/eimza_uygulamasi.py --kart ~/.ahg-kart [--port 5975]
 """
 import argparse, base64, json, os, subprocess, tempfile, uuid
+
+import http_govdesi
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 KUTUPHANE = "/usr/lib/softhsm/libsofthsm2.so"
@@ -74,22 +76,11 @@ class Istek(BaseHTTPRequestHandler):
                               "data": [{"terminal": "SoftHSM (AHG Kart)", "certificates": [self.kart.bilgi]}]})
         self.send_error(404)
 
-    def govde(self):
-        """İstek gövdesi; .NET'in JsonContent'i uzunluk vermeden parça parça (chunked) gönderir."""
-        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
-            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
-        parcalar = []
-        while (boy := int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)) > 0:
-            parcalar.append(self.rfile.read(boy))
-            self.rfile.readline()
-        self.rfile.readline()
-        return b"".join(parcalar)
-
     def do_POST(self):
         if not self.path.rstrip("/").endswith("/api/v1/signature/sign"):
             return self.send_error(404)
         try:
-            emir = json.loads(self.govde() or b"{}")
+            emir = json.loads(http_govdesi.oku(self) or b"{}")
             icerik = base64.b64decode(emir.get("base64Content") or "", validate=True)
         except ValueError:
             return self.hata("İstek çözümlenemedi.")

@@ -29,7 +29,7 @@ public static class MevzuatAyristirici
             var m = eslesmeler[i];
             int bas = m.Index;
             int son = i + 1 < eslesmeler.Count ? eslesmeler[i + 1].Index : metin.Length;
-            var tur = m.Groups["tur"].Value.ToUpperInvariant();
+            var tur = m.Groups["tur"].Value.ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
             var no = Regex.Replace(m.Groups["no"].Value, @"[ \t]", "");
             sonuc.Add(new MevzuatMaddesi(no, tur, KenarBasligi(metin, bas), bas, son));
         }

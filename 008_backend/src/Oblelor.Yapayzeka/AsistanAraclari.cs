@@ -166,7 +166,7 @@ public sealed class AsistanAraclari
             kaynak: Metin(g, "kaynak", "tumu"),
             limit: Sayi(g, "limit", 8, 1, 20),
             mahkeme: Metin(g, "mahkeme"),
-            cancellationToken: ct);
+            ct: ct);
 
         if (sonuclar.Count == 0)
             return $"'{sorgu}' için sonuç bulunamadı.";
@@ -275,7 +275,7 @@ public sealed class AsistanAraclari
             Metin(g, "sorgu"),
             limit: Sayi(g, "limit", 10, 1, 25),
             kapsam: Metin(g, "kapsam", "baslik"),
-            cancellationToken: ct);
+            ct: ct);
 
         if (sonuclar.Count == 0)
             return "Mevzuat bulunamadı.";
