@@ -13,7 +13,8 @@ internal static class TestOrtami
     [ModuleInitializer]
     internal static void Kur()
     {
-        Directory.CreateDirectory(Kok);
+        Directory.CreateDirectory(Path.Combine(Kok, "veri")); // klasör yoksa GetFolderPath boş döner
+        Directory.CreateDirectory(Path.Combine(Kok, "ev"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Kok, "veri"));
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Kok, "ev"));
         Environment.SetEnvironmentVariable("AHG_UYAP_ADRESI", $"http://127.0.0.1:{UyapPortu}/");

@@ -17,7 +17,7 @@ namespace Oblelor.Kopru;
 public sealed class KopruSunucusu : IDisposable
 {
     private const int VarsayilanPort = 47831;
-    private readonly HttpListener _dinleyici = new();
+    private HttpListener _dinleyici = new();
     private readonly McpIsleyici _isleyici;
     private readonly CancellationTokenSource _durdur = new();
     private Task? _dongu;
@@ -49,6 +49,7 @@ public sealed class KopruSunucusu : IDisposable
             catch (HttpListenerException hata)
             {
                 son = hata;
+                _dinleyici = new HttpListener(); // başarısız Start dinleyiciyi kapatır; sonraki port yenisiyle denenir
             }
         }
         if (!_dinleyici.IsListening)

@@ -181,7 +181,7 @@ public sealed class KopruAraclari : IAracYurutucu
         foreach (var d in dosyalar)
         {
             sb.AppendLine($"- dosya_id={d.DosyaId}  {d.DosyaNo}  {d.BirimAdi}  " +
-                          $"{d.DosyaTur}  {d.DosyaDurum}  {d.Taraflar}");
+                          $"{d.DosyaTuru}  {d.DosyaDurumu}  {d.TarafKarakteri}");
         }
         return sb.ToString();
     }
@@ -228,7 +228,8 @@ public sealed class KopruAraclari : IAracYurutucu
         {
             DosyaId = Metin(g, "dosya_id"),
             EvrakId = Metin(g, "evrak_id"),
-            Tur = "Evrak"
+            Tur = "Evrak",
+            BirimEvrakNo = Metin(g, "evrak_id"), // dosya adı evraka özgü olsun; paralel indirmeler çakışmasın
         };
         var klasor = Path.Combine(bi.EvrakKlasoru, "_kopru");
         var yol = await new UyapEvrakServisi(istemci).EvrakIndirAsync(evrak, klasor, ct);
@@ -305,10 +306,10 @@ public sealed class KopruAraclari : IAracYurutucu
         var sb = new StringBuilder();
         foreach (var b in borclular)
         {
-            // EGM sorgusu ayrıca sorgu türü alır.
+            // EGM sorgusu ayrıca plaka alanı alır (UyapDosyaSorgulayici ile aynı gövde).
             var gore = tur == SorguTuru.Egm
-                ? (object)new { dosyaId, borcluReferansi = b.KisiKurumId, sorguTuru = 0 }
-                : new { dosyaId, borcluReferansi = b.KisiKurumId };
+                ? (object)new { d = dosyaId, kkid = b.KisiKurumId, aracPlakaStr = 0 }
+                : new { d = dosyaId, kkid = b.KisiKurumId };
             using var sonuc = await istemci.PostAsync(UyapEndpoints.SorguYolu(tur.Value), gore, ct);
             var k = sonuc.RootElement;
             var hatali = k.TryGetProperty("hasError", out var he) && he.GetBoolean();

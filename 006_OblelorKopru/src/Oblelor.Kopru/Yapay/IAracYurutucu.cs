@@ -5,5 +5,5 @@ using System.Text.Json;
 /// <summary>Araç çalıştırıcı arayüzü.</summary>
 public interface IAracYurutucu
 {
-    Task<(string Cikti, bool HataVar)> CalistirAsync(string ad, JsonElement girdi, CancellationToken ct);
+    Task<(string Metin, bool Hata)> CalistirAsync(string ad, JsonElement girdi, CancellationToken ct);
 }
