@@ -12,6 +12,7 @@ public partial class App : Application
         UrunKimligi.VeriKlasorleriniTasi();
         LisansYoneticisi.Yukle();
         TemaYoneticisi.Baslat();
+        KopruYoneticisi.Ornek.Baslat();
         OtomatikTemizlikYoneticisi.AcilistaCalistir();
 
         var pencere = new MainWindow();
@@ -21,6 +22,13 @@ public partial class App : Application
         HaberMerkezi.Baslat();
         if (UygulamaAyarlari.Yukle().AcilistaGuncellemeDenetle)
             _ = GuncellemeyiDenetleAsync(pencere);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        KopruYoneticisi.Ornek.Durdur();
+        _ = AramaOrtami.Ornek.KapatAsync(); // yerel arama servisi süreci kapatılırken hemen sonlandırılır
+        base.OnExit(e);
     }
 
     /// <summary>Açılışta güncelleme varsa kullanıcıya sorar; denetim hatası açılışı bozmaz.</summary>

@@ -111,6 +111,7 @@ public partial class KurumRaporuPenceresi : Window
         SatirGrid.ItemsSource = null;
         OzetMetni.Text = "";
         _rapor = null;
+        KurumRaporuKurucu? kurucu = null;
         try
         {
             // Oturum yoklaması.
@@ -125,7 +126,7 @@ public partial class KurumRaporuPenceresi : Window
             }
             Directory.CreateDirectory(HamKlasor);
             using var istemci = await UyapHttpIstemcisi.OlusturAsync(UyapOturumu.Ornek.CerezSaglayici, ct);
-            var kurucu = new KurumRaporuKurucu(istemci) { HamYanitKlasoru = HamKlasor };
+            kurucu = new KurumRaporuKurucu(istemci) { HamYanitKlasoru = HamKlasor };
             var ilerleme = new Progress<RaporIlerleme>(p =>
             {
                 DurumMetni.Text = p.Mesaj;
@@ -140,6 +141,7 @@ public partial class KurumRaporuPenceresi : Window
         }
         catch (OperationCanceledException)
         {
+            if ((_rapor = kurucu?.Rapor) is not null) Goster(_rapor);
             DurumMetni.Text = "Tarama durduruldu; toplanan dosyalarla rapor yazılabilir.";
         }
         catch (Exception ex)
@@ -168,11 +170,11 @@ public partial class KurumRaporuPenceresi : Window
                 .Select(s => SatirGorunumu.Olustur(s, ozne, true)))
             .ToList();
         OzetMetni.Text =
-            $"Aleyhe dava {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.DavaAleyhe)} · " +
-            $"Lehe dava {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.DavaLehe)} · " +
-            $"Aleyhe icra {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.IcraAleyhe)} · " +
-            $"Lehe icra {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.IcraLehe)} · " +
-            $"Belirsiz {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.Belirsiz)} · " +
+            $"Aleyhe dava {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.AleyheDava)} · " +
+            $"Lehe dava {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.LehineDava)} · " +
+            $"Aleyhe icra {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.AleyheIcra)} · " +
+            $"Lehe icra {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.LehineIcra)} · " +
+            $"Belirsiz {rapor.Satirlar.Count(s => s.Bolum == RaporBolumu.Haricten)} · " +
             $"Hariç (diğer haciz/rehin alacaklısı) {rapor.HaricTutulan.Count}";
     }
 

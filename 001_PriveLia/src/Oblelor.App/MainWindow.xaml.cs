@@ -1,5 +1,7 @@
 using System.Windows.Data;
+using System.Windows.Media;
 using Oblelor.App.Denetimler;
+using Oblelor.App.Moduller;
 using Oblelor.Core.Moduller;
 
 namespace Oblelor.App;
@@ -12,7 +14,11 @@ public partial class MainWindow : Window
 {
     public static MainWindow? Ornek { get; private set; }
 
-    private readonly List<IModul> _moduller = new();
+    private readonly List<IModul> _moduller =
+    [
+        new UyapSorgulamaModulu(), new DosyaAnaliziModulu(), new IctihatModulu(), new MevzuatModulu(), new KutuphaneModulu(),
+        new DilekceModulu(), new DanismaModulu(), new YapayzekaBaglantiModulu(),
+    ];
 
     public MainWindow()
     {
@@ -24,6 +30,7 @@ public partial class MainWindow : Window
         ModulListesi.ItemsSource = gorunum;
         ModulListesi.SelectedIndex = 0;
         LisansYoneticisi.Degisti += (_, _) => Dispatcher.Invoke(SeciliModuluGoster);
+        UyapBaglantiYoneticisi.Ornek.Degisti += (_, _) => Dispatcher.Invoke(UyapDurumunuGoster);
     }
 
     /// <summary>Verilen türdeki modüle geçer ve lisansı açıksa eylemi onun üzerinde çalıştırır.</summary>
@@ -50,9 +57,28 @@ public partial class MainWindow : Window
             : new LisansGerekliGorunumu(modul.Ad, LisansEkraniniAc);
     }
 
-    private void LisansEkraniniAc()
+    private void LisansEkraniniAc() => AyarlarPenceresi.Goster(this, AyarlarSekmesi.Lisans);
+
+    private void UyapDurumunuGoster()
     {
+        var baglanti = UyapBaglantiYoneticisi.Ornek;
+        UyapDurumMetni.Text = baglanti.DurumMetni;
+        UyapDurumMetni.ToolTip = baglanti.Aciklama.Length > 0 ? baglanti.Aciklama : null;
+        UyapKotaMetni.Text = baglanti.KotaMetni;
+        UyapIsigi.Fill = baglanti.Durum switch
+        {
+            UyapBaglantiDurumu.Bagli => Brushes.SeaGreen,
+            UyapBaglantiDurumu.Baglaniliyor => Brushes.Goldenrod,
+            UyapBaglantiDurumu.Dustu or UyapBaglantiDurumu.Sorunlu => Brushes.IndianRed,
+            _ => Brushes.Gray,
+        };
     }
+
+    private void UyapButonu_Click(object sender, RoutedEventArgs e) => UyapBaglantiYoneticisi.Ornek.GirisBaslat(this);
+
+    private void EvrakDeposuButonu_Click(object sender, RoutedEventArgs e) => EvrakDepoPenceresi.Goster(this);
+
+    private void AyarlarButonu_Click(object sender, RoutedEventArgs e) => AyarlarPenceresi.Goster(this);
 
     /// <summary>Sol listedeki satır; modülün kendisi yalnızca sağda gösterilir.</summary>
     private sealed record ModulSatiri(IModul Modul)

@@ -174,7 +174,7 @@ public partial class BankaHacziTakipPenceresi : Window
 
             int sayi = _satirlar.Count(s => s.Durum != null);
             int blokeli = _satirlar.Count(s => s.Durum?.BlokeSayisi > 0);
-            int paraIstemeli = _satirlar.Count(s => s.Durum?.AdimKodu == BankaAdimKodu.ParaIstenmeli);
+            int paraIstemeli = _satirlar.Count(s => s.Durum?.AdimKodu == BankaAdimKodu.ParaIste);
             decimal toplam = _satirlar.Sum(s => s.Durum?.BlokeToplami ?? 0);
             DurumMetni.Text = $"Tarama bitti: {sayi} dosyada banka haczi talebi, {blokeli} dosyada bloke"
                 + (toplam > 0 ? $" (≈{toplam:N2} ₺)" : "")

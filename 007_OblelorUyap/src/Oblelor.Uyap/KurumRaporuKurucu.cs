@@ -20,6 +20,9 @@ public sealed class KurumRaporuKurucu(UyapHttpIstemcisi istemci)
 
     private readonly UyapKurumDosyaServisi _servis = new(istemci);
 
+    /// <summary>Kurulmakta olan rapor; tarama durdurulursa o ana dek toplanan dosyalar buradadır.</summary>
+    public KurumDosyaRaporu? Rapor { get; private set; }
+
     /// <summary>Verilirse her yargı türünün ham arama yanıtı bu klasöre yazılır.</summary>
     public string? HamYanitKlasoru { get; init; }
 
@@ -33,7 +36,7 @@ public sealed class KurumRaporuKurucu(UyapHttpIstemcisi istemci)
             ilerleme?.Report(new RaporIlerleme("Kurum aranıyor...", 0, 0));
             kurumAdi = (await _servis.KurumBulAsync(taraf.VergiNo, taraf.MersisNo, ct)).Ad;
         }
-        var rapor = new KurumDosyaRaporu { Taraf = taraf, KurumAdi = kurumAdi };
+        var rapor = Rapor = new KurumDosyaRaporu { Taraf = taraf, KurumAdi = kurumAdi };
         var ad = Sade(kurumAdi.Length > 0 ? kurumAdi : taraf.GirilenAd);
 
         var dosyalar = new List<(int YargiTuru, TarafDosyaKaydi Dosya)>();

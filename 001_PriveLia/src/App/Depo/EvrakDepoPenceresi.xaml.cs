@@ -62,13 +62,13 @@ namespace Oblelor.App
             KokMetni.Text = EvrakDeposu.VarsayilanKok;
             _satirlar = new()
             {
-                new() { Kategori = DepoKategorisi.DosyaAnaliz, Ad = "Dosya analizi evrakları", Secili = true,
+                new() { Kategori = DepoKategorisi.AnalizKlasorleri, Ad = "Dosya analizi evrakları", Secili = true,
                         Aciklama = "Dosya Analizi için indirilen dosya klasörleri; analiz yeniden yapılırsa tekrar iner." },
-                new() { Kategori = DepoKategorisi.Tarama, Ad = "Tarama belgeleri", Secili = true,
+                new() { Kategori = DepoKategorisi.TaramaBelgeleri, Ad = "Tarama belgeleri", Secili = true,
                         Aciklama = "Maaş ve banka haczi taramalarında indirilen işveren/banka yanıtları, mazbatalar." },
-                new() { Kategori = DepoKategorisi.Kopya, Ad = "Harici kopyalar",
+                new() { Kategori = DepoKategorisi.HariciKopyalar, Ad = "Harici kopyalar",
                         Aciklama = "Dilekçe/danışma için diskinizden okutulan belgelerin kopyaları; asılları yerinde durur." },
-                new() { Kategori = DepoKategorisi.Teshis, Ad = "Teşhis kayıtları",
+                new() { Kategori = DepoKategorisi.TeshisKayitlari, Ad = "Teşhis kayıtları",
                         Aciklama = "Ham evrak listeleri ve ölçüm kayıtları (_liste\\*.json, *.tsv). Küçük; hata izleme için saklanması önerilir." }
             };
             KategoriGrid.ItemsSource = _satirlar;
@@ -130,10 +130,10 @@ namespace Oblelor.App
         {
             var secenekler = new TemizlemeSecenekleri
             {
-                AnalizKlasorleri = Secili(DepoKategorisi.DosyaAnaliz),
-                TaramaBelgeleri = Secili(DepoKategorisi.Tarama),
-                HariciKopyalar = Secili(DepoKategorisi.Kopya),
-                TeshisKayitlari = Secili(DepoKategorisi.Teshis),
+                AnalizKlasorleri = Secili(DepoKategorisi.AnalizKlasorleri),
+                TaramaBelgeleri = Secili(DepoKategorisi.TaramaBelgeleri),
+                HariciKopyalar = Secili(DepoKategorisi.HariciKopyalar),
+                TeshisKayitlari = Secili(DepoKategorisi.TeshisKayitlari),
                 EnAzGun = YasSiniri()
             };
             var ne = string.Join(", ", _satirlar.Where(s => s.Secili).Select(s => s.Ad));

@@ -230,7 +230,7 @@ public partial class TopluMaasHacziPenceresi : Window
             using var istemci = await UyapHttpIstemcisi.OlusturAsync(UyapOturumu.Ornek.CerezSaglayici);
             var sonuclar = await new TopluTalepAkisi(istemci).MaasHacziYurutAsync(
                 secimler, sertifikaKimligi: kimlik, pin: pin, kokKlasor: _kokKlasor,
-                ilerleme: ilerleme, iptal: _iptal.Token);
+                ilerleme: ilerleme, ct: _iptal.Token);
             IlerlemeCubugu.Value = 100;
             for (int i = 0; i < secilenler.Count && i < sonuclar.Count; i++)
             {

@@ -68,7 +68,7 @@ public partial class YapayzekaBaglantiModulu : UserControl, IModul
         UygulamaListesi.ItemsSource = kartlar;
         int bagli = kartlar.Count(u => u.Uygulama.Bagli);
         DurumMetni.Text = bagli > 0
-            ? $"{bagli} uygulama bağlı. Bağlı uygulamayı yeniden başlatın; araçlar 'pelrevik-asistan' adıyla görünür."
+            ? $"{bagli} uygulama bağlı. Bağlı uygulamayı yeniden başlatın; araçlar 'ahg-asistan' adıyla görünür."
             : "Henüz bağlı uygulama yok.";
     }
 
@@ -82,7 +82,7 @@ public partial class YapayzekaBaglantiModulu : UserControl, IModul
             {
                 YapayzekaUygulamalari.Bagla(k.Uygulama);
                 Tara();
-                DurumMetni.Text = $"{k.Ad} bağlandı. Uygulamayı yeniden başlatın; araçlar 'pelrevik-asistan' adıyla görünür.";
+                DurumMetni.Text = $"{k.Ad} bağlandı. Uygulamayı yeniden başlatın; araçlar 'ahg-asistan' adıyla görünür.";
             }
             catch (Exception ex)
             {

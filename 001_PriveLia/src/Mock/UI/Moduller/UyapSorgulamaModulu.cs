@@ -126,8 +126,17 @@ public partial class UyapSorgulamaModulu : UserControl, IModul
     private void TalepDugmesiniGuncelle()
     {
         var secili = SonucGrid.SelectedItems.OfType<SorguSonucu>().ToList();
+        TalepButonu.IsEnabled = SeciliAracliSonuc() != null;
         if (secili.Count == 0 || SeciliAracliSonuc() != null) return;
         DurumMetni.Text = "Talep evrakı için: " + Engel(secili[0]);
+    }
+
+    /// <summary>Seçili tek sonuçtan talep: SGK sonucundan maaş haczi, EGM sonucundan araç haczi.</summary>
+    private void TalepButonu_Click(object sender, RoutedEventArgs e)
+    {
+        if (SeciliAracliSonuc() is not { } s) return;
+        if (s.SorguTuru == SorguTuru.Sgk) MaasHacziPenceresi.Goster(Window.GetWindow(this), s);
+        else TopluTalepPenceresi.Goster(Window.GetWindow(this), [s]);
     }
 
     /// <summary>Listedeki uygun EGM sonuçlarından toplu araç haczi talebi.</summary>

@@ -104,6 +104,7 @@ public partial class GonderimPenceresi : Window
             for (var i = 0; i < _satirlar.Count; i++)
             {
                 var satir = _satirlar[i];
+                if (satir.Sonuc.StartsWith("gönderildi")) continue; // gönderim geri alınamaz: yalnız gönderilmemişler gider
                 DurumMetni.Text = $"[{i + 1}/{_satirlar.Count}] {satir.DosyaNo} gönderiliyor...";
                 IlerlemeCubugu.Value = 100.0 * i / _satirlar.Count;
                 try
