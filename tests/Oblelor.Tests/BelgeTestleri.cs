@@ -129,5 +129,12 @@ public class BelgeTestleri
             Assert.False(BelgeOkuyucu.OcrDurumu().Hazir);
         }
         await Assert.ThrowsAsync<BelgeHatasi>(() => Oku(Path.Combine(k, "yok.pdf")));
+
+        // Metin katmanı olmayan (taranmış gibi) PDF: OCR istenmezse atlanır, istenirse hazır değilse hata.
+        var taranmis = Path.Combine(k, "taranmis.pdf");
+        PdfYazici.Yaz(new BelgeTaslagi(), taranmis);
+        Assert.True((await BelgeOkuyucu.Ornek.OkuAsync(taranmis, ocr: false)).AtlandiOcr);
+        if (!WindowsOcr.Hazir)
+            await Assert.ThrowsAsync<BelgeHatasi>(() => Oku(taranmis));
     }
 }

@@ -71,7 +71,7 @@ public class KopruTestleri(UyapPortali portal, AramaServisi arama) : IClassFixtu
         var isleyici = new McpIsleyici(new KopruAraclari(new DenemeBaglami(await portal.GirisYapAsync(), arama.Ictihat)), KopruAraclari.Katalog, "1.0");
         Assert.Equal("UYAP'a bağlı. Kullanıcı: AYŞE YILMAZ.", Metin(await Cagir(isleyici, "uyap_durumu", new { })));
         Assert.Contains("tablo=1101  İcra Dairesi", Metin(await Cagir(isleyici, "yargi_birimleri", new { yargi_turu = 2 })));
-        Assert.Contains("birim_id=1001  İSTANBUL 5. İCRA DAİRESİ", Metin(await Cagir(isleyici, "mahkemeler", new { yargi_turu = 2, yargi_birimi = "1101", ad_suzgeci = "İSTANBUL" })));
+        Assert.Contains("birim_id=1001  İSTANBUL 5. İCRA DAİRESİ", Metin(await Cagir(isleyici, "mahkemeler", new { yargi_turu = 2, yargi_birimi = "1101", ad_suzgeci = "istanbul" })));
         Assert.Contains("dosya_id=D1\ndosya_no=2024/15\nevrak_sayisi=4", Metin(await Cagir(isleyici, "dosya_ara", new { yargi_birimi = "1101", birim_id = "1001", dosya_no = "2024/15" })));
         Assert.Contains("dosya_id=D2  2024/16  İSTANBUL 5. İCRA DAİRESİ  İlamsız Takip  Açık  Veli Gıda", Metin(await Cagir(isleyici, "dosya_ara", new { yargi_birimi = "1101", birim_id = "1001", sayfa = 1 })));
         Assert.Contains("evrak_id=E13", Metin(await Cagir(isleyici, "dosya_evraklari", new { dosya_id = "D1" })));

@@ -126,7 +126,7 @@ public sealed class KopruAraclari : IAracYurutucu
         if (suzgec.Length > 0)
         {
             mahkemeler = mahkemeler.Where(m =>
-                m.BirimAdi.Contains(suzgec, StringComparison.OrdinalIgnoreCase)).ToList();
+                Oblelor.Core.Metin.TurkceMetin.Katlastir(m.BirimAdi).Contains(Oblelor.Core.Metin.TurkceMetin.Katlastir(suzgec))).ToList();
         }
         return mahkemeler.Count == 0
             ? "Mahkeme bulunamadı."
