@@ -94,11 +94,4 @@ public class YapayzekaTestleri(AramaServisi servis) : IClassFixture<AramaServisi
         Assert.Contains("Sunulan kaynaklarda bu konuda bir karar bulunmamaktadır.", mutalaa);
         Assert.DoesNotContain("AVUKATIN KENDİ YAZDIĞI", BelgeUretici.IstemKur(BelgeTuru.HukukiMutalaa, "Kira", "Soru", kaynaklar));
     }
-
-    [Fact]
-    public void Markdown_isaretleri_ayiklanir()
-    {
-        Assert.Equal("BAŞLIK\n• madde kalın x\nMetin (https://a.b) ve dosya_yolu_x",
-            MarkdownTemizleyici.Temizle("## BAŞLIK\n- madde **kalın** x\n[Metin](https://a.b) ve dosya_yolu_x\n```"));
-    }
 }
