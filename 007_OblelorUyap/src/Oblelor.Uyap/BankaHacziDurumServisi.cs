@@ -116,17 +116,17 @@ public sealed class BankaHacziDurumServisi
         var dosyaKlasoru = Path.Combine(indirmeKlasoru, dosyaNo.Replace('/', '_'));
         return await CozumleAsync(dosyaNo, evraklar,
             evrak => MetinOkuAsync(evrakServisi, evrak, dosyaKlasoru, ct),
-            baslangic => TahsilatOzetiAsync(dosyaId, baslangic, ct), ct);
+            baslangic => TahsilatOzetiAsync(_istemci, dosyaId, baslangic, ct), ct);
     }
 
     /// <summary>Tahsilat sekmesinden, başlangıç tarihinden sonraki masraf dışı
     /// tahsilatların toplamı ve en son tarihi. Hata olursa sıfır döner.</summary>
-    private async Task<(decimal Tutar, DateTime? EnSonTarih)> TahsilatOzetiAsync(
-        string dosyaId, DateTime baslangic, CancellationToken ct)
+    internal static async Task<(decimal Tutar, DateTime? EnSonTarih)> TahsilatOzetiAsync(
+        UyapHttpIstemcisi istemci, string dosyaId, DateTime baslangic, CancellationToken ct)
     {
         try
         {
-            var kayitlar = (await new UyapDosyaDetayServisi(_istemci)
+            var kayitlar = (await new UyapDosyaDetayServisi(istemci)
                 .TahsilatGetirAsync(dosyaId, "35", ct)).Item1
                 .Where(t => t.Tarih >= baslangic
                             && !Sadelestir(t.Tur).Contains("MASRAF"))

@@ -114,7 +114,7 @@ public sealed class MaasHacziDurumServisi
             yanitOzeti = hata is not null ? "okunamadı: " + hata : YanitiCoz(icerik);
         }
 
-        var (tahsilat, sonTahsilat) = await TahsilatOzetiAsync(dosyaId, zincirBasi, ct);
+        var (tahsilat, sonTahsilat) = await BankaHacziDurumServisi.TahsilatOzetiAsync(_istemci, dosyaId, zincirBasi, ct);
         var sonTekit = tekitler.Select(x => x.Tarih).LastOrDefault();
         var (kod, adim) = AdimBelirle(kabulKarari, muzekkere, teblig.Item1, cevap.Tarih, yanitOzeti,
             tekitler.Count, sonTekit, tahsilat);
@@ -197,20 +197,6 @@ public sealed class MaasHacziDurumServisi
         catch (Exception e)
         {
             return ("", e is OperationCanceledException ? "zaman aşımı" : e.Message);
-        }
-    }
-
-    private async Task<(decimal Tutar, DateTime? EnSonTarih)> TahsilatOzetiAsync(string dosyaId, DateTime baslangic, CancellationToken ct)
-    {
-        try
-        {
-            var kayitlar = (await new UyapDosyaDetayServisi(_istemci).TahsilatGetirAsync(dosyaId, "35", ct)).Tahsilatlar
-                .Where(t => t.Tarih >= baslangic && !Sadelestir(t.Tur).Contains("MASRAF")).ToList();
-            return kayitlar.Count == 0 ? (0m, null) : (kayitlar.Sum(t => t.Tutar ?? 0m), kayitlar.Max(t => t.Tarih));
-        }
-        catch (Exception)
-        {
-            return (0m, null); // takip adımı — başarısızlık akışı bozmaz
         }
     }
 
