@@ -73,6 +73,7 @@ public class IctihatTestleri(AramaServisi servis) : IClassFixture<AramaServisi>
 
         var avukatlik = await Ictihat.MevzuatGetirAsync("mevzuat/1136.txt");
         Assert.Contains("MADDE 1- Bu kanunun 1. maddesi avukatlık mesleğinin kamu hizmeti olduğunu ve avukatın", avukatlik);
+        Assert.Equal("MADDE 4 — Avukatlığın niteliği", MevzuatAyristirici.MaddeBul(MevzuatAyristirici.MaddeleriBul(avukatlik), "4")!.Etiket);
         Assert.Equal(["6098", "Türk Borçlar Kanunu", "6098 sayılı Türk Borçlar Kanunu m. 352"], MevzuatSorgusu.Adaylar("6098 sayılı Türk Borçlar Kanunu m. 352"));
     }
 

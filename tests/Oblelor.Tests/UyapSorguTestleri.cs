@@ -119,7 +119,7 @@ public class UyapSorguTestleri(UyapPortali portal)
         var (tahsilat, reddiyat) = await detay.TahsilatGetirAsync("D1", "35");
         Assert.Equal([2000m, 1500.5m], tahsilat.Select(t => t.Tutar));
         Assert.Equal(8499.50m, tahsilat[1].Kalan);
-        Assert.Equal(new DateTime(2024, 3, 10), Assert.Single(reddiyat).Tarih);
+        Assert.Equal((new DateTime(2024, 3, 10), 17.50m), (Assert.Single(reddiyat).Tarih, reddiyat[0].Tutar));
     }
 
     [Fact]

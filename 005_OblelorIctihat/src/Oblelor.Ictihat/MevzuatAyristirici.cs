@@ -13,7 +13,7 @@ public static class MevzuatAyristirici
     /// MADDE / EK MADDE / GEÇİCİ MADDE ile başlayan her yeri madde sınırı kabul eder;
     /// ardından numara gelmeyen tek başına "Madde" sözcüğü madde başlığı sayılmaz.
     /// </summary>
-    private static readonly Regex MaddeDeseni = new(
+    internal static readonly Regex MaddeDeseni = new(
         @"(?m)^[ \t]*(?:(?<tur>EK|Ek|GEÇİCİ|Geçici)[ \t\r\n]+)?(?:MADDE|Madde)[ \t\r\n]*(?<no>\d+(?:[ \t]*/[ \t]*[A-Za-zÇĞİÖŞÜçğıöşü])?)[ \t]*(?:[-–—.:]|$)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
@@ -181,8 +181,10 @@ public static class MevzuatBicimlendirici
         var sb = new System.Text.StringBuilder(duzgun.Length);
         foreach (var paragraf in ParagrafAyraci.Split(duzgun))
         {
-            var tek = string.Join(" ", paragraf.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0));
-            tek = FazlaBosluk.Replace(tek, " ").Trim();
+            // madde başı kendi satırında kalır; üstündeki kenar başlığı ondan önce durur
+            var tek = string.Join(" ", paragraf.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0)
+                .Select(s => MevzuatAyristirici.MaddeDeseni.IsMatch(s) ? "\n" + s : s));
+            tek = FazlaBosluk.Replace(tek, " ").Replace(" \n", "\n").Trim();
             if (tek.Length == 0)
                 continue;
             if (sb.Length > 0)

@@ -104,7 +104,8 @@ public sealed class MaasHacziDurumServisi
             .Select(x => ((DateTime?)x.Tarih, x.Evrak.Aciklama)).FirstOrDefault();
         var tekitler = sonrakiler.Where(x => x.Tarih >= zincirBasi && TurEsler(x.Evrak, TekitTuru)).ToList();
         var cevap = sonrakiler.Where(x => !x.Evrak.EkMi && x.Tarih >= zincirBasi
-                                          && CevapTurleri.Any(t => TurEsler(x.Evrak, t)) && IsverenMi(x.Evrak.Gonderen, isveren))
+                                          && CevapTurleri.Any(t => TurEsler(x.Evrak, t)) && !TurEsler(x.Evrak, "Bankadan") // banka cevabı işverenin değil
+                                          && IsverenMi(x.Evrak.Gonderen, isveren))
             .OrderByDescending(x => x.Tarih).FirstOrDefault();
 
         string? yanitOzeti = null;

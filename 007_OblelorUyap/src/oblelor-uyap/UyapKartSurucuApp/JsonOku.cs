@@ -39,7 +39,7 @@ static class JsonOku
         {
             return null;
         }
-        return decimal.TryParse(metin, NumberStyles.Number, CultureInfo.InvariantCulture, out sayi) ||
+        return decimal.TryParse(metin, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out sayi) ||
             decimal.TryParse(metin, NumberStyles.Number, CultureInfo.GetCultureInfo("tr-TR"), out sayi) ? sayi : null;
     }
 

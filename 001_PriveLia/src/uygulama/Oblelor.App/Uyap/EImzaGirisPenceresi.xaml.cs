@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Windows.Input;
 using Oblelor.Uyap;
 
@@ -62,15 +63,15 @@ public partial class EImzaGirisPenceresi : Window
                 PinKutusu.Password, new Progress<string>(m => DurumMetni.Text = m));
             UyapOturumu.Ornek.EImzaGirisiniAl(giris);
             GirisYapan = $"{giris.Adi} {giris.Soyadi}".Trim();
-            DialogResult = true;
+            if (IsVisible) DialogResult = true; // giriş sürerken pencere kapatıldıysa sonuç yazılamaz
         }
         catch (UyapGirisHatasi ex) when (ex.Kod == EImzaGirisAkisi.SozlesmeOnayKodu)
         {
-            if (MessageBox.Show(this, ex.Message + "\n\nUYAP'ın giriş sayfası açılsın mı?", "UYAP",
+            if (IsVisible && MessageBox.Show(this, ex.Message + "\n\nUYAP'ın giriş sayfası açılsın mı?", "UYAP",
                     MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 PortalButonu_Click(sender, e);
         }
-        catch (Exception ex) when (ex is UyapGirisHatasi or EImzaHatasi or HttpRequestException)
+        catch (Exception ex) when (ex is UyapGirisHatasi or EImzaHatasi or HttpRequestException or TaskCanceledException or JsonException)
         {
             DurumMetni.Text = ex.Message;
         }
