@@ -8,16 +8,19 @@ oranına göredir. Korpus klasöründe indeks.json (kararların ve mevzuatın al
 indeksin gösterdiği metin dosyaları bulunur.
 
 Ayrıca OpenAI uyumlu bir uç (GET /v1/models, POST /v1/chat/completions) sunar: yerel bir dil
-modelinin yerine geçer, yanıtını aldığı mesajlardan kurar.
+modelinin yerine geçer, yanıtını aldığı mesajların metninden yanındaki claude.exe yer tutucusunun
+kurallarıyla kurar.
 
 Başlatma:  python3 stubs/arama_servisi.py --korpus tests/Oblelor.Tests/Veri/korpus [--port 8765]
+(--korpus verilmezse betiğin durduğu klasör korpustur: uygulamanın "yerel" başlatması böyle çağırır.)
 """
-import argparse, json, os, re, time
+import argparse, json, os, re, subprocess, sys, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs
 
 import http_govdesi
 
+CLAUDE = os.path.join(os.path.dirname(os.path.realpath(__file__)), "claude.exe")
 KATLA = str.maketrans("ıİIŞşĞğÜüÖöÇçÂâÎîÛû", "iiissgguuooccaaiiuu")
 
 
@@ -168,12 +171,10 @@ class Istek(BaseHTTPRequestHandler):
 
     @staticmethod
     def sohbet(g):
-        """OpenAI uyumlu yanıt: içerik, son kullanıcı mesajından kurulur."""
-        mesajlar = g.get("messages") or []
-        son = next((m.get("content", "") for m in reversed(mesajlar) if m.get("role") == "user"), "")
-        istenen = re.search(r"[Yy]aln[ıi]zca ['\"](.+?)['\"] yaz", son)
-        yanit = istenen.group(1) if istenen else (
-            f"{len(mesajlar)} mesaj aldım. Son mesajın ilk satırı: {son.strip().splitlines()[0] if son.strip() else '(boş)'}")
+        """OpenAI uyumlu yanıt: içerik, mesajların metninden claude.exe yer tutucusunun kurallarıyla kurulur."""
+        istem = "\n\n".join(str(m.get("content") or "") for m in g.get("messages") or [])
+        yanit = subprocess.run([sys.executable, CLAUDE, "-p"], input=istem, capture_output=True,
+                               text=True, encoding="utf-8").stdout.strip()
         return {"id": "yerel-1", "object": "chat.completion", "model": g.get("model", ""),
                 "choices": [{"index": 0, "finish_reason": "stop", "message": {"role": "assistant", "content": yanit}}]}
 
@@ -181,7 +182,8 @@ class Istek(BaseHTTPRequestHandler):
 def main():
     ap = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     ap.add_argument("--port", type=int, default=8765)
-    ap.add_argument("--korpus", required=True, help="indeks.json ve metin dosyalarını taşıyan klasör")
+    ap.add_argument("--korpus", default=os.path.dirname(os.path.abspath(__file__)),
+                    help="indeks.json ve metin dosyalarını taşıyan klasör (varsayılan: betiğin klasörü)")
     a = ap.parse_args()
     Istek.korpus = Korpus(a.korpus)
     ThreadingHTTPServer.request_queue_size = 64

@@ -90,6 +90,15 @@ public class IctihatTestleri(AramaServisi servis) : IClassFixture<AramaServisi>
         Directory.CreateDirectory(Path.GetDirectoryName(python)!);
         File.WriteAllText(python, "");
         Assert.Contains("betiği bulunamadı", (await Assert.ThrowsAsync<FileNotFoundException>(() => yonetici.BaslatAsync())).Message);
+
+        // "yerel" başlatma: korpus klasöründe betik ve Python bağı; betik --korpus almadan çağrılır
+        File.Delete(python);
+        File.CreateSymbolicLink(python, "/usr/bin/python3");
+        File.CreateSymbolicLink(Path.Combine(bos, "arama_servisi.py"), Path.Combine(YerTutucu.DepoKoku, "stubs", "arama_servisi.py"));
+        foreach (var ad in new[] { "indeks.json", "kararlar", "mevzuat" })
+            File.CreateSymbolicLink(Path.Combine(bos, ad), YerTutucu.Veri(Path.Combine("korpus", ad)));
+        await yonetici.BaslatAsync();
+        Assert.Single(await new IctihatHttpServisi(yonetici.IstemciOlustur()).MevzuatAraAsync("6098"));
     }
 
     [Fact]
@@ -153,7 +162,10 @@ public class IctihatTestleri(AramaServisi servis) : IClassFixture<AramaServisi>
         Assert.Equal(["ahg-yerel-kucuk", "ahg-yerel-buyuk"], await saglayici.OnerilenSiraylaModellerAsync());
         Assert.Equal("HAZIR", await saglayici.UretAsync("Yalnızca 'HAZIR' yaz."));
         Assert.Equal("ahg-yerel-kucuk", saglayici.KullanilanModel);
-        Assert.Contains("1 mesaj aldım", await new HttpYapayzekaSaglayici(YapayzekaKaynagi.Ozel, "anahtar", "ahg-yerel-buyuk", servis.Adres + "v1").UretAsync("Merhaba"));
+        var dilekce = await new BelgeUretici(new HttpYapayzekaSaglayici(YapayzekaKaynagi.Ozel, "anahtar", "ahg-yerel-buyuk", servis.Adres + "v1"))
+            .UretAsync(BelgeTuru.Dilekce, "Tahliye", "Kiracı taahhüt ettiği tarihte çıkmadı.", []);
+        Assert.StartsWith("DİLEKÇE\n\nKONU: Tahliye", dilekce);
+        Assert.Contains("Kiracı taahhüt ettiği tarihte çıkmadı.", dilekce);
 
         var anahtarsiz = new HttpYapayzekaSaglayici(YapayzekaKaynagi.OpenAi, null);
         Assert.False(anahtarsiz.Kullanilabilir);
