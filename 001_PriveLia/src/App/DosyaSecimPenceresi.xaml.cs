@@ -78,7 +78,7 @@ public partial class DosyaSecimPenceresi : Window
     {
         var sade = TurkceMetin.SorguyuSadelestir(FiltreKutusu.Text);
         var gosterilen = sade.Length == 0
-            ? _tumu
+            ? _tumu.ToList() // aynı liste nesnesi yeniden atanırsa tablo yenilenmez
             : _tumu.Where(d => TurkceMetin.Sadelestir(d.Gosterim + " " + d.BirimAdi).Metin.Contains(sade)).ToList();
         DosyaGrid.ItemsSource = gosterilen;
     }

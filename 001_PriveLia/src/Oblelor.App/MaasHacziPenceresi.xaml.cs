@@ -123,6 +123,7 @@ public partial class MaasHacziPenceresi : Window
             DurumMetni.Text += " Ham yanıt: " + dosya;
         }
         catch (IOException) { /* teşhis kaydı zorunlu değil */ }
+        catch (UnauthorizedAccessException) { }
     }
 
     private void Secim_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

@@ -143,7 +143,7 @@ public partial class SorguSonucPenceresi : Window
             File.WriteAllText(yol, _sonuc.HamVeri ?? "");
             DurumMetni.Text = "Kaydedildi: " + yol;
         }
-        catch (IOException ex) { DurumMetni.Text = "Kaydedilemedi: " + ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { DurumMetni.Text = "Kaydedilemedi: " + ex.Message; }
     }
 
     private void KapatButonu_Click(object sender, RoutedEventArgs e) => Close();

@@ -46,5 +46,6 @@ public static class SorguSonucuDeposu
     {
         try { if (File.Exists(Yol)) File.Delete(Yol); }
         catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
     }
 }

@@ -173,6 +173,7 @@ public partial class ImzalamaPenceresi : Window
             return klasor;
         }
         catch (IOException) { return null; }   // teşhis yazılamazsa sessiz geç
+        catch (UnauthorizedAccessException) { return null; }
     }
 
     private void RaporuYaz(ImzaRaporu rapor)

@@ -388,8 +388,15 @@ public partial class UyapSorgulamaModulu : UserControl, IModul
         if (dialog.ShowDialog() != true) return;
 
         var rapor = SorguRaporuKurucu.Kur(_sonSorguSonuclari);
-        SorguSonucuExcelYazici.Yaz(rapor, dialog.FileName);
-        DurumMetni.Text = $"Sonuçlar '{dialog.FileName}' konumuna yazıldı ({rapor.Satirlar.Count} satır" +
-            (rapor.Tesciller.Count > 0 ? $", {rapor.Tesciller.Count} SGK tescili" : "") + ").";
+        try
+        {
+            SorguSonucuExcelYazici.Yaz(rapor, dialog.FileName);
+            DurumMetni.Text = $"Sonuçlar '{dialog.FileName}' konumuna yazıldı ({rapor.Satirlar.Count} satır" +
+                (rapor.Tesciller.Count > 0 ? $", {rapor.Tesciller.Count} SGK tescili" : "") + ").";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(Window.GetWindow(this), "Excel yazılamadı: " + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }
