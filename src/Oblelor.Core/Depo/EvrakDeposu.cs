@@ -24,7 +24,7 @@ public static class EvrakDeposu
     public static IReadOnlyList<DepoOlcumu> Olc(string? kok = null)
     {
         kok ??= VarsayilanKok;
-        var birikim = new Dictionary<DepoKategorisi, (int Dosya, long Bayt, DateTime? En, DateTime? Eski)>();
+        var birikim = new Dictionary<DepoKategorisi, (int Dosya, long Bayt, DateTime? EnYeni, DateTime? EnEski)>();
         foreach (var k in Enum.GetValues<DepoKategorisi>())
             birikim[k] = (0, 0, null, null);
 
@@ -33,18 +33,18 @@ public static class EvrakDeposu
             foreach (var dosya in Dosyalar(kok))
             {
                 var k = Kategori(kok, dosya.FullName);
-                var (d, b, en, eski) = birikim[k];
+                var (d, b, enYeni, enEski) = birikim[k];
                 var degisim = dosya.LastWriteTime;
                 birikim[k] = (
                     d + 1,
                     b + dosya.Length,
-                    en is null || degisim > en ? degisim : en,
-                    eski is null || degisim < eski ? degisim : eski);
+                    enYeni is null || degisim > enYeni ? degisim : enYeni,
+                    enEski is null || degisim < enEski ? degisim : enEski);
             }
         }
 
         return birikim.Select(kv => new DepoOlcumu(
-            kv.Key, kv.Value.Dosya, kv.Value.Bayt, kv.Value.En, kv.Value.Eski)).ToList();
+            kv.Key, kv.Value.Dosya, kv.Value.Bayt, kv.Value.EnYeni, kv.Value.EnEski)).ToList();
     }
 
     public static TemizlemeSonucu Temizle(TemizlemeSecenekleri secenekler, string? kok = null)

@@ -22,8 +22,8 @@ public sealed class Evrak
         {
             var temel = string.IsNullOrWhiteSpace(Tur) ? "Evrak" : Tur!;
             if (EkMi) temel = TurGibiMi(EkTuru) ? $"{EkTuru} (ek {Sira})" : $"{temel} (Ek {Sira})";
-            var oyun = string.IsNullOrWhiteSpace(Tarih) ? temel : Tarih + " — " + temel;
-            return OkunurNo is { } no ? oyun + " [" + no + "]" : oyun;
+            var etiket = string.IsNullOrWhiteSpace(Tarih) ? temel : Tarih + " — " + temel;
+            return OkunurNo is { } no ? etiket + " [" + no + "]" : etiket;
         }
     }
 
