@@ -75,7 +75,7 @@ public sealed class BelgeOkuyucu : IBelgeOkuyucu
     private static async Task<string> PdfOcrAsync(string yol, CancellationToken ct)
     {
         var sb = new System.Text.StringBuilder();
-        foreach (var bayt in PdfOkuyucu.SayfaGoruntuleri(yol, 40))
+        foreach (var bayt in PdfOkuyucu.SayfaGoruntuleri(yol, PdfOkuyucu.OcrAzamiSayfa))
         {
             ct.ThrowIfCancellationRequested();
             sb.AppendLine(await WindowsOcr.BaytlariOkuAsync(bayt, ct));

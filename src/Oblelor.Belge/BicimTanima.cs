@@ -98,20 +98,20 @@ public static class BicimTanima
             return Bicim.Bilinmiyor;
         }
 
-        var metinMu = System.Text.Encoding.UTF8.GetString(bas).TrimStart();
+        var metin = System.Text.Encoding.UTF8.GetString(bas).TrimStart();
         // E-posta başlıklarıyla başlıyorsa .eml (gövdesi HTML olsa da).
-        var onB = metinMu.Length > 400 ? metinMu[..400].ToLowerInvariant() : metinMu.ToLowerInvariant();
-        if (onB.StartsWith("from:") || onB.StartsWith("return-path:") ||
-            onB.StartsWith("received:") || onB.StartsWith("message-id:") ||
-            onB.StartsWith("mime-version:"))
+        var onBolum = metin.Length > 400 ? metin[..400].ToLowerInvariant() : metin.ToLowerInvariant();
+        if (onBolum.StartsWith("from:") || onBolum.StartsWith("return-path:") ||
+            onBolum.StartsWith("received:") || onBolum.StartsWith("message-id:") ||
+            onBolum.StartsWith("mime-version:"))
             return Bicim.Eml;
         // İmzasız, zipsiz UDF: düz XML <template>.
-        if (onB.StartsWith("<?xml") && metinMu.Contains("<template", StringComparison.Ordinal)) return Bicim.Udf;
+        if (onBolum.StartsWith("<?xml") && metin.Contains("<template", StringComparison.Ordinal)) return Bicim.Udf;
 
         // <!DOCTYPE html / <html / <?xml — HTML (çoğu kez giriş/hata sayfası).
-        var onUcK = metinMu.Length > 64 ? metinMu[..64].ToLowerInvariant() : metinMu.ToLowerInvariant();
-        if (onUcK.StartsWith("<!doctype") || onUcK.StartsWith("<html") || onUcK.StartsWith("<?xml") ||
-            metinMu.Contains("<html", StringComparison.OrdinalIgnoreCase))
+        var kisaOnBolum = metin.Length > 64 ? metin[..64].ToLowerInvariant() : metin.ToLowerInvariant();
+        if (kisaOnBolum.StartsWith("<!doctype") || kisaOnBolum.StartsWith("<html") || kisaOnBolum.StartsWith("<?xml") ||
+            metin.Contains("<html", StringComparison.OrdinalIgnoreCase))
             return Bicim.Html;
 
         // Sıfır bayt içeren içerik ikili sayılır ve "bilinmiyor" döner.

@@ -57,9 +57,9 @@ internal static class OfisOkuyucular
             sonuc = Regex.Replace(sonuc,
                 @"\b" + Regex.Escape(ad) + @"\b", alanlar[ad].Replace("$", "$$"));
         }
-        var harita = alanlar.Values.Where(d => !sonuc.Contains(d)).ToList();
-        if (harita.Count > 0)
-            sonuc = (sonuc + "\n" + string.Join("\n", harita)).Trim();
+        var eklenmeyenler = alanlar.Values.Where(d => !sonuc.Contains(d)).ToList();
+        if (eklenmeyenler.Count > 0)
+            sonuc = (sonuc + "\n" + string.Join("\n", eklenmeyenler)).Trim();
         return sonuc;
     }
 
@@ -128,11 +128,11 @@ internal static class OfisOkuyucular
 
     public static string Rtf(string yol)
     {
-        string bicim = File.ReadAllText(yol, Encoding.Latin1);
+        string rtf = File.ReadAllText(yol, Encoding.Latin1);
         var sb = new StringBuilder();
         var birakilacaklar = new Stack<bool>();
         bool birak = false;
-        int uc = 1, atlanac = 0;
+        int uc = 1, atlanacak = 0;
         var baytlar = new List<byte>();
         void BaytlariBosalt()
         {
@@ -141,9 +141,9 @@ internal static class OfisOkuyucular
             baytlar.Clear();
         }
 
-        for (int i = 0; i < bicim.Length; i++)
+        for (int i = 0; i < rtf.Length; i++)
         {
-            char c = bicim[i];
+            char c = rtf[i];
             if (c == '{') { birakilacaklar.Push(birak); continue; }
             if (c == '}')
             {
@@ -155,19 +155,19 @@ internal static class OfisOkuyucular
             {
                 if (c is not ('\r' or '\n') && !birak)
                 {
-                    if (atlanac > 0) { atlanac--; continue; }
+                    if (atlanacak > 0) { atlanacak--; continue; }
                     if (c < 128) { BaytlariBosalt(); sb.Append(c); }
                     else baytlar.Add((byte)c);
                 }
                 continue;
             }
-            if (i + 1 >= bicim.Length) break;
-            char n = bicim[i + 1];
-            if (n == '\'' && i + 3 < bicim.Length)
+            if (i + 1 >= rtf.Length) break;
+            char n = rtf[i + 1];
+            if (n == '\'' && i + 3 < rtf.Length)
             {
-                if (!birak && atlanac == 0)
-                    baytlar.Add(Convert.ToByte(bicim.Substring(i + 2, 2), 16));
-                else if (atlanac > 0) atlanac--;
+                if (!birak && atlanacak == 0)
+                    baytlar.Add(Convert.ToByte(rtf.Substring(i + 2, 2), 16));
+                else if (atlanacak > 0) atlanacak--;
                 i += 3; continue;
             }
             if (n == '*') { birak = true; i++; continue; }
@@ -180,16 +180,16 @@ internal static class OfisOkuyucular
             if (!char.IsLetter(n)) { i++; continue; }
 
             int j = i + 1;
-            while (j < bicim.Length && char.IsLetter(bicim[j])) j++;
-            string komut = bicim[(i + 1)..j];
+            while (j < rtf.Length && char.IsLetter(rtf[j])) j++;
+            string komut = rtf[(i + 1)..j];
             int k = j;
             var sayi = new StringBuilder();
-            if (k < bicim.Length && (bicim[k] == '-' || char.IsDigit(bicim[k])))
+            if (k < rtf.Length && (rtf[k] == '-' || char.IsDigit(rtf[k])))
             {
-                sayi.Append(bicim[k]); k++;
-                while (k < bicim.Length && char.IsDigit(bicim[k])) { sayi.Append(bicim[k]); k++; }
+                sayi.Append(rtf[k]); k++;
+                while (k < rtf.Length && char.IsDigit(rtf[k])) { sayi.Append(rtf[k]); k++; }
             }
-            if (k < bicim.Length && bicim[k] == ' ') k++;
+            if (k < rtf.Length && rtf[k] == ' ') k++;
             i = k - 1;
             if (birak) continue;
             switch (komut)
@@ -203,7 +203,7 @@ internal static class OfisOkuyucular
                     {
                         if (kod < 0) kod += 65536;
                         sb.Append((char)kod);
-                        atlanac = uc;
+                        atlanacak = uc;
                     }
                     break;
                 case "info": case "pict": case "fonttbl": case "colortbl":
@@ -246,24 +246,24 @@ internal static class OfisOkuyucular
         string tek = string.Join(" ", metin.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
         if (tek.Length >= 400) return false;
         string k = tek.ToLowerInvariant();
-        string[] ornek = ["oturum", "giriş yap", "giris yap", "e-imza", "mobil imza",
+        string[] isaretler = ["oturum", "giriş yap", "giris yap", "e-imza", "mobil imza",
                           "yetkiniz yok", "hata olu", "lütfen tekrar", "portal"];
-        return ornek.Any(k.Contains);
+        return isaretler.Any(k.Contains);
     }
 
     public static string Eml(string yol)
     {
         var mesaj = MimeMessage.Load(yol);
         var sb = new StringBuilder();
-        void ak(string ad, string deger)
+        void AlanEkle(string ad, string deger)
         {
             if (!string.IsNullOrWhiteSpace(deger)) sb.AppendLine($"{ad}: {deger}");
         }
-        ak("From", mesaj.From.ToString());
-        ak("To", mesaj.To.ToString());
-        ak("Cc", mesaj.Cc.ToString());
-        ak("Date", mesaj.Date.ToString("dd.MM.yyyy HH:mm"));
-        ak("Subject", mesaj.Subject);
+        AlanEkle("From", mesaj.From.ToString());
+        AlanEkle("To", mesaj.To.ToString());
+        AlanEkle("Cc", mesaj.Cc.ToString());
+        AlanEkle("Date", mesaj.Date.ToString("dd.MM.yyyy HH:mm"));
+        AlanEkle("Subject", mesaj.Subject);
         sb.AppendLine();
         string? govde = mesaj.TextBody;
         if (string.IsNullOrWhiteSpace(govde) && mesaj.HtmlBody is { } html)

@@ -42,9 +42,9 @@ public static class DocxYazici
             new Justification { Val = taslak.AltBilgi.Length > 0 ? JustificationValues.Left : JustificationValues.Right }));
         var altPunto = new FontSize { Val = YarimPunto(Math.Max(7, bicim.Punto - 4)) };
         if (taslak.AltBilgi.Length > 0)
-            altParagraf.Append(Calisma(taslak.AltBilgi, altPunto), new Run(new RunProperties((FontSize)altPunto.CloneNode(true)), new TabChar()));
-        altParagraf.Append(Calisma("Sayfa ", altPunto), new SimpleField(Calisma("1", altPunto)) { Instruction = "PAGE" },
-            Calisma(" / ", altPunto), new SimpleField(Calisma("1", altPunto)) { Instruction = "NUMPAGES" });
+            altParagraf.Append(AltbilgiParcasi(taslak.AltBilgi, altPunto), new Run(new RunProperties((FontSize)altPunto.CloneNode(true)), new TabChar()));
+        altParagraf.Append(AltbilgiParcasi("Sayfa ", altPunto), new SimpleField(AltbilgiParcasi("1", altPunto)) { Instruction = "PAGE" },
+            AltbilgiParcasi(" / ", altPunto), new SimpleField(AltbilgiParcasi("1", altPunto)) { Instruction = "NUMPAGES" });
         altbilgi.Footer = new Footer(altParagraf);
 
         var govde = new Body();
@@ -102,7 +102,7 @@ public static class DocxYazici
         ana.Document = new Document(govde);
     }
 
-    private static Run Calisma(string metin, FontSize punto) =>
+    private static Run AltbilgiParcasi(string metin, FontSize punto) =>
         new(new RunProperties((FontSize)punto.CloneNode(true)), new Text(metin) { Space = SpaceProcessingModeValues.Preserve });
 
     private static string YarimPunto(double punto) => ((int)Math.Round(punto * 2)).ToString(CultureInfo.InvariantCulture);

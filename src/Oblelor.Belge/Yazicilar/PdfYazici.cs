@@ -62,8 +62,7 @@ public static class PdfYazici
         foreach (var satir in taslak.Paragraflar)
         {
             var paragraf = section.AddParagraph();
-            var bicPar = paragraf.Format;
-            bicPar.Alignment = satir.Hiza switch
+            paragraf.Format.Alignment = satir.Hiza switch
             {
                 ParagrafHizasi.Orta => ParagraphAlignment.Center,
                 ParagrafHizasi.Sag => ParagraphAlignment.Right,
@@ -82,9 +81,9 @@ public static class PdfYazici
             {
                 paragraf.Format.Font.Size = Unit.FromPoint(punto);
             }
-            if (satir.SekmeDuragi is { } duruVal)
+            if (satir.SekmeDuragi is { } durak)
             {
-                paragraf.Format.TabStops.AddTabStop(Unit.FromCentimeter(duruVal), TabAlignment.Left);
+                paragraf.Format.TabStops.AddTabStop(Unit.FromCentimeter(durak), TabAlignment.Left);
             }
 
             foreach (var parca in satir.Parcalar)

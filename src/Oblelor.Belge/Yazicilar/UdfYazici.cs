@@ -16,7 +16,7 @@ public static class UdfYazici
     public static void Yaz(BelgeTaslagi taslak, string yol)
     {
         var metin = new StringBuilder();
-        var biciml = new StringBuilder();
+        var ogeler = new StringBuilder();
         var bicim = taslak.Bicim;
 
         foreach (var satir in taslak.Paragraflar)
@@ -44,7 +44,7 @@ public static class UdfYazici
             {
                 stil.Append(" LineSpacing=\"").Append(F(bicim.SatirAraligi - 1.0)).Append('"');
             }
-            biciml.Append("<paragraph").Append(stil).Append('>');
+            ogeler.Append("<paragraph").Append(stil).Append('>');
 
             var parcalar = satir.Parcalar.Count > 0 ? satir.Parcalar : [new Parca("", false, false, false)];
             for (var i = 0; i < parcalar.Count; i++)
@@ -54,26 +54,26 @@ public static class UdfYazici
                 if (parca.Sekme)
                 {
                     // Sekme, metinde tek karakterlik bir tab öğesi olarak yer alır.
-                    biciml.Append("<tab startOffset=\"").Append(metin.Length).Append("\" length=\"1\" />");
+                    ogeler.Append("<tab startOffset=\"").Append(metin.Length).Append("\" length=\"1\" />");
                     metin.Append('\t');
                     if (sonuncu)
                     {
                         // Sekmeyle biten satırın sonu için ayrı bir dilim.
-                        biciml.Append(Dilim(metin.Length, 1, null, satir.Punto, bicim));
+                        ogeler.Append(Dilim(metin.Length, 1, null, satir.Punto, bicim));
                         metin.Append('\n');
                     }
                     continue;
                 }
                 var t = parca.Metin;
                 var uzunluk = t.Length + (sonuncu ? 1 : 0);
-                biciml.Append(Dilim(metin.Length, uzunluk, parca, satir.Punto, bicim));
+                ogeler.Append(Dilim(metin.Length, uzunluk, parca, satir.Punto, bicim));
                 metin.Append(t);
                 if (sonuncu)
                 {
                     metin.Append('\n');
                 }
             }
-            biciml.Append("</paragraph>");
+            ogeler.Append("</paragraph>");
         }
 
         var icerik = new StringBuilder();
@@ -85,7 +85,7 @@ public static class UdfYazici
             .Append(" topMargin=\"").Append(F(Cm2Pt(bicim.UstKenar))).Append('"')
             .Append(" bottomMargin=\"").Append(F(Cm2Pt(bicim.AltKenar))).Append('"')
             .Append(" paperOrientation=\"1\" headerFOffset=\"20.0\" footerFOffset=\"20.0\" /></properties>\n");
-        icerik.Append("<elements resolver=\"hvl-default\" >\n").Append(biciml).Append("\n</elements>\n");
+        icerik.Append("<elements resolver=\"hvl-default\" >\n").Append(ogeler).Append("\n</elements>\n");
         icerik.Append("<styles><style name=\"default\" description=\"Geçerli\" family=\"Dialog\" size=\"12\" bold=\"false\" italic=\"false\" />")
             .Append("<style name=\"hvl-default\" family=\"").Append(Xml(bicim.YaziTipi)).Append("\" size=\"").Append(F(bicim.Punto)).Append("\" description=\"Gövde\" /></styles>\n");
         icerik.Append("</template>\n");
@@ -100,25 +100,25 @@ public static class UdfYazici
 
     private static string Dilim(int baslangic, int uzunluk, Parca? parca, double? punto, YazimBicimi b)
     {
-        var a = new StringBuilder("<content");
+        var oge = new StringBuilder("<content");
         if (parca is { Kalin: true })
         {
-            a.Append(" bold=\"true\"");
+            oge.Append(" bold=\"true\"");
         }
         if (parca is { Italik: true })
         {
-            a.Append(" italic=\"true\"");
+            oge.Append(" italic=\"true\"");
         }
         if (parca is { AltiCizili: true })
         {
-            a.Append(" underline=\"true\"");
+            oge.Append(" underline=\"true\"");
         }
         if (punto is { } p && Math.Abs(p - b.Punto) > 0.01)
         {
-            a.Append(" family=\"").Append(Xml(b.YaziTipi)).Append("\" size=\"").Append(F(p)).Append('"');
+            oge.Append(" family=\"").Append(Xml(b.YaziTipi)).Append("\" size=\"").Append(F(p)).Append('"');
         }
-        a.Append(" startOffset=\"").Append(baslangic).Append("\" length=\"").Append(uzunluk).Append("\" />");
-        return a.ToString();
+        oge.Append(" startOffset=\"").Append(baslangic).Append("\" length=\"").Append(uzunluk).Append("\" />");
+        return oge.ToString();
     }
 
     private static int Hiza(ParagrafHizasi h) => h switch

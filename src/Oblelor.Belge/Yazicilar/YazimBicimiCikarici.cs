@@ -53,22 +53,22 @@ public static class YazimBicimiCikarici
         if (belgeEntry is null) return null;
 
         // Örtük varsayılan — stillerden (Normal/docDefaults)
-        string? tasiyiciYazi = null; double? tasiyiciPunto = null, tasiyiciAralik = null;
+        string? varsayilanYazi = null; double? varsayilanPunto = null, varsayilanAralik = null;
         var stilEntry = arsiv.GetEntry("word/styles.xml");
         if (stilEntry is not null)
         {
             using var st = stilEntry.Open();
             var stil = XDocument.Load(st);
             var varsayilanRpr = stil.Root?.Element(W + "docDefaults")?.Element(W + "rPrDefault")?.Element(W + "rPr");
-            tasiyiciYazi = varsayilanRpr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value;
-            tasiyiciPunto = YarimPunto(varsayilanRpr?.Element(W + "sz")?.Attribute(W + "val")?.Value);
+            varsayilanYazi = varsayilanRpr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value;
+            varsayilanPunto = YarimPunto(varsayilanRpr?.Element(W + "sz")?.Attribute(W + "val")?.Value);
             var pDefSpacing = stil.Root?.Element(W + "docDefaults")?.Element(W + "pPrDefault")?.Element(W + "pPr")?.Element(W + "spacing");
-            tasiyiciAralik = SatirAraligi(pDefSpacing);
+            varsayilanAralik = SatirAraligi(pDefSpacing);
             var normal = stil.Root?.Elements(W + "style").FirstOrDefault(e => (string?)e.Attribute(W + "styleId") == "Normal");
             var normalRpr = normal?.Element(W + "rPr");
-            tasiyiciYazi = normalRpr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value ?? tasiyiciYazi;
-            tasiyiciPunto = YarimPunto(normalRpr?.Element(W + "sz")?.Attribute(W + "val")?.Value) ?? tasiyiciPunto;
-            tasiyiciAralik = SatirAraligi(normal?.Element(W + "pPr")?.Element(W + "spacing")) ?? tasiyiciAralik;
+            varsayilanYazi = normalRpr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value ?? varsayilanYazi;
+            varsayilanPunto = YarimPunto(normalRpr?.Element(W + "sz")?.Attribute(W + "val")?.Value) ?? varsayilanPunto;
+            varsayilanAralik = SatirAraligi(normal?.Element(W + "pPr")?.Element(W + "spacing")) ?? varsayilanAralik;
         }
 
         XDocument belge;
@@ -93,12 +93,12 @@ public static class YazimBicimiCikarici
                 var metin = string.Concat(run.Elements(W + "t").Select(t => t.Value));
                 if (metin.Length == 0) continue;
                 var rpr = run.Element(W + "rPr");
-                var yazi = rpr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value ?? tasiyiciYazi ?? "Times New Roman";
-                var punto = YarimPunto(rpr?.Element(W + "sz")?.Attribute(W + "val")?.Value) ?? tasiyiciPunto ?? 12;
+                var yazi = rpr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value ?? varsayilanYazi ?? "Times New Roman";
+                var punto = YarimPunto(rpr?.Element(W + "sz")?.Attribute(W + "val")?.Value) ?? varsayilanPunto ?? 12;
                 yaziSayac[(yazi, punto)] = yaziSayac.GetValueOrDefault((yazi, punto)) + metin.Length;
             }
 
-            var aralik = SatirAraligi(pPr?.Element(W + "spacing")) ?? tasiyiciAralik ?? 1.0;
+            var aralik = SatirAraligi(pPr?.Element(W + "spacing")) ?? varsayilanAralik ?? 1.0;
             aralikSayac[aralik] = aralikSayac.GetValueOrDefault(aralik) + 1;
 
             var girinti = Twip(pPr?.Element(W + "ind")?.Attribute(W + "firstLine")?.Value) ?? 0;
@@ -114,9 +114,9 @@ public static class YazimBicimiCikarici
             var (yazi, punto) = yaziSayac.MaxBy(kv => kv.Value).Key;
             sonuc = sonuc with { YaziTipi = yazi, Punto = punto };
         }
-        else if (tasiyiciYazi is not null)
+        else if (varsayilanYazi is not null)
         {
-            sonuc = sonuc with { YaziTipi = tasiyiciYazi, Punto = tasiyiciPunto ?? 12 };
+            sonuc = sonuc with { YaziTipi = varsayilanYazi, Punto = varsayilanPunto ?? 12 };
         }
         if (aralikSayac.Count > 0)
             sonuc = sonuc with { SatirAraligi = Math.Clamp(aralikSayac.MaxBy(kv => kv.Value).Key, 1.0, 2.0) };
@@ -206,8 +206,7 @@ public static class YazimBicimiCikarici
             // değilse nokta cinsinden ek aralık olarak tutulur; nokta
             // değeri varsayılan stilin puntosuna oranlanır.
             var aralikHam = Sayi((string?)p.Attribute("LineSpacing")) ?? 0;
-            var max = sonuc.Punto;
-            var aralik = Math.Round(aralikHam < 1 ? 1 + aralikHam : 1 + aralikHam / max, 2);
+            var aralik = Math.Round(aralikHam < 1 ? 1 + aralikHam : 1 + aralikHam / sonuc.Punto, 2);
             aralikSayac[aralik] = aralikSayac.GetValueOrDefault(aralik) + 1;
         }
 
