@@ -94,14 +94,14 @@ public static class KurumRaporuExcelYazici
             "Borçlu", rolBasligi, "Dava Konusu", "Dava Tutarı", "Takibin Bulunduğu Aşamaya İlişkin Açıklama",
             rapor.Bolum(RaporBolumu.LehineIcra));
 
-        foreach (var sag in new[] { SolBaslangic, SagBaslangic })
+        foreach (var baslangic in new[] { SolBaslangic, SagBaslangic })
         {
-            s.Column(sag).Width = 34;
-            s.Column(sag + 1).Width = 30;
-            s.Column(sag + 2).Width = 18;
-            s.Column(sag + 3).Width = 28;
-            s.Column(sag + 4).Width = 16;
-            s.Column(sag + 5).Width = 48;
+            s.Column(baslangic).Width = 34;
+            s.Column(baslangic + 1).Width = 30;
+            s.Column(baslangic + 2).Width = 18;
+            s.Column(baslangic + 3).Width = 28;
+            s.Column(baslangic + 4).Width = 16;
+            s.Column(baslangic + 5).Width = 48;
         }
         s.Column(7).Width = 3;
 
@@ -202,7 +202,7 @@ public static class KurumRaporuExcelYazici
             s.Cell(satir, 4).Value = YargiTuru.Hepsi.FirstOrDefault(t => t.Kod == d.YargiTuru)?.Ad ?? d.YargiTuru.ToString();
             s.Cell(satir, 5).Value = d.DosyaTuru;
             s.Cell(satir, 6).Value = d.DosyaDurumu;
-            if (d.AcilisTarihi is { } at) { s.Cell(satir, 7).Value = at; s.Cell(satir, 7).Style.DateFormat.Format = "dd.MM.yyyy"; }
+            if (d.AcilisTarihi is { } acilis) { s.Cell(satir, 7).Value = acilis; s.Cell(satir, 7).Style.DateFormat.Format = "dd.MM.yyyy"; }
             s.Cell(satir, 8).Value = d.KurumRolu;
             s.Cell(satir, 9).Value = d.KarsiTaraf;
             s.Cell(satir, 10).Value = d.Konu;
@@ -211,7 +211,7 @@ public static class KurumRaporuExcelYazici
             Para(s.Cell(satir, 13), d.BakiyeBorc);
             s.Cell(satir, 14).Value = d.Asama;
             s.Cell(satir, 15).Value = d.SonEvrakTuru ?? "";
-            if (d.SonEvrakTarihi is { } setd) { s.Cell(satir, 16).Value = setd; s.Cell(satir, 16).Style.DateFormat.Format = "dd.MM.yyyy"; }
+            if (d.SonEvrakTarihi is { } sonEvrak) { s.Cell(satir, 16).Value = sonEvrak; s.Cell(satir, 16).Style.DateFormat.Format = "dd.MM.yyyy"; }
             s.Cell(satir, 17).Value = string.Join(" | ", d.Taraflar.Select(t => t.Rol + ": " + t.Ad));
             s.Cell(satir, 18).Value = d.Hata ?? "";
             s.Cell(satir, 19).Value = d.BirimId;

@@ -114,9 +114,9 @@ public static class MaasHacziTakipExcel
         var ac = metin.IndexOf('(');
         if (ac < 0) return null;
         var kapanis = metin.IndexOf(')', ac + 1);
-        var gov = kapanis > ac ? metin[(ac + 1)..kapanis] : metin[(ac + 1)..];
-        var ilk = gov.IndexOf(" - ", StringComparison.Ordinal);
-        var ad = (ilk > 0 ? gov[..ilk] : gov).Trim();
+        var parantezIci = kapanis > ac ? metin[(ac + 1)..kapanis] : metin[(ac + 1)..];
+        var ilk = parantezIci.IndexOf(" - ", StringComparison.Ordinal);
+        var ad = (ilk > 0 ? parantezIci[..ilk] : parantezIci).Trim();
         return ad.Length > 0 ? ad : null;
     }
 

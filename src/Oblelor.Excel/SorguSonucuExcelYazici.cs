@@ -48,28 +48,28 @@ public static class SorguSonucuExcelYazici
 
         if (rapor.Tesciller.Count > 0)
         {
-            var ws2 = wb.Worksheets.Add("SGK Tescilleri");
-            string[] bas2 = { "İcra Dairesi", "Dosya No", "Karşı yan", "İşyeri", "Sicil No", "İşe Giriş", "İşten Çıkış", "Durum" };
-            for (var i = 0; i < bas2.Length; i++) ws2.Cell(1, i + 1).Value = bas2[i];
-            ws2.Row(1).Style.Font.Bold = true;
-            ws2.SheetView.FreezeRows(1);
-            var s2 = 2;
+            var tescilSayfasi = wb.Worksheets.Add("SGK Tescilleri");
+            string[] tescilBasliklari = { "İcra Dairesi", "Dosya No", "Karşı yan", "İşyeri", "Sicil No", "İşe Giriş", "İşten Çıkış", "Durum" };
+            for (var i = 0; i < tescilBasliklari.Length; i++) tescilSayfasi.Cell(1, i + 1).Value = tescilBasliklari[i];
+            tescilSayfasi.Row(1).Style.Font.Bold = true;
+            tescilSayfasi.SheetView.FreezeRows(1);
+            var tescilSatiri = 2;
             foreach (var t in rapor.Tesciller)
             {
-                ws2.Cell(s2, 1).Value = t.IcraDairesi;
-                ws2.Cell(s2, 2).Value = t.DosyaNo;
-                ws2.Cell(s2, 3).Value = t.Borclu;
-                ws2.Cell(s2, 4).Value = t.Isyeri;
-                ws2.Cell(s2, 5).Value = t.Sicil;
-                ws2.Cell(s2, 5).Style.NumberFormat.Format = "@";
-                ws2.Cell(s2, 6).Value = t.Giris;
-                ws2.Cell(s2, 7).Value = t.Cikis;
-                ws2.Cell(s2, 8).Value = t.Durum;
-                if (t.Durum == "ÇALIŞIYOR") ws2.Row(s2).Style.Font.Bold = true;
-                s2++;
+                tescilSayfasi.Cell(tescilSatiri, 1).Value = t.IcraDairesi;
+                tescilSayfasi.Cell(tescilSatiri, 2).Value = t.DosyaNo;
+                tescilSayfasi.Cell(tescilSatiri, 3).Value = t.Borclu;
+                tescilSayfasi.Cell(tescilSatiri, 4).Value = t.Isyeri;
+                tescilSayfasi.Cell(tescilSatiri, 5).Value = t.Sicil;
+                tescilSayfasi.Cell(tescilSatiri, 5).Style.NumberFormat.Format = "@";
+                tescilSayfasi.Cell(tescilSatiri, 6).Value = t.Giris;
+                tescilSayfasi.Cell(tescilSatiri, 7).Value = t.Cikis;
+                tescilSayfasi.Cell(tescilSatiri, 8).Value = t.Durum;
+                if (t.Durum == "ÇALIŞIYOR") tescilSayfasi.Row(tescilSatiri).Style.Font.Bold = true;
+                tescilSatiri++;
             }
-            ws2.Columns().AdjustToContents();
-            ws2.RangeUsed()?.SetAutoFilter();
+            tescilSayfasi.Columns().AdjustToContents();
+            tescilSayfasi.RangeUsed()?.SetAutoFilter();
         }
 
         wb.SaveAs(dosyaYolu);
