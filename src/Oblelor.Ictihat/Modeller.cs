@@ -82,7 +82,7 @@ public sealed class MevzuatTuru
 }
 
 /// <summary>Gelişmiş mahkeme aramasının giriş bilgileri.</summary>
-public sealed partial class KararSorgusu
+public sealed class KararSorgusu
 {
     public string Sorgu { get; init; } = "";
     public string Kaynak { get; init; } = "tumu";
@@ -96,6 +96,9 @@ public sealed partial class KararSorgusu
     public string EsasSira { get; init; } = "";
     public string KararYil { get; init; } = "";
     public string KararSira { get; init; } = "";
+    /// <summary>Mahkeme, yıl aralığı ya da esas/karar numarası süzgeçlerinden biri verilmiş mi.</summary>
+    public bool SuzgecVarMi => Mahkemeler.Count > 0 || BaslangicYil.HasValue || BitisYil.HasValue
+        || new[] { EsasYil, EsasSira, KararYil, KararSira }.Any(s => !string.IsNullOrWhiteSpace(s));
     /// <summary>Ne sorgu metni ne süzgeç varsa sorgu boştur.</summary>
     public bool BosMu => Sorgu.Trim().Length == 0 && !SuzgecVarMi;
 }

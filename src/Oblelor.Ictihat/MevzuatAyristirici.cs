@@ -82,15 +82,15 @@ public static class MevzuatAyristirici
         if (string.IsNullOrEmpty(metin) || string.IsNullOrWhiteSpace(aranan))
             return Array.Empty<MevzuatEslesmesi>();
         var sade = Core.Metin.TurkceMetin.Sadelestir(metin);
-        var noktali = Core.Metin.TurkceMetin.SorguyuSadelestir(aranan);
-        if (noktali.Length == 0)
+        var sadeAranan = Core.Metin.TurkceMetin.SorguyuSadelestir(aranan);
+        if (sadeAranan.Length == 0)
             return Array.Empty<MevzuatEslesmesi>();
-        var konumlar = Core.Metin.TurkceMetin.TumKonumlar(sade.Metin, noktali);
+        var konumlar = Core.Metin.TurkceMetin.TumKonumlar(sade.Metin, sadeAranan);
         var sonuc = new List<MevzuatEslesmesi>(Math.Min(konumlar.Count, azami));
         foreach (int k in konumlar.Take(azami))
         {
             int bas = sade.Konumlar[k];
-            int sonIndeks = Math.Min(k + noktali.Length - 1, sade.Konumlar.Length - 1);
+            int sonIndeks = Math.Min(k + sadeAranan.Length - 1, sade.Konumlar.Length - 1);
             int uzunluk = sade.Konumlar[sonIndeks] - bas + 1;
             sonuc.Add(new MevzuatEslesmesi(bas, uzunluk, MaddeyiKapsayan(maddeler, bas), Onizleme(metin, bas, uzunluk)));
         }
@@ -137,11 +137,11 @@ public static class MevzuatAyristirici
     private static string Onizleme(string metin, int konum, int uzunluk)
     {
         int bas = Math.Max(0, konum - 40);
-        int bts = Math.Min(metin.Length, konum + uzunluk + OnizlemeUzunlugu);
-        var parca = metin[bas..bts].Replace('\u00A0', ' ');
+        int bitis = Math.Min(metin.Length, konum + uzunluk + OnizlemeUzunlugu);
+        var parca = metin[bas..bitis].Replace('\u00A0', ' ');
         // boşluklar tek boşluğa indirilir; kırpılan uçlar "…" ile gösterilir.
         parca = Regex.Replace(parca, @"\s+", " ").Trim();
-        return (bas > 0 ? "…" : "") + parca + (bts < metin.Length ? "…" : "");
+        return (bas > 0 ? "…" : "") + parca + (bitis < metin.Length ? "…" : "");
     }
 }
 

@@ -9,10 +9,3 @@ public sealed record MevzuatMaddesi(string No, string Tur, string Baslik, int Ba
 
 /// <summary>Metin içi aramada bir eşleşme: özgün metindeki yeri, içinde bulunduğu madde ve önizlemesi.</summary>
 public sealed record MevzuatEslesmesi(int Bas, int Uzunluk, MevzuatMaddesi? Madde, string Onizleme);
-
-public sealed partial class KararSorgusu
-{
-    /// <summary>Mahkeme, yıl aralığı ya da esas/karar numarası süzgeçlerinden biri verilmiş mi.</summary>
-    public bool SuzgecVarMi => Mahkemeler.Count > 0 || BaslangicYil.HasValue || BitisYil.HasValue
-        || new[] { EsasYil, EsasSira, KararYil, KararSira }.Any(s => !string.IsNullOrWhiteSpace(s));
-}

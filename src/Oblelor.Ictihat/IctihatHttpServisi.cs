@@ -88,13 +88,13 @@ public sealed class IctihatHttpServisi : IIctihatServisi
 
     public async Task<IndeksDurumu> IndeksDurumuGetirAsync(CancellationToken ct = default)
     {
-        var y = await _istemci.GetFromJsonAsync<IndeksSatiri>("indeks/durum", _secenekler, ct);
+        var durum = await _istemci.GetFromJsonAsync<IndeksSatiri>("indeks/durum", _secenekler, ct);
         return new IndeksDurumu
         {
-            Hazir = y?.Hazir ?? false,
-            Hata = y?.Hata ?? "",
-            Kaynaklar = (y?.Kaynaklar ?? new()).Select(k => k.Ad ?? "").Where(a => a.Length > 0).ToList(),
-            Eksik = (y?.Eksik ?? new()).Select(k => k.Ad ?? "").Where(a => a.Length > 0).ToList()
+            Hazir = durum?.Hazir ?? false,
+            Hata = durum?.Hata ?? "",
+            Kaynaklar = (durum?.Kaynaklar ?? new()).Select(k => k.Ad ?? "").Where(a => a.Length > 0).ToList(),
+            Eksik = (durum?.Eksik ?? new()).Select(k => k.Ad ?? "").Where(a => a.Length > 0).ToList()
         };
     }
 
@@ -105,7 +105,7 @@ public sealed class IctihatHttpServisi : IIctihatServisi
     }
 
     public async Task<IReadOnlyList<MevzuatOzeti>> MevzuatAraAsync(
-        string sorgu, int limit = 20, string kapsam = "baslik", string tur = "", CancellationToken ct = default)
+        string sorgu, int limit = 20, string kapsam = MevzuatKapsami.Baslik, string tur = "", CancellationToken ct = default)
     {
         var satirlar = await GonderAsync<List<MevzuatSatiri>>("mevzuat/ara", new { sorgu, limit, kapsam, tur }, ct);
         return satirlar.Select(s => new MevzuatOzeti
