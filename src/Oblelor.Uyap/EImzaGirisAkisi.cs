@@ -56,9 +56,9 @@ public sealed class EImzaGirisAkisi
         }
 
         ilerleme?.Report("Oturum açılıyor...");
-        using (var dogrulama = await http.PostAsync("login.uyap", Json("{}"), ct))
+        using (var oturum = await http.PostAsync("login.uyap", Json("{}"), ct))
         {
-            HataKoduDenetle(await dogrulama.Content.ReadAsStringAsync(ct));
+            HataKoduDenetle(await oturum.Content.ReadAsStringAsync(ct));
         }
 
         ilerleme?.Report("Kullanıcı bilgisi alınıyor...");

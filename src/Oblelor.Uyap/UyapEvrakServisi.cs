@@ -19,7 +19,7 @@ public sealed class UyapEvrakServisi
 
     public async Task<IReadOnlyList<Evrak>> EvraklariListeleAsync(string dosyaId, string? hamYanitYolu = null, CancellationToken ct = default)
     {
-        using var yanit = await _istemci.PostAsync("list_dosya_evraklar.ajx", new
+        using var yanit = await _istemci.PostAsync(UyapEndpoints.EvrakListesi, new
         {
             dosyaId,
             aramaYonu = 1

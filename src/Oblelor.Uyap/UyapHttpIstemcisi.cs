@@ -86,7 +86,7 @@ public sealed class UyapHttpIstemcisi : IDisposable
         try
         {
             using var icerik = new StringContent("{}", Encoding.UTF8, "application/json");
-            using var yanit = await _http.PostAsync("avukatKisiselBilgileriSorgula.ajx", icerik, ct);
+            using var yanit = await _http.PostAsync(UyapEndpoints.KimlikBilgisi, icerik, ct);
             if (!yanit.IsSuccessStatusCode) return false;
             var metin = (await yanit.Content.ReadAsStringAsync(ct)).TrimStart();
             if (metin.Length == 0 || (metin[0] != '{' && metin[0] != '[')) return false;

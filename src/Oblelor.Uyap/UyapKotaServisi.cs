@@ -21,7 +21,7 @@ public sealed class UyapKotaServisi
     {
         try
         {
-            using var dok = await _istemci.PostAsync("ws_sorgu_bakiyesi.ajx", new { disKo = new { } }, ct);
+            using var dok = await _istemci.PostAsync(UyapEndpoints.SorguBakiyesi, new { disKo = new { } }, ct);
             return SayiyiBul(dok.RootElement);
         }
         catch (Exception)

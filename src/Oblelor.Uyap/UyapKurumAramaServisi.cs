@@ -24,11 +24,11 @@ public sealed class UyapKurumAramaServisi
     {
         var ad = (kurumAdi ?? "").Trim();
         // UYAP araması en az 6 karakterle yapılır.
-        if (ad.Length < 6)
+        if (ad.Length < EnAzUzunluk)
             return Array.Empty<KurumKaydi>();
         // kurumAdi base64 metin olarak gider.
         var kurumAdiBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(ad));
-        var uri = "kurumAutoSearch.ajx?kurumAdi=" + Uri.EscapeDataString(kurumAdiBase64);
+        var uri = UyapEndpoints.KurumAdiAra + "?kurumAdi=" + Uri.EscapeDataString(kurumAdiBase64);
         using var cevap = await _istemci.GetAsync(uri, ct);
 
         // Düz liste veya sarmalayıcı nesne olabileceğinden tüm nesne ağacı taranır:
@@ -47,7 +47,7 @@ public sealed class UyapKurumAramaServisi
     public async Task<IReadOnlyList<KurumKaydi>> IsyeriIcinAraAsync(string isyeriUnvan, CancellationToken ct = default)
     {
         var ad = (isyeriUnvan ?? "").Trim();
-        if (ad.Length < 6)
+        if (ad.Length < EnAzUzunluk)
             return Array.Empty<KurumKaydi>();
         var sonuc = await AraAsync(ad, ct);
         if (sonuc.Count > 0)
@@ -90,12 +90,12 @@ public sealed class UyapKurumAramaServisi
 
     private static string Normalize(string ad)
     {
-        var b = (ad ?? "").ToUpperInvariant()
+        var buyuk = (ad ?? "").ToUpperInvariant()
             .Replace('ı', 'I').Replace('İ', 'I').Replace('Ş', 'S').Replace('Ğ', 'G')
             .Replace('Ü', 'U').Replace('Ö', 'O').Replace('Ç', 'C');
-        var sb = new StringBuilder(b.Length);
+        var sb = new StringBuilder(buyuk.Length);
         var bosluk = false;
-        foreach (var c in b)
+        foreach (var c in buyuk)
         {
             if (char.IsLetterOrDigit(c))
             {

@@ -18,9 +18,9 @@ namespace Oblelor.Uyap;
 /// </summary>
 public sealed class UyapKurumDosyaServisi
 {
-    private readonly UyapHttpIstemcisi ou;
+    private readonly UyapHttpIstemcisi _istemci;
 
-    public UyapKurumDosyaServisi(UyapHttpIstemcisi istemci) => ou = istemci;
+    public UyapKurumDosyaServisi(UyapHttpIstemcisi istemci) => _istemci = istemci;
 
     /// <summary>
     /// VKN/MersisNo'tan kurumu bulur. Dönüş: (<c>kisiKurumID</c>, ad) — bulunmazsa
@@ -37,7 +37,7 @@ public sealed class UyapKurumDosyaServisi
         if (govde.Count == 0)
             return (null, "");
 
-        using var yanit = await ou.PostAsync("kurumSorgula.ajx", govde, ct);
+        using var yanit = await _istemci.PostAsync(UyapEndpoints.KurumSorgula, govde, ct);
         var kok = yanit.RootElement;
         var nesne = kok.ValueKind == JsonValueKind.Array && kok.GetArrayLength() > 0 ? kok[0] : kok;
         if (nesne.ValueKind != JsonValueKind.Object)
@@ -131,7 +131,7 @@ public sealed class UyapKurumDosyaServisi
                 Ekle(govde, "soyadi", taraf.Soyad);
             }
 
-            using var yanit = await ou.PostAsync("search_phrase_taraf_detayli.ajx", govde, ct);
+            using var yanit = await _istemci.PostAsync(UyapEndpoints.DosyaTarafAra, govde, ct);
             var kok = yanit.RootElement;
             if (hamYanitYolu != null && sayfa == 1)
             {
@@ -226,7 +226,7 @@ public sealed class UyapKurumDosyaServisi
     /// <summary>Bir dosyanın taraf tablosu (rol / kişi-kurum / vekil).</summary>
     public async Task<IReadOnlyList<DosyaTarafi>> TaraflariGetirAsync(string dosyaId, CancellationToken ct = default)
     {
-        using var yanit = await ou.PostAsync("dosya_taraf_bilgileri_brd.ajx", new { dosyaId }, ct);
+        using var yanit = await _istemci.PostAsync(UyapEndpoints.DosyaTaraflari, new { dosyaId }, ct);
         var taraflar = new List<DosyaTarafi>();
         foreach (var satir in Satirlar(yanit.RootElement))
         {
@@ -245,7 +245,7 @@ public sealed class UyapKurumDosyaServisi
     /// <summary>Hesap (tutar) tablosu — anahtarlar <c>grupId</c>, <c>textAlan</c>, <c>degerAlan</c>.</summary>
     public async Task<IReadOnlyList<HesapKalemi>> HesapGetirAsync(string dosyaId, CancellationToken ct = default)
     {
-        using var yanit = await ou.PostAsync("dosya_hesap_bilgileri.ajx", new { dosyaId }, ct);
+        using var yanit = await _istemci.PostAsync(UyapEndpoints.DosyaHesap, new { dosyaId }, ct);
         var kalemler = new List<HesapKalemi>();
         foreach (var satir in Satirlar(yanit.RootElement))
         {
@@ -263,7 +263,7 @@ public sealed class UyapKurumDosyaServisi
     /// <summary>Dosya ayrıntı alanları — adlandırılmış anlam haritası için.</summary>
     public async Task<IReadOnlyDictionary<string, string>> AyrintiGetirAsync(string dosyaId, CancellationToken ct = default)
     {
-        using var yanit = await ou.PostAsync("dosyaAyrintiBilgileri_brd.ajx", new { dosyaId }, ct);
+        using var yanit = await _istemci.PostAsync(UyapEndpoints.DosyaAyrinti, new { dosyaId }, ct);
         var sonuc = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
         var kok = yanit.RootElement;
         if (kok.ValueKind == JsonValueKind.Array && kok.GetArrayLength() > 0)

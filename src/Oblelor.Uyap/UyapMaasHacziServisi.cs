@@ -19,9 +19,9 @@ public sealed class UyapMaasHacziServisi(UyapHttpIstemcisi istemci)
         var durumlar = new List<CalismaDurumu>();
         try
         {
-            using var doc1 = await istemci.PostAsync("getMaasHacziParams_brd.ajx", new { }, ct);
-            ham.Add("calismaDurumlari: " + doc1.RootElement.ToString());
-            durumlar = DurumlariCikar(doc1.RootElement);
+            using var durumYaniti = await istemci.PostAsync(UyapEndpoints.MaasHacziParametreleri, new { }, ct);
+            ham.Add("calismaDurumlari: " + durumYaniti.RootElement.ToString());
+            durumlar = DurumlariCikar(durumYaniti.RootElement);
         }
         catch (Exception ex) { ham.Add("calismaDurumlari HATA: " + ex.Message); }
 
@@ -31,7 +31,7 @@ public sealed class UyapMaasHacziServisi(UyapHttpIstemcisi istemci)
         var dosyaIdSade = dosyaId.Trim('"');
         ham.Add("gönderilen dosyaId: " + Kisalt(dosyaId));
 
-        var denenmis = new List<(string Ad, object? Body)>
+        var denenecekler = new List<(string Ad, object? Body)>
         {
             ("islemTuru=71, dosyaId olduğu gibi", new { dosyaId, islemTuru = 71 }),
             ("islemTuru=71, dosyaId TIRNAKLI", new { dosyaId = dosyaIdTirnakli, islemTuru = 71 }),
@@ -42,11 +42,11 @@ public sealed class UyapMaasHacziServisi(UyapHttpIstemcisi istemci)
         };
 
         var kurumlar = new List<MaasVerenKurum>();
-        foreach (var (ad, body) in denenmis)
+        foreach (var (ad, body) in denenecekler)
         {
             try
             {
-                using var doc = await istemci.PostAsync("getDosyaTarafListesiWithTarafRol.ajx", body, ct);
+                using var doc = await istemci.PostAsync(UyapEndpoints.DosyaTarafListesi, body, ct);
                 var govde = doc.RootElement.ToString();
                 var bulunan = KurumlariCikar(doc.RootElement);
                 ham.Add($"taraflar [{ad}] -> {bulunan.Count} kayıt: {Kisalt(govde)}");

@@ -80,7 +80,7 @@ public sealed class UyapTalepEvrakiServisi(UyapHttpIstemcisi istemci)
             kisiKurumId = istemciKurumId,
             talepBilgileri = TalepBilgileriJson(talepler),  // dizge olarak gider (web öyle yapar)
         };
-        return await istemci.PostBytesAsync("getIcraTalepEvrakHazirla.uyap", govde, ct);
+        return await istemci.PostBytesAsync(UyapEndpoints.TalepEvrakHazirla, govde, ct);
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ public sealed class UyapBorcluServisi(UyapHttpIstemcisi istemci)
 {
     public async Task<IReadOnlyList<BorcluKaydi>> BorculariGetirAsync(string dosyaId, CancellationToken ct = default)
     {
-        using var doc = await istemci.PostAsync("dosya_borclu_list.ajx", new { dosyaId }, ct);
+        using var doc = await istemci.PostAsync(UyapEndpoints.BorcluListesi, new { dosyaId }, ct);
         // Yanıt düz bir dizi olmalı.
         var liste = doc.RootElement;
         if (liste.ValueKind != JsonValueKind.Array)

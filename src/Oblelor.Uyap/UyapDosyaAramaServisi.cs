@@ -11,7 +11,7 @@ public sealed class UyapDosyaAramaServisi(UyapHttpIstemcisi istemci)
 {
     public async Task<string?> DosyaIdBulAsync(string birimId, int dosyaYil, int dosyaSira, string birimTuru2 = "1101", string birimTuru3 = "2", CancellationToken ct = default)
     {
-        using var doc = await istemci.PostAsync("search_phrase_detayli.ajx", new { pageNumber = 0, pageSize = 10, state = 1, dosyaYil, dosyaSira, birimId, birimTuru2, birimTuru3 }, ct);
+        using var doc = await istemci.PostAsync(UyapEndpoints.DosyaAra, new { pageNumber = 0, pageSize = 10, state = 1, dosyaYil, dosyaSira, birimId, birimTuru2, birimTuru3 }, ct);
         if (doc.RootElement.ValueKind != JsonValueKind.Array || doc.RootElement.GetArrayLength() == 0)
         {
             return null;
@@ -31,7 +31,7 @@ public sealed class UyapDosyaAramaServisi(UyapHttpIstemcisi istemci)
     /// </summary>
     public async Task<(IReadOnlyList<DosyaOzeti> Dosyalar, int ToplamSayi)> DosyalariListeleAsync(string birimId, string birimTuru2, string birimTuru3, bool dosyaKapaliMi, int pageNumber = 1, int pageSize = 50, string? hamYanitYolu = null, CancellationToken ct = default)
     {
-        using var doc = await istemci.PostAsync("search_phrase_detayli.ajx", new { dosyaKapaliMi = dosyaKapaliMi ? 1 : 0, pageSize, pageNumber, birimId, birimTuru2, birimTuru3, dosyaYil = 0 }, ct);
+        using var doc = await istemci.PostAsync(UyapEndpoints.DosyaAra, new { dosyaKapaliMi = dosyaKapaliMi ? 1 : 0, pageSize, pageNumber, birimId, birimTuru2, birimTuru3, dosyaYil = 0 }, ct);
 
         var kok = doc.RootElement;
         if (hamYanitYolu != null)

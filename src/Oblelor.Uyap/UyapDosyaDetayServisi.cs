@@ -17,7 +17,7 @@ public sealed class UyapDosyaDetayServisi(UyapHttpIstemcisi istemci)
     {
         try
         {
-            using var doc = await istemci.PostAsync("ws_sorgu_dosya_kontrolu_brd.ajx", new { dosyaId }, ct);
+            using var doc = await istemci.PostAsync(UyapEndpoints.SorguDosyaKontrolu, new { dosyaId }, ct);
             return JsonOku.TamSayi(doc.RootElement, "ucretAlinacakDosyaSayisi");
         }
         catch (Exception)
@@ -29,7 +29,7 @@ public sealed class UyapDosyaDetayServisi(UyapHttpIstemcisi istemci)
 
     public async Task<IReadOnlyList<Safahat>> SafahatGetirAsync(string dosyaId, CancellationToken ct = default)
     {
-        using var doc = await istemci.PostAsync("dosya_safahat_bilgileri_brd.ajx", new { dosyaId }, ct);
+        using var doc = await istemci.PostAsync(UyapEndpoints.SafahatBilgileri, new { dosyaId }, ct);
         var satirlar = new List<Safahat>();
         foreach (var oge in Satirlar(doc.RootElement))
         {
@@ -52,7 +52,7 @@ public sealed class UyapDosyaDetayServisi(UyapHttpIstemcisi istemci)
     /// </summary>
     public async Task<(IReadOnlyList<TahsilatKaydi> Tahsilatlar, IReadOnlyList<TahsilatKaydi> Reddiyatlar)> TahsilatGetirAsync(string dosyaId, string dosyaTurKod, CancellationToken ct = default)
     {
-        using var doc = await istemci.PostAsync("dosya_tahsilat_reddiyat_bilgileri_brd.ajx", new { dosyaId, dosyaTurKod }, ct);
+        using var doc = await istemci.PostAsync(UyapEndpoints.TahsilatReddiyat, new { dosyaId, dosyaTurKod }, ct);
         var kok = doc.RootElement;
         return (Kayitlar(kok, "tahsilatList"), Kayitlar(kok, "reddiyatList"));
     }
