@@ -252,10 +252,10 @@ public sealed class DosyaAnalizcisi
         var metin = cikti.Trim();
         if (metin.StartsWith("```", StringComparison.Ordinal))
         {
-            var sonSatir = metin.IndexOf('\n');
-            if (sonSatir > 0) metin = metin[(sonSatir + 1)..];
-            var ters = metin.LastIndexOf("```", StringComparison.Ordinal);
-            if (ters >= 0) metin = metin[..ters];
+            var ilkSatirSonu = metin.IndexOf('\n');
+            if (ilkSatirSonu > 0) metin = metin[(ilkSatirSonu + 1)..];
+            var kapanis = metin.LastIndexOf("```", StringComparison.Ordinal);
+            if (kapanis >= 0) metin = metin[..kapanis];
         }
 
         var sb = new System.Text.StringBuilder();

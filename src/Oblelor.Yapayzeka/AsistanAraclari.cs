@@ -348,11 +348,11 @@ public sealed class AsistanAraclari
         var bas = Math.Max(0, i - 500);
         var bit = Math.Min(metin.Length, i + MevzuatPencereKarakter);
 
-        var r = new StringBuilder();
-        if (bas > 0) r.AppendLine("[... metnin başı atlandı ...]");
-        r.Append(metin[bas..bit]);
-        if (bit < metin.Length) r.AppendLine("\n[... metnin devamı var ...]");
-        return r.ToString();
+        var pencere = new StringBuilder();
+        if (bas > 0) pencere.AppendLine("[... metnin başı atlandı ...]");
+        pencere.Append(metin[bas..bit]);
+        if (bit < metin.Length) pencere.AppendLine("\n[... metnin devamı var ...]");
+        return pencere.ToString();
     }
 
     /// <summary>

@@ -43,70 +43,70 @@ public sealed class BelgeUretici
 	public static string IstemKur(BelgeTuru tur, string konu, string olayOrgusu,
 		IReadOnlyCollection<Kaynak> kaynaklar, IReadOnlyCollection<Kaynak>? uslupOrnekleri = null)
 	{
-		StringBuilder b = new StringBuilder();
+		StringBuilder istem = new StringBuilder();
 
-		b.AppendLine(tur == BelgeTuru.Dilekce
+		istem.AppendLine(tur == BelgeTuru.Dilekce
 			? "Türk hukukunda uzman bir avukat olarak bir DİLEKÇE yaz."
 			: "Türk hukukunda uzman bir avukat olarak bir HUKUKİ MÜTALAA yaz.");
-		b.AppendLine("Çıktı DÜZ METİN olmalı: Markdown kullanma (**, ##, -, ``` gibi işaretler yazma); başlıkları büyük harfle, maddeleri numarayla ver.");
-		b.AppendLine();
-		b.AppendLine($"KONU: {konu}");
-		b.AppendLine();
-		b.AppendLine("OLAY ÖRGÜSÜ / TALEP:");
-		b.AppendLine(olayOrgusu);
-		b.AppendLine();
+		istem.AppendLine("Çıktı DÜZ METİN olmalı: Markdown kullanma (**, ##, -, ``` gibi işaretler yazma); başlıkları büyük harfle, maddeleri numarayla ver.");
+		istem.AppendLine();
+		istem.AppendLine($"KONU: {konu}");
+		istem.AppendLine();
+		istem.AppendLine("OLAY ÖRGÜSÜ / TALEP:");
+		istem.AppendLine(olayOrgusu);
+		istem.AppendLine();
 		if (kaynaklar.Count > 0)
 		{
-			b.AppendLine("KAYNAKLAR (yalnızca bunlara dayan):");
-			int idx = 1;
+			istem.AppendLine("KAYNAKLAR (yalnızca bunlara dayan):");
+			int sira = 1;
 			int kalanKarakter = ToplamAzamiKarakter;
 			foreach (Kaynak k in kaynaklar)
 			{
 				if (kalanKarakter <= 0)
 				{
-					b.AppendLine();
-					b.AppendLine($"[... {kaynaklar.Count - idx + 1} kaynak daha var ama uzunluk " +
+					istem.AppendLine();
+					istem.AppendLine($"[... {kaynaklar.Count - sira + 1} kaynak daha var ama uzunluk " +
 						"sınırı nedeniyle eklenmedi ...]");
 					break;
 				}
 
 				string metin = Kisalt(k.Metin, Math.Min(KaynakBasinaAzamiKarakter, kalanKarakter));
 				kalanKarakter -= metin.Length;
-				b.AppendLine();
-				b.AppendLine($"--- Kaynak {idx++}: {k.Kunye} ---");
-				b.AppendLine(metin);
+				istem.AppendLine();
+				istem.AppendLine($"--- Kaynak {sira++}: {k.Kunye} ---");
+				istem.AppendLine(metin);
 			}
-			b.AppendLine();
+			istem.AppendLine();
 		}
 
 		if (uslupOrnekleri is { Count: > 0 })
 		{
-			b.AppendLine("AVUKATIN KENDİ YAZDIĞI ÖRNEK BELGELER (yalnızca ÜSLUP için):");
-			int idx = 1;
-			foreach (Kaynak o in uslupOrnekleri.Take(3))
+			istem.AppendLine("AVUKATIN KENDİ YAZDIĞI ÖRNEK BELGELER (yalnızca ÜSLUP için):");
+			int sira = 1;
+			foreach (Kaynak ornek in uslupOrnekleri.Take(3))
 			{
-				b.AppendLine();
-				b.AppendLine($"--- Üslup örneği {idx++}: {o.Kunye} ---");
-				b.AppendLine(Kisalt(o.Metin, UslupOrnegiAzamiKarakter));
+				istem.AppendLine();
+				istem.AppendLine($"--- Üslup örneği {sira++}: {ornek.Kunye} ---");
+				istem.AppendLine(Kisalt(ornek.Metin, UslupOrnegiAzamiKarakter));
 			}
-			b.AppendLine();
+			istem.AppendLine();
 		}
 
-		b.AppendLine("KURALLAR:");
-		b.AppendLine("- Yalnızca yukarıda verilen kaynaklara atıf yap. Kaynaklarda olmayan bir karara, esas/karar numarasına veya mevzuat maddesine ATIF UYDURMA.");
-		b.AppendLine("- Bir hususu desteklemek için elinde kaynak yoksa bunu açıkça belirt (\"bu konuda sunulan kaynaklarda bir karar bulunmamaktadır\").");
-		b.AppendLine("- Türk hukuk yazım geleneğine ve resmi dilekçe biçimine uy.");
-		b.AppendLine(tur == BelgeTuru.Dilekce
+		istem.AppendLine("KURALLAR:");
+		istem.AppendLine("- Yalnızca yukarıda verilen kaynaklara atıf yap. Kaynaklarda olmayan bir karara, esas/karar numarasına veya mevzuat maddesine ATIF UYDURMA.");
+		istem.AppendLine("- Bir hususu desteklemek için elinde kaynak yoksa bunu açıkça belirt (\"bu konuda sunulan kaynaklarda bir karar bulunmamaktadır\").");
+		istem.AppendLine("- Türk hukuk yazım geleneğine ve resmi dilekçe biçimine uy.");
+		istem.AppendLine(tur == BelgeTuru.Dilekce
 			? "- Bölümler: mahkeme başlığı, taraflar, konu, açıklamalar, hukuki sebepler, deliller, netice-i talep."
 			: "- Bölümler: sorulan hukuki mesele, olayın hukuki nitelendirilmesi, ilgili mevzuat, içtihat değerlendirmesi, sonuç ve kanaat.");
-		b.AppendLine("- Doğrudan belgenin kendisini yaz; ön açıklama veya sonuç yorumu ekleme.");
+		istem.AppendLine("- Doğrudan belgenin kendisini yaz; ön açıklama veya sonuç yorumu ekleme.");
 		if (uslupOrnekleri is { Count: > 0 })
 		{
-			b.AppendLine("- ÜSLUP: Belge, yukarıdaki örnek belgeleri yazan avukatın elinden çıkmış gibi olmalı. Örneklerdeki hitap biçimini, bölüm başlıklarını ve sırasını, cümle kuruluşunu ve uzunluğunu, madde/numaralandırma düzenini, kapanış cümlesini ve imza bloğunu (ad, unvan, 'Davacı Vekili' gibi) birebir izle.");
-			b.AppendLine("- Örnek belgelerin OLAYLARINA, taraflarına ve atıflarına DAYANMA; onlar yalnızca yazım tarzı içindir. İçerik için yalnızca olay örgüsü ve KAYNAKLAR geçerlidir.");
+			istem.AppendLine("- ÜSLUP: Belge, yukarıdaki örnek belgeleri yazan avukatın elinden çıkmış gibi olmalı. Örneklerdeki hitap biçimini, bölüm başlıklarını ve sırasını, cümle kuruluşunu ve uzunluğunu, madde/numaralandırma düzenini, kapanış cümlesini ve imza bloğunu (ad, unvan, 'Davacı Vekili' gibi) birebir izle.");
+			istem.AppendLine("- Örnek belgelerin OLAYLARINA, taraflarına ve atıflarına DAYANMA; onlar yalnızca yazım tarzı içindir. İçerik için yalnızca olay örgüsü ve KAYNAKLAR geçerlidir.");
 		}
 
-		return b.ToString();
+		return istem.ToString();
 	}
 
 	static string Kisalt(string metin, int azami)
