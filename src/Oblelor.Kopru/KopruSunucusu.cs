@@ -35,7 +35,7 @@ public sealed class KopruSunucusu : IDisposable
     public void Baslat()
     {
         // 47831 doluysa (ör. başka bir örnek) aralığın geri kalanına bakılır.
-        System.Exception? son = null;
+        Exception? son = null;
         for (var port = VarsayilanPort; port < VarsayilanPort + 50; port++)
         {
             try
@@ -70,11 +70,11 @@ public sealed class KopruSunucusu : IDisposable
             catch when (_durdur.IsCancellationRequested) { break; }
             catch { continue; }
             // Her istek kendi görevinde: UYAP çağrıları uzun sürebilir.
-            _ = Task.Run(() => IsteğiIsleAsync(baglam));
+            _ = Task.Run(() => IstegiIsleAsync(baglam));
         }
     }
 
-    private async Task IsteğiIsleAsync(HttpListenerContext c)
+    private async Task IstegiIsleAsync(HttpListenerContext c)
     {
         var yanit = c.Response;
         try
@@ -306,14 +306,14 @@ public static class StdioKoprusu
             // Ölü kart (uygulama kilitsiz çökmüşse) "açık" sanılmaz: bağlantı hatası zaten
             // aşağıda aynı mesajı üretiyor.
             if (kart is null) return (KapaliMesaji, true);
-            var govde = new StringContent(JsonSerializer.Serialize(new
+            using var istek = new StringContent(JsonSerializer.Serialize(new
             {
                 jsonrpc = "2.0",
                 id = 1,
                 method = "tools/call",
                 @params = new { name = ad, arguments = girdi },
             }), Encoding.UTF8, "application/json");
-            using var istek = govde;
+
             istek.Headers.Add("X-AHG-Jeton", kart.Jeton);
             HttpResponseMessage cevap;
             try { cevap = await _http.PostAsync($"http://127.0.0.1:{kart.Port}/mcp", istek, ct); }
@@ -327,11 +327,11 @@ public static class StdioKoprusu
                 using var doc = JsonDocument.Parse(metin);
                 if (doc.RootElement.TryGetProperty("error", out var hata))
                     return (hata.TryGetProperty("message", out var m) ? m.GetString() ?? "hata" : "hata", true);
-                var r = doc.RootElement.GetProperty("result");
-                var icerik = string.Join("\n", r.GetProperty("content").EnumerateArray()
+                var sonuc = doc.RootElement.GetProperty("result");
+                var icerik = string.Join("\n", sonuc.GetProperty("content").EnumerateArray()
                     .Where(c => c.TryGetProperty("text", out _))
                     .Select(c => c.GetProperty("text").GetString() ?? ""));
-                var hataDurumu = r.TryGetProperty("isError", out var eh) && eh.ValueKind == JsonValueKind.True;
+                var hataDurumu = sonuc.TryGetProperty("isError", out var eh) && eh.ValueKind == JsonValueKind.True;
                 return (icerik, hataDurumu);
             }
             catch (Exception hata) { return ("Köprü yanıtı çözümlenemedi: " + hata.Message, true); }

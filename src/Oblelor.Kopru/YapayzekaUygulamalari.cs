@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Oblelor.Core;
 
 namespace Oblelor.Kopru;
 
@@ -37,7 +38,7 @@ public sealed class YapayzekaUygulamasi
 /// </summary>
 public static class YapayzekaUygulamalari
 {
-    private const string KayitAdi = "ahg-asistan";
+    private const string KayitAdi = UrunKimligi.McpKayitAdi;
     private const string EskiKayitAdi = "savunma";      // eski kayıt adı; bağlarken temizlenir
     public static string Komut => Environment.ProcessPath ?? "AHGAsistan.exe";
 
@@ -46,51 +47,51 @@ public static class YapayzekaUygulamalari
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var l = new List<YapayzekaUygulamasi>();
+        var uygulamalar = new List<YapayzekaUygulamasi>();
 
-        l.Add(JsonUygulama("claude-desktop", "Claude Desktop",
+        uygulamalar.Add(JsonUygulama("claude-desktop", "Claude Desktop",
             "Claude masaüstü uygulaması. Bağladıktan sonra Claude'u kapatıp açın; sohbette 'ahg-asistan' araçları görünür.",
             Path.Combine(appData, "Claude", "claude_desktop_config.json"),
             Directory.Exists(Path.Combine(appData, "Claude")) || Directory.Exists(Path.Combine(local, "AnthropicClaude")),
             kok: "mcpServers"));
 
-        l.Add(JsonUygulama("claude-code", "Claude Code",
+        uygulamalar.Add(JsonUygulama("claude-code", "Claude Code",
             "Claude Code (komut satırı / masaüstü Code sekmesi). Açık oturumda /mcp yazın ya da yeniden başlatın.",
             Path.Combine(home, ".claude.json"),
             File.Exists(Path.Combine(home, ".claude.json")) || Directory.Exists(Path.Combine(home, ".claude")) || Directory.Exists(Path.Combine(appData, "Claude", "claude-code")),
             kok: "mcpServers", turAlani: "stdio"));
 
-        l.Add(TomlUygulama("codex", "ChatGPT · Codex",
+        uygulamalar.Add(TomlUygulama("codex", "ChatGPT · Codex",
             "ChatGPT hesabınızla çalışan Codex (uygulama ve komut satırı). Bağladıktan sonra Codex'i yeniden başlatın.",
             Path.Combine(home, ".codex", "config.toml"),
             Directory.Exists(Path.Combine(home, ".codex"))));
 
-        l.Add(JsonUygulama("gemini-cli", "Google · Gemini CLI",
+        uygulamalar.Add(JsonUygulama("gemini-cli", "Google · Gemini CLI",
             "Google Gemini CLI. Bağladıktan sonra Gemini'yi yeniden başlatın.",
             Path.Combine(home, ".gemini", "settings.json"),
             Directory.Exists(Path.Combine(home, ".gemini")), kok: "mcpServers"));
 
-        l.Add(JsonUygulama("cursor", "Cursor",
+        uygulamalar.Add(JsonUygulama("cursor", "Cursor",
             "Cursor düzenleyicisi (~/.cursor/mcp.json). Ayarlar › MCP'den sunucuyu açık tutun.",
             Path.Combine(home, ".cursor", "mcp.json"),
             Directory.Exists(Path.Combine(home, ".cursor")) || Directory.Exists(Path.Combine(local, "Programs", "cursor")), kok: "mcpServers"));
 
-        l.Add(JsonUygulama("windsurf", "Windsurf",
+        uygulamalar.Add(JsonUygulama("windsurf", "Windsurf",
             "Codeium Windsurf (~/.codeium/windsurf/mcp_config.json).",
             Path.Combine(home, ".codeium", "windsurf", "mcp_config.json"),
             Directory.Exists(Path.Combine(home, ".codeium", "windsurf")), kok: "mcpServers"));
 
-        l.Add(JsonUygulama("vscode", "VS Code · Copilot",
+        uygulamalar.Add(JsonUygulama("vscode", "VS Code · Copilot",
             "Visual Studio Code'un kullanıcı düzeyi MCP dosyası (Copilot ajan modu).",
             Path.Combine(appData, "Code", "User", "mcp.json"),
             Directory.Exists(Path.Combine(appData, "Code", "User")), kok: "servers", turAlani: "stdio"));
 
-        l.Add(JsonUygulama("cline", "Cline",
+        uygulamalar.Add(JsonUygulama("cline", "Cline",
             "VS Code içindeki Cline eklentisi.",
             Path.Combine(appData, "Code", "User", "globalStorage", "saoudrizwan.claude-dev", "settings", "cline_mcp_settings.json"),
             Directory.Exists(Path.Combine(appData, "Code", "User", "globalStorage", "saoudrizwan.claude-dev")), kok: "mcpServers"));
 
-        l.Add(new YapayzekaUygulamasi
+        uygulamalar.Add(new YapayzekaUygulamasi
         {
             Anahtar = "chatgpt", Ad = "ChatGPT Masaüstü",
             Aciklama = "ChatGPT'nin masaüstü uygulaması yerel (stdio) MCP sunucusu kabul etmiyor; yalnızca internet üzerinden erişilen bağlayıcılar ekleniyor.",
@@ -98,7 +99,7 @@ public static class YapayzekaUygulamalari
             Bulundu = Directory.Exists(Path.Combine(local, "Programs", "ChatGPT")) || (Directory.Exists(Path.Combine(local, "Packages")) && Directory.GetDirectories(Path.Combine(local, "Packages"), "OpenAI.ChatGPT*").Length > 0),
             ElleNotu = "Bu bilgisayardaki UYAP oturumuna ChatGPT web/masaüstü uygulaması ulaşamaz; ChatGPT hesabınızla Codex'i kullanın (üstte).",
         });
-        return l;
+        return uygulamalar;
     }
 
     // ------------------------------------------------------------------ JSON (Claude, Gemini, Cursor, Windsurf, VS Code, Cline)
@@ -106,16 +107,16 @@ public static class YapayzekaUygulamalari
     private static YapayzekaUygulamasi JsonUygulama(string anahtar, string ad, string aciklama, string yol, bool bulundu,
         string kok, string? turAlani = null)
     {
-        var u = new YapayzekaUygulamasi
+        var uygulama = new YapayzekaUygulamasi
         {
             Anahtar = anahtar, Ad = ad, Aciklama = aciklama, YapilandirmaYolu = yol, Bulundu = bulundu,
             Bagla = komut => JsonYaz(yol, kok, turAlani, komut),
             Kaldir = () => JsonSil(yol, kok),
         };
-        var d = JsonDurum(yol, kok);
-        u.Bagli = d.bagli;
-        u.EskiYol = d.eski;
-        return u;
+        var durum = JsonDurum(yol, kok);
+        uygulama.Bagli = durum.bagli;
+        uygulama.EskiYol = durum.eski;
+        return uygulama;
     }
 
     private static (bool bagli, bool eski) JsonDurum(string yol, string kok)
@@ -123,10 +124,10 @@ public static class YapayzekaUygulamalari
         try
         {
             if (!File.Exists(yol)) return (false, false);
-            var n = JsonNode.Parse(File.ReadAllText(yol)) as JsonObject;
-            var kn = n?[kok]?[KayitAdi] as JsonObject;
-            if (kn is null) return (false, false);
-            var bagli = string.Equals(kn["command"]?.GetValue<string>() ?? "", Komut, StringComparison.OrdinalIgnoreCase);
+            var belge = JsonNode.Parse(File.ReadAllText(yol)) as JsonObject;
+            var kayit = belge?[kok]?[KayitAdi] as JsonObject;
+            if (kayit is null) return (false, false);
+            var bagli = string.Equals(kayit["command"]?.GetValue<string>() ?? "", Komut, StringComparison.OrdinalIgnoreCase);
             return (bagli, !bagli);
         }
         catch { return (false, false); }
@@ -135,15 +136,15 @@ public static class YapayzekaUygulamalari
     /// <summary>Dosyayı okuyup yalnızca bizim kaydımızı ekler/yeniler; geçersiz JSON ise dosyaya dokunmadan hata verir.</summary>
     private static string JsonYaz(string yol, string kok, string? turAlani, string komut)
     {
-        JsonObject kok_;
-        try { kok_ = File.Exists(yol) && File.ReadAllText(yol).Trim().Length > 0
+        JsonObject belge;
+        try { belge = File.Exists(yol) && File.ReadAllText(yol).Trim().Length > 0
                 ? JsonNode.Parse(File.ReadAllText(yol)) as JsonObject ?? new JsonObject() : new JsonObject(); }
         catch (JsonException ex)
         { throw new InvalidOperationException($"Yapılandırma dosyası okunamadı ({yol}): {ex.Message}. Dosyayı düzeltip yeniden deneyin."); }
-        if (kok_[kok] is not JsonObject sunucular)
+        if (belge[kok] is not JsonObject sunucular)
         {
             sunucular = new JsonObject();
-            kok_[kok] = sunucular;
+            belge[kok] = sunucular;
         }
         var sunucu = new JsonObject();
         if (turAlani is not null) sunucu["type"] = turAlani;
@@ -153,16 +154,16 @@ public static class YapayzekaUygulamalari
         sunucular[KayitAdi] = sunucu;
         Directory.CreateDirectory(Path.GetDirectoryName(yol)!);
         if (File.Exists(yol)) File.Copy(yol, yol + ".savunma-yedek", overwrite: true);
-        File.WriteAllText(yol, kok_.ToJsonString(Girintili), new UTF8Encoding(false));
+        File.WriteAllText(yol, belge.ToJsonString(Girintili), new UTF8Encoding(false));
         return yol;
     }
 
     private static string JsonSil(string yol, string kok)
     {
         if (!File.Exists(yol)) return yol;
-        var n = JsonNode.Parse(File.ReadAllText(yol)) as JsonObject;
-        if (n?[kok] is JsonObject s && s.ContainsKey(KayitAdi))
-        { s.Remove(KayitAdi); File.WriteAllText(yol, n.ToJsonString(Girintili), new UTF8Encoding(false)); }
+        var belge = JsonNode.Parse(File.ReadAllText(yol)) as JsonObject;
+        if (belge?[kok] is JsonObject sunucular && sunucular.ContainsKey(KayitAdi))
+        { sunucular.Remove(KayitAdi); File.WriteAllText(yol, belge.ToJsonString(Girintili), new UTF8Encoding(false)); }
         return yol;
     }
 
@@ -174,7 +175,7 @@ public static class YapayzekaUygulamalari
 
     private static YapayzekaUygulamasi TomlUygulama(string anahtar, string ad, string aciklama, string yol, bool bulundu)
     {
-        var u = new YapayzekaUygulamasi
+        var uygulama = new YapayzekaUygulamasi
         {
             Anahtar = anahtar, Ad = ad, Aciklama = aciklama, YapilandirmaYolu = yol, Bulundu = bulundu,
             Bagla = komut =>
@@ -198,18 +199,18 @@ public static class YapayzekaUygulamalari
         {
             if (File.Exists(yol))
             {
-                var b = TomlBolum.Match(File.ReadAllText(yol));
-                if (b.Success)
+                var bolum = TomlBolum.Match(File.ReadAllText(yol));
+                if (bolum.Success)
                 {
-                    var km = Regex.Match(b.Value, @"(?m)^command\s*=\s*""(?<k>[^""]*)""");
-                    var k = km.Success ? km.Groups["k"].Value.Replace("\\\\", "\\") : "";
-                    u.Bagli = string.Equals(k, Komut, StringComparison.OrdinalIgnoreCase);
-                    u.EskiYol = !u.Bagli;
+                    var komutSatiri = Regex.Match(bolum.Value, @"(?m)^command\s*=\s*""(?<k>[^""]*)""");
+                    var kayitliKomut = komutSatiri.Success ? komutSatiri.Groups["k"].Value.Replace("\\\\", "\\") : "";
+                    uygulama.Bagli = string.Equals(kayitliKomut, Komut, StringComparison.OrdinalIgnoreCase);
+                    uygulama.EskiYol = !uygulama.Bagli;
                 }
             }
         }
         catch { }
-        return u;
+        return uygulama;
     }
 
     private static string TomlTemizle(string metin)

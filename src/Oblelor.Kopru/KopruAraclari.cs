@@ -18,12 +18,12 @@ namespace Oblelor.Kopru;
 /// mevzuat, web.</summary>
 public sealed class KopruAraclari : IAracYurutucu
 {
-    private IKopruBaglami bi;
+    private IKopruBaglami _baglam;
     private const int MetinSiniri = 40000;
 
     public KopruAraclari(IKopruBaglami baglam)
     {
-        bi = baglam;
+        _baglam = baglam;
     }
 
     public async Task<(string Metin, bool Hata)> CalistirAsync(
@@ -48,11 +48,11 @@ public sealed class KopruAraclari : IAracYurutucu
                 case "mevzuat_guncel":
                 case "web_ara":
                 case "web_getir":
-                    _korpus ??= new Oblelor.Yapayzeka.AsistanAraclari(
-                        await bi.IctihatAsync(ct));
-                    var s = await _korpus.CalistirAsync(ad, g, ct);
-                    return (s, Hata: s.StartsWith("HATA", StringComparison.Ordinal)
-                                    || s.StartsWith("ARAÇ HATASI", StringComparison.Ordinal));
+                    _asistanAraclari ??= new Oblelor.Yapayzeka.AsistanAraclari(
+                        await _baglam.IctihatAsync(ct));
+                    var sonuc = await _asistanAraclari.CalistirAsync(ad, g, ct);
+                    return (sonuc, Hata: sonuc.StartsWith("HATA", StringComparison.Ordinal)
+                                    || sonuc.StartsWith("ARAÇ HATASI", StringComparison.Ordinal));
                 default:
                     return ($"Bilinmeyen araç: {ad}", Hata: true);
             }
@@ -83,7 +83,7 @@ public sealed class KopruAraclari : IAracYurutucu
 
     private async Task<UyapHttpIstemcisi> IstemciAsync(CancellationToken ct)
     {
-        var cerezler = await bi.UyapCerezleriAsync(ct) ?? throw new UyapBagliDegilHatasi();
+        var cerezler = await _baglam.UyapCerezleriAsync(ct) ?? throw new UyapBagliDegilHatasi();
         var istemci = await UyapHttpIstemcisi.OlusturAsync(cerezler, ct);
         if (!await istemci.OturumAcikMiAsync(ct))
         {
@@ -95,7 +95,7 @@ public sealed class KopruAraclari : IAracYurutucu
 
     private async Task<string> UyapDurumuAsync(CancellationToken ct)
     {
-        var cerezler = await bi.UyapCerezleriAsync(ct);
+        var cerezler = await _baglam.UyapCerezleriAsync(ct);
         if (cerezler is null)
         {
             return "UYAP'a bağlı değil. PELREVIK Asistan uygulamasında 'UYAP'a Bağlan' ile giriş yapılmalı.";
@@ -103,7 +103,7 @@ public sealed class KopruAraclari : IAracYurutucu
         using var istemci = await UyapHttpIstemcisi.OlusturAsync(cerezler, ct);
         var acik = await istemci.OturumAcikMiAsync(ct);
         return acik
-            ? $"UYAP'a bağlı. Kullanıcı: {(bi.UyapKullanicisi.Length > 0 ? bi.UyapKullanicisi : "bilinmiyor")}."
+            ? $"UYAP'a bağlı. Kullanıcı: {(_baglam.UyapKullanicisi.Length > 0 ? _baglam.UyapKullanicisi : "bilinmiyor")}."
             : "UYAP oturumu düşmüş; PELREVIK Asistan'da yeniden bağlanılmalı.";
     }
 
@@ -231,7 +231,7 @@ public sealed class KopruAraclari : IAracYurutucu
             Tur = "Evrak",
             BirimEvrakNo = Metin(g, "evrak_id"), // dosya adı evraka özgü olsun; paralel indirmeler çakışmasın
         };
-        var klasor = Path.Combine(bi.EvrakKlasoru, "_kopru");
+        var klasor = Path.Combine(_baglam.EvrakKlasoru, "_kopru");
         var yol = await new UyapEvrakServisi(istemci).EvrakIndirAsync(evrak, klasor, ct);
         var belge = await Oblelor.Belge.BelgeOkuyucu.Ornek.OkuAsync(yol, Mantik(g, "ocr", true), ct);
         if (belge.AtlandiOcr)
@@ -307,13 +307,13 @@ public sealed class KopruAraclari : IAracYurutucu
         foreach (var b in borclular)
         {
             // EGM sorgusu ayrıca plaka alanı alır (UyapDosyaSorgulayici ile aynı gövde).
-            var gore = tur == SorguTuru.Egm
+            var govde = tur == SorguTuru.Egm
                 ? (object)new { d = dosyaId, kkid = b.KisiKurumId, aracPlakaStr = 0 }
                 : new { d = dosyaId, kkid = b.KisiKurumId };
-            using var sonuc = await istemci.PostAsync(UyapEndpoints.SorguYolu(tur.Value), gore, ct);
-            var k = sonuc.RootElement;
-            var hatali = k.TryGetProperty("hasError", out var he) && he.GetBoolean();
-            var veri = k.TryGetProperty("sorguSonucDVO", out var v) ? v.GetRawText() : "{}";
+            using var sonuc = await istemci.PostAsync(UyapEndpoints.SorguYolu(tur.Value), govde, ct);
+            var kok = sonuc.RootElement;
+            var hatali = kok.TryGetProperty("hasError", out var he) && he.GetBoolean();
+            var veri = kok.TryGetProperty("sorguSonucDVO", out var v) ? v.GetRawText() : "{}";
             // Büyük sorgu sonuçları kısaltılır.
             sb.AppendLine($"## {b.AdSoyad} ({b.TcKimlikNo}) — {SorguTuruAdlari.Ad(tur.Value)}{(hatali ? " [HATA]" : "")}");
             sb.AppendLine(Kirp(veri, 6000));
@@ -350,7 +350,7 @@ public sealed class KopruAraclari : IAracYurutucu
               || (v.ValueKind == JsonValueKind.String && v.GetString() == "true")
             : varsayilan;
 
-    private Oblelor.Yapayzeka.AsistanAraclari? _korpus;
+    private Oblelor.Yapayzeka.AsistanAraclari? _asistanAraclari;
 
     public static IReadOnlyList<AracTanimi> Katalog { get; } =
     [
