@@ -70,19 +70,19 @@ public partial class AyarlarPenceresi : Window
     {
         var kaynak = SeciliKaynak;
         _gosterilen = kaynak;
-        var s = _ayarlar.Saglayici(kaynak);
+        var ayar = _ayarlar.Saglayici(kaynak);
         var anahtarli = kaynak is YapayzekaKaynagi.Anthropic or YapayzekaKaynagi.OpenAi or YapayzekaKaynagi.Google or YapayzekaKaynagi.Ozel;
         AnahtarAlani.Visibility = anahtarli ? Visibility.Visible : Visibility.Collapsed;
         TabanAdresAlani.Visibility = kaynak == YapayzekaKaynagi.Ozel ? Visibility.Visible : Visibility.Collapsed;
         ModelKutusu.IsEnabled = anahtarli;
 
         AnahtarKutusu.Password = "";
-        AnahtarDurumu.Text = s.AnahtarKorumali is null
+        AnahtarDurumu.Text = ayar.AnahtarKorumali is null
             ? "Kayıtlı anahtar yok — yazıp Kaydet'e basın."
             : "Kayıtlı bir anahtar var; değiştirmek için yenisini yazın.";
         AnahtarEtiketi.Text = kaynak == YapayzekaKaynagi.Ozel ? "API anahtarı (yerel sunucularda boş bırakılabilir)" : "API anahtarı";
-        ModelKutusu.Text = s.Model ?? "";
-        TabanAdresKutusu.Text = s.TabanAdres ?? "";
+        ModelKutusu.Text = ayar.Model ?? "";
+        TabanAdresKutusu.Text = ayar.TabanAdres ?? "";
         ModelIpucu.Text = kaynak switch
         {
             YapayzekaKaynagi.Anthropic => "Örnek: claude-sonnet-5 (varsayılan), claude-opus-5. Anahtar: console.anthropic.com",
@@ -98,8 +98,8 @@ public partial class AyarlarPenceresi : Window
     private void AnahtarSilButonu_Click(object sender, RoutedEventArgs e)
     {
         var kaynak = SeciliKaynak;
-        var s = _ayarlar.Saglayici(kaynak);
-        _ayarlar = _ayarlar.SaglayiciIle(kaynak, s with { AnahtarKorumali = null });
+        var ayar = _ayarlar.Saglayici(kaynak);
+        _ayarlar = _ayarlar.SaglayiciIle(kaynak, ayar with { AnahtarKorumali = null });
         AnahtarKutusu.Password = "";
         AnahtarDurumu.Text = "Anahtar kaldırıldı (Kaydet ile kalıcı olur).";
     }

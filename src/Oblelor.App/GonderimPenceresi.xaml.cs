@@ -118,8 +118,8 @@ public partial class GonderimPenceresi : Window
                 ListeGrid.Items.Refresh();
             }
             IlerlemeCubugu.Value = 100;
-            var ok = _satirlar.Count(s => s.Sonuc.StartsWith("gönderildi"));
-            DurumMetni.Text = $"Bitti: {ok}/{_satirlar.Count} gönderildi.";
+            var gonderilen = _satirlar.Count(s => s.Sonuc.StartsWith("gönderildi"));
+            DurumMetni.Text = $"Bitti: {gonderilen}/{_satirlar.Count} gönderildi.";
         }
         catch (Exception ex)
         {

@@ -62,8 +62,8 @@ public static class GuncellemeYoneticisi
         // 2) Zincirde ilk ulaşılabilen kaynağın sonucu geçerlidir.
         foreach (var kaynak in Kaynaklar(ayarlar))
         {
-            var mgr = Kur(kaynak);
-            if (!mgr.IsInstalled)
+            var yonetici = Kur(kaynak);
+            if (!yonetici.IsInstalled)
             {
                 // Kurulum paketiyle kurulmamışsa (geliştirme çalıştırması) denetim yapılmaz.
                 return new GuncellemeSonucu(true, false,
@@ -71,7 +71,7 @@ public static class GuncellemeYoneticisi
             }
             try
             {
-                var bilgi = await mgr.CheckForUpdatesAsync();
+                var bilgi = await yonetici.CheckForUpdatesAsync();
                 _sonKaynak = kaynak;
                 return bilgi is null
                     ? new GuncellemeSonucu(false, false,
@@ -87,8 +87,8 @@ public static class GuncellemeYoneticisi
     public static async Task IndirVeUygulaAsync(
         Velopack.UpdateInfo bilgi, IProgress<int>? ilerleme = null, CancellationToken ct = default)
     {
-        var mgr = Kur(_sonKaynak ?? Kaynaklar(UygulamaAyarlari.Yukle()).First());
-        await mgr.DownloadUpdatesAsync(bilgi, p => ilerleme?.Report(p), ct);
-        mgr.ApplyUpdatesAndRestart(bilgi);
+        var yonetici = Kur(_sonKaynak ?? Kaynaklar(UygulamaAyarlari.Yukle()).First());
+        await yonetici.DownloadUpdatesAsync(bilgi, p => ilerleme?.Report(p), ct);
+        yonetici.ApplyUpdatesAndRestart(bilgi);
     }
 }

@@ -92,16 +92,15 @@ public static class TemaYoneticisi
     /// </summary>
     public static void BasligiBoyat(Window pencere)
     {
-        var ip = new WindowInteropHelper(pencere);
-        var h = ip.Handle;
-        if (h == IntPtr.Zero)
+        var tutamac = new WindowInteropHelper(pencere).Handle;
+        if (tutamac == IntPtr.Zero)
         {
             pencere.SourceInitialized += (s, _) => { if (s is Window w) BasligiBoyat(w); };
             return;
         }
         var deger = Gecerli == Tema.Koyu ? 1 : 0;
-        foreach (var ozzt in new[] { 20, 19 })
-            if (DwmSetWindowAttribute(h, ozzt, ref deger, sizeof(int)) == 0) return;
+        foreach (var oznitelik in new[] { 20, 19 })
+            if (DwmSetWindowAttribute(tutamac, oznitelik, ref deger, sizeof(int)) == 0) return;
     }
 
     private static void Kaydet(Tema tema)
