@@ -145,7 +145,7 @@ public sealed class KartImzalayici
     }
 
     /// <summary>PKCS#11 kütüphanesini yükler, ilk takılı karta salt-okunur oturum açar ve verilen işi süreç-genel kilit altında çalıştırır.</summary>
-    private void Calistir(Action<ISession, Pkcs11InteropFactories> is_)
+    private void Calistir(Action<ISession, Pkcs11InteropFactories> islem)
     {
         if (!File.Exists(_kutuphane))
         {
@@ -166,7 +166,7 @@ public sealed class KartImzalayici
                 throw new KartHatasi("Takılı kart bulunamadı. Kartı okuyucuya takın.");
             }
             using var oturum = yuvalar[0].OpenSession(SessionType.ReadOnly);
-            is_(oturum, fabrikalar);
+            islem(oturum, fabrikalar);
         }
         catch (Pkcs11Exception ex)
         {

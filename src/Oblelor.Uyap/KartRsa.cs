@@ -60,7 +60,6 @@ internal sealed class KartRsa : RSA
 
     protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
     {
-        using var yaratilan = System.Security.Cryptography.IncrementalHash.CreateHash(hashAlgorithm);
         return hashAlgorithm == HashAlgorithmName.SHA256 ? SHA256.HashData(data.AsSpan(offset, count))
             : throw new KartHatasi($"Desteklenmeyen özet algoritması: {hashAlgorithm.Name}");
     }
