@@ -16,7 +16,7 @@ public static class DanismaRaporu
     {
         var s = new StringBuilder();
         s.AppendLine("<!DOCTYPE html><html lang=\"tr\"><head><meta charset=\"utf-8\">");
-        s.AppendLine($"<title>{K(sohbet.Baslik)} — Danışma Raporu</title>");
+        s.AppendLine($"<title>{Kacis(sohbet.Baslik)} — Danışma Raporu</title>");
         s.AppendLine("""
             <style>
             :root { color-scheme: light; }
@@ -41,15 +41,15 @@ public static class DanismaRaporu
             """);
 
         s.AppendLine($"<header>");
-        s.AppendLine($"<h1>{K(sohbet.Baslik)}</h1>");
+        s.AppendLine($"<h1>{Kacis(sohbet.Baslik)}</h1>");
         s.AppendLine($"<div class=\"kunye\">Hukuki danışma raporu · {sohbet.Olusturma:dd.MM.yyyy} – {sohbet.SonGuncelleme:dd.MM.yyyy}"
-                     + (avukat.Length > 0 ? $" · {K(avukat)}" : "") + "</div>");
+                     + (avukat.Length > 0 ? $" · {Kacis(avukat)}" : "") + "</div>");
         s.AppendLine("</header>");
 
         if (sohbet.Belgeler.Count > 0)
         {
             s.AppendLine("<div class=\"belgeler\"><b>Konuşmaya dahil belgeler:</b><br>");
-            s.AppendLine(string.Join("<br>", sohbet.Belgeler.Select(K)));
+            s.AppendLine(string.Join("<br>", sohbet.Belgeler.Select(Kacis)));
             s.AppendLine("</div>");
         }
 
@@ -61,7 +61,7 @@ public static class DanismaRaporu
                 soruSayisi++;
                 s.AppendLine("<section class=\"soru\">");
                 s.AppendLine($"<h2>{soruSayisi}. Soru <span style=\"font-weight:normal;color:#9ca3af;font-size:12px\">({m.Zaman:dd.MM.yyyy HH:mm})</span></h2>");
-                s.AppendLine($"<div class=\"metin\">{K(m.Metin.Trim())}</div>");
+                s.AppendLine($"<div class=\"metin\">{Kacis(m.Metin.Trim())}</div>");
                 s.AppendLine("</section>");
             }
             else
@@ -70,7 +70,7 @@ public static class DanismaRaporu
                 foreach (var blok in BasitBicim.Ayristir(m.Metin))
                     s.AppendLine(BlokHtml(blok));
                 if (m.Kaynaklar.Trim().Length > 0)
-                    s.AppendLine($"<div class=\"kaynaklar\"><b>Bakılan kaynaklar</b>\n{K(m.Kaynaklar.Trim())}</div>");
+                    s.AppendLine($"<div class=\"kaynaklar\"><b>Bakılan kaynaklar</b>\n{Kacis(m.Kaynaklar.Trim())}</div>");
                 s.AppendLine("</div>");
             }
         }
@@ -92,10 +92,10 @@ public static class DanismaRaporu
     {
         var s = new StringBuilder();
         foreach (var (parca, kalin) in BasitBicim.Parcala(metin))
-            s.Append(kalin ? $"<b>{K(parca)}</b>" : K(parca));
+            s.Append(kalin ? $"<b>{Kacis(parca)}</b>" : Kacis(parca));
         return s.ToString();
     }
-    private static string K(string s) => WebUtility.HtmlEncode(s);
+    private static string Kacis(string s) => WebUtility.HtmlEncode(s);
 
     /// <summary>Aynı içeriği PDF/Word üretici tarafından basılacak bir belge taslağına çevirir — kalın ifadeler,
     /// başlıklar ve liste girintileri korunur.</summary>
