@@ -29,20 +29,20 @@ public static class UdfYazici
             var ilkPt = Cm2Pt(ilkSatirCm);
             if (solPt != 0)
             {
-                stil.Append(" LeftIndent=\"").Append(F(solPt)).Append('"');
+                stil.Append(" LeftIndent=\"").Append(SayiMetni(solPt)).Append('"');
             }
             if (ilkPt != 0)
             {
-                stil.Append(" FirstLineIndent=\"").Append(F(ilkPt)).Append('"');
+                stil.Append(" FirstLineIndent=\"").Append(SayiMetni(ilkPt)).Append('"');
             }
             var sonrasiPt = satir.SonrasiBosluk ?? bicim.ParagrafArasi;
             if (sonrasiPt > 0)
             {
-                stil.Append(" SpaceBelow=\"").Append(F(sonrasiPt)).Append('"');
+                stil.Append(" SpaceBelow=\"").Append(SayiMetni(sonrasiPt)).Append('"');
             }
             if (bicim.SatirAraligi > 1.01)
             {
-                stil.Append(" LineSpacing=\"").Append(F(bicim.SatirAraligi - 1.0)).Append('"');
+                stil.Append(" LineSpacing=\"").Append(SayiMetni(bicim.SatirAraligi - 1.0)).Append('"');
             }
             ogeler.Append("<paragraph").Append(stil).Append('>');
 
@@ -80,14 +80,14 @@ public static class UdfYazici
         icerik.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" ?>\n\n<template format_id=\"1.8\" >\n");
         icerik.Append("<content><![CDATA[").Append(metin.ToString().Replace("]]>", "]]]]><![CDATA[>")).Append("]]></content>\n");
         icerik.Append("<properties><pageFormat mediaSizeName=\"1\"")
-            .Append(" leftMargin=\"").Append(F(Cm2Pt(bicim.SolKenar))).Append('"')
-            .Append(" rightMargin=\"").Append(F(Cm2Pt(bicim.SagKenar))).Append('"')
-            .Append(" topMargin=\"").Append(F(Cm2Pt(bicim.UstKenar))).Append('"')
-            .Append(" bottomMargin=\"").Append(F(Cm2Pt(bicim.AltKenar))).Append('"')
+            .Append(" leftMargin=\"").Append(SayiMetni(Cm2Pt(bicim.SolKenar))).Append('"')
+            .Append(" rightMargin=\"").Append(SayiMetni(Cm2Pt(bicim.SagKenar))).Append('"')
+            .Append(" topMargin=\"").Append(SayiMetni(Cm2Pt(bicim.UstKenar))).Append('"')
+            .Append(" bottomMargin=\"").Append(SayiMetni(Cm2Pt(bicim.AltKenar))).Append('"')
             .Append(" paperOrientation=\"1\" headerFOffset=\"20.0\" footerFOffset=\"20.0\" /></properties>\n");
         icerik.Append("<elements resolver=\"hvl-default\" >\n").Append(ogeler).Append("\n</elements>\n");
         icerik.Append("<styles><style name=\"default\" description=\"Geçerli\" family=\"Dialog\" size=\"12\" bold=\"false\" italic=\"false\" />")
-            .Append("<style name=\"hvl-default\" family=\"").Append(Xml(bicim.YaziTipi)).Append("\" size=\"").Append(F(bicim.Punto)).Append("\" description=\"Gövde\" /></styles>\n");
+            .Append("<style name=\"hvl-default\" family=\"").Append(Xml(bicim.YaziTipi)).Append("\" size=\"").Append(SayiMetni(bicim.Punto)).Append("\" description=\"Gövde\" /></styles>\n");
         icerik.Append("</template>\n");
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(yol))!);
@@ -115,7 +115,7 @@ public static class UdfYazici
         }
         if (punto is { } p && Math.Abs(p - b.Punto) > 0.01)
         {
-            oge.Append(" family=\"").Append(Xml(b.YaziTipi)).Append("\" size=\"").Append(F(p)).Append('"');
+            oge.Append(" family=\"").Append(Xml(b.YaziTipi)).Append("\" size=\"").Append(SayiMetni(p)).Append('"');
         }
         oge.Append(" startOffset=\"").Append(baslangic).Append("\" length=\"").Append(uzunluk).Append("\" />");
         return oge.ToString();
@@ -131,7 +131,7 @@ public static class UdfYazici
 
     private static double Cm2Pt(double cm) => Math.Round(cm * 72.0 / 2.54, 2);
 
-    private static string F(double d) => d.ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture);
+    private static string SayiMetni(double d) => d.ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture);
 
     private static string Xml(string s) => SecurityElement.Escape(s) ?? "";
 }
