@@ -8,9 +8,9 @@ namespace Oblelor.Uyap;
 /// </summary>
 public sealed class DosyaKimligiTazeleyici
 {
-    private readonly UyapHttpIstemcisi istemci;
+    private readonly UyapHttpIstemcisi _istemci;
 
-    public DosyaKimligiTazeleyici(UyapHttpIstemcisi istemci) => this.istemci = istemci;
+    public DosyaKimligiTazeleyici(UyapHttpIstemcisi istemci) => _istemci = istemci;
 
     /// <summary>
     /// Sonucun <c>birimId</c>'si biliniyorsa arama tekrarlanır; bulunursa eski kimlik yerine yenisi
@@ -22,7 +22,7 @@ public sealed class DosyaKimligiTazeleyici
         if (birimId is null || !DosyaNoAyristir(sonuc.DosyaNo, out var yil, out var sira))
             return sonuc.DosyaId;
 
-        var arama = new UyapDosyaAramaServisi(istemci);
+        var arama = new UyapDosyaAramaServisi(_istemci);
         var yeniKimlik = await arama.DosyaIdBulAsync(birimId, yil, sira, "1101", "2", ct);
         return yeniKimlik ?? sonuc.DosyaId;
     }

@@ -39,7 +39,7 @@ public static class EgmAracCikarici
                     Gez(eleman, sonuc, derinlik + 1);
                 break;
             case JsonValueKind.Object:
-                if (AracMi(oge) is { } arac)
+                if (AracOku(oge) is { } arac)
                     sonuc.Add(arac);
                 else
                 {
@@ -54,7 +54,7 @@ public static class EgmAracCikarici
     /// Bir nesne araç ise <see cref="EgmArac"/>, değilse <c>null</c>. Jeton olmadan araç sayılmaz;
     /// yıldız içeren jeton kabul edilmez.
     /// </summary>
-    private static EgmArac? AracMi(JsonElement nesne)
+    private static EgmArac? AracOku(JsonElement nesne)
     {
         var jeton = IlkDolu(nesne, JetonAdlari);
         if (jeton.Length == 0 || jeton.Contains('*'))

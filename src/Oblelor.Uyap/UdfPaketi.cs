@@ -89,8 +89,8 @@ public static class UdfPaketi
     private static void Yaz(ZipArchive arsiv, string ad, byte[] veri)
     {
         var girdi = arsiv.CreateEntry(ad, CompressionLevel.Optimal);
-        using var burada = girdi.Open();
-        burada.Write(veri, 0, veri.Length);
+        using var akis = girdi.Open();
+        akis.Write(veri, 0, veri.Length);
     }
 
     /// <summary>Düz XML taslağını imzalamadan önce UDF konteynerine alır (zaten ZIP ise olduğu gibi bırakır).</summary>

@@ -40,7 +40,7 @@ public sealed class UyapDosyaSorgulayici : ISorguServisi
             ct.ThrowIfCancellationRequested();
             ilerleme?.Report(new SorguIlerleme(tamamlanan, dosyalar.Count, dosya.DosyaNo));
 
-            if (!TryParseDosyaNo(dosya.DosyaNo, out var yil, out var sira))
+            if (!DosyaNoAyristir(dosya.DosyaNo, out var yil, out var sira))
             {
                 sonuclar.Add(Hata(dosya, sorguTurleri, "Dosya No formatı 'YIL/SIRA' değil."));
                 tamamlanan++;
@@ -238,7 +238,7 @@ public sealed class UyapDosyaSorgulayici : ISorguServisi
         };
     }
 
-    private static bool TryParseDosyaNo(string dosyaNo, out int yil, out int sira)
+    private static bool DosyaNoAyristir(string dosyaNo, out int yil, out int sira)
     {
         yil = sira = 0;
         var parca = dosyaNo.Split('/');
