@@ -128,12 +128,12 @@ public partial class BankaHacziTakipPenceresi : Window
                         satir.Ozet = $"icra dairesi UYAP'ta bulunamadı: '{satir.Kaynak.IcraDairesi}'";
                         continue;
                     }
-                    if (!DosyaKimligiTazeleyici.DosyaNoAyristir(satir.DosyaNo, out int esas, out int yil))
+                    if (!DosyaKimligiTazeleyici.DosyaNoAyristir(satir.DosyaNo, out int yil, out int sira))
                     {
                         satir.Ozet = "dosya numarası çözülemedi";
                         continue;
                     }
-                    string? dosyaId = await aramaSrv.DosyaIdBulAsync(birimId, esas, yil, "1101", "2", ct);
+                    string? dosyaId = await aramaSrv.DosyaIdBulAsync(birimId, yil, sira, "1101", "2", ct);
                     if (dosyaId == null)
                     {
                         satir.Ozet = "dosya UYAP'ta bulunamadı";

@@ -206,13 +206,13 @@ public partial class MaasHacziTakipPenceresi : Window
                         }
                     }
 
-                    if (!DosyaKimligiTazeleyici.DosyaNoAyristir(satir.DosyaNo, out int dno, out int dyil))
+                    if (!DosyaKimligiTazeleyici.DosyaNoAyristir(satir.DosyaNo, out int yil, out int sira))
                     {
                         satir.Ozet = "dosya numarası çözülemedi";
                         continue;
                     }
                     string? dosyaId = await aramaSrv.DosyaIdBulAsync(
-                        birimId, dno, dyil, "1101", "2", ct);
+                        birimId, yil, sira, "1101", "2", ct);
                     if (dosyaId == null)
                     {
                         satir.Ozet = "dosya UYAP'ta bulunamadı";
