@@ -136,9 +136,9 @@ public sealed class UyapDurusmaServisi
             return "";
 
         var parcalar = new List<string>();
-        foreach (var oge2 in dizi.EnumerateArray())
+        foreach (var hakim in dizi.EnumerateArray())
         {
-            var dize = oge2.ValueKind == JsonValueKind.String ? oge2.GetString() ?? "" : oge2.ToString();
+            var dize = hakim.ValueKind == JsonValueKind.String ? hakim.GetString() ?? "" : hakim.ToString();
             dize = EtiketDeseni.Replace(dize, " ").Trim();
             if (dize.Length > 0) parcalar.Add(dize);
         }
@@ -174,8 +174,8 @@ public sealed class UyapDurusmaServisi
             "yyyy-MM-dd HH:mm:ss.F", "yyyy-MM-dd HH:mm:ss.FFF", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-dd",
             "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy",
         };
-        if (DateTime.TryParseExact(dize, bicimler, CultureInfo.InvariantCulture, DateTimeStyles.None, out var teslim))
-            return teslim;
+        if (DateTime.TryParseExact(dize, bicimler, CultureInfo.InvariantCulture, DateTimeStyles.None, out var tarih))
+            return tarih;
 
         if (DateTime.TryParse(dize, CultureInfo.InvariantCulture, DateTimeStyles.None, out var son))
             return son;
