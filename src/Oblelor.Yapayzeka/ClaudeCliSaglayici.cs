@@ -29,11 +29,11 @@ public sealed class ClaudeCliSaglayici : IYapayzekaSaglayici
 	/// </summary>
 	public static string? CliyiBul()
 	{
-		char ayiraç = Path.PathSeparator;
-		string? yol = Environment.GetEnvironmentVariable("PATH");
-		if (!string.IsNullOrEmpty(yol))
+		char ayirac = Path.PathSeparator;
+		string? yollar = Environment.GetEnvironmentVariable("PATH");
+		if (!string.IsNullOrEmpty(yollar))
 		{
-			foreach (string dizin in yol.Split(ayiraç, StringSplitOptions.RemoveEmptyEntries))
+			foreach (string dizin in yollar.Split(ayirac, StringSplitOptions.RemoveEmptyEntries))
 			{
 				try
 				{
@@ -68,14 +68,14 @@ public sealed class ClaudeCliSaglayici : IYapayzekaSaglayici
 
 		yield return Path.Combine(appData, "Claude", "claude-code");
 
-		string sarMalzemesi = Path.Combine(yerelUygulama, "Packages");
-		if (!Directory.Exists(sarMalzemesi))
+		string paketKlasoru = Path.Combine(yerelUygulama, "Packages");
+		if (!Directory.Exists(paketKlasoru))
 			yield break;
 
 		IEnumerable<string> paketler;
 		try
 		{
-			paketler = Directory.EnumerateDirectories(sarMalzemesi, "Claude_*");
+			paketler = Directory.EnumerateDirectories(paketKlasoru, "Claude_*");
 		}
 		catch (IOException)
 		{

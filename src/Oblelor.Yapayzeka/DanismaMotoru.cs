@@ -52,8 +52,8 @@ public sealed class DanismaMotoru
 
             foreach (var ((ad, girdi), sira) in cagrilar.Select((c, i) => (c, i)))
             {
-                var göreli = cagrilar.Count > 1 ? $" ({sira + 1}/{cagrilar.Count})" : "";
-                ilerleme?.Report(AdimAciklamasi(ad, girdi) + göreli);
+                var sayac = cagrilar.Count > 1 ? $" ({sira + 1}/{cagrilar.Count})" : "";
+                ilerleme?.Report(AdimAciklamasi(ad, girdi) + sayac);
                 izler.Add(new AracIzi(ad, GirdiOzeti(girdi)));
 
                 string sonuc = await _araclar.CalistirAsync(ad, girdi, ct);
