@@ -99,8 +99,8 @@ public sealed class KopruSunucusu : IDisposable
                 return;
             }
             using var okuyucu = new StreamReader(c.Request.InputStream, Encoding.UTF8);
-            var gövde = await okuyucu.ReadToEndAsync();
-            var cevap = await _isleyici.IsleAsync(gövde, _durdur.Token);
+            var govde = await okuyucu.ReadToEndAsync();
+            var cevap = await _isleyici.IsleAsync(govde, _durdur.Token);
             if (cevap is null) await YazAsync(yanit, 202, "");
             else await YazAsync(yanit, 200, cevap);
         }
