@@ -114,6 +114,7 @@ public partial class BankaHacziTakipPenceresi : Window
                 IlerlemeCubugu.Value = 100.0 * i / _satirlar.Count;
                 DurumMetni.Text = $"[{i + 1}/{_satirlar.Count}] {satir.DosyaNo} inceleniyor...";
                 satir.Ozet = "inceleniyor";
+                satir.Durum = null; // önceki taramanın sonucu sayılmasın
 
                 try
                 {

@@ -50,6 +50,7 @@ public partial class DosyaSecimPenceresi : Window
             _toplam = 0;
         }
         DahaFazlaButonu.IsEnabled = false;
+        KapaliKutusu.IsEnabled = false; // iki yükleme aynı listeye eklemesin
         DurumMetni.Text = "Dosyalar alınıyor...";
         try
         {
@@ -71,6 +72,10 @@ public partial class DosyaSecimPenceresi : Window
         catch (Exception ex)
         {
             DurumMetni.Text = "Liste alınamadı: " + ex.Message;
+        }
+        finally
+        {
+            KapaliKutusu.IsEnabled = true;
         }
     }
 

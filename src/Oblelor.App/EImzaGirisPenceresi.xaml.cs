@@ -45,7 +45,7 @@ public partial class EImzaGirisPenceresi : Window
 
     private void PinKutusu_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) GirisButonu_Click(sender, e);
+        if (e.Key == Key.Enter && GirisButonu.IsEnabled) GirisButonu_Click(sender, e); // giriş sürerken ikinci kez değil
     }
 
     private async void GirisButonu_Click(object sender, RoutedEventArgs e)

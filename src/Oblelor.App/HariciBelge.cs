@@ -21,6 +21,7 @@ public static class HariciBelge
     {
         var sonuc = new HariciBelgeSonucu(new List<Kaynak>(), new List<string>());
         var liste = yollar.ToList();
+        var kopyalar = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < liste.Count; i++)
         {
             var ad = Path.GetFileName(liste[i]);
@@ -32,6 +33,9 @@ public static class HariciBelge
                 {
                     Directory.CreateDirectory(KopyaKlasoru);
                     yol = Path.Combine(KopyaKlasoru, ad);
+                    // Aynı adlı iki belge bu seferde birbirinin kopyasını ezmesin.
+                    for (var n = 2; !kopyalar.Add(yol); n++)
+                        yol = Path.Combine(KopyaKlasoru, $"{Path.GetFileNameWithoutExtension(ad)} ({n}){Path.GetExtension(ad)}");
                     File.Copy(liste[i], yol, overwrite: true);
                 }
                 var belge = await BelgeOkuyucu.Ornek.OkuAsync(yol, ct: ct);

@@ -40,9 +40,11 @@ public partial class ImzalamaPenceresi : Window
 
     private async Task YukleAsync()
     {
+        bool onceden;
         try
         {
             _udf = await File.ReadAllBytesAsync(_udfYolu);
+            onceden = UdfPaketi.ImzaliMi(_udf); // bozuk ZIP burada yakalansın; görev beklenmiyor
         }
         catch (Exception e)
         {
@@ -51,7 +53,6 @@ public partial class ImzalamaPenceresi : Window
         }
 
         var tur = UdfPaketi.ZipMi(_udf) ? "ZIP paket" : "düz XML";
-        var onceden = UdfPaketi.ImzaliMi(_udf);
         EvrakBilgi.Text = $"{_udf.Length:N0} bayt · {tur}" + (onceden ? " · ZATEN İMZALI" : " · imzasız") + "\n" + _udfYolu;
 
         if (onceden)
@@ -76,7 +77,7 @@ public partial class ImzalamaPenceresi : Window
             if (liste.Count > 0) SertifikaKutusu.SelectedIndex = 0;
             DurumMetni.Text = liste.Count == 0 ? "Kartta sertifika bulunamadı." : $"{liste.Count} sertifika bulundu.";
         }
-        catch (KartHatasi e)
+        catch (Exception e) // KartHatasi dışındakiler de (ör. kütüphane yüklenemedi) gösterilsin
         {
             DurumMetni.Text = "Karta erişilemedi.";
             RaporMetni.Text = e.Message;

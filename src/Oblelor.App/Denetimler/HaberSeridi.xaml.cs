@@ -25,11 +25,19 @@ public partial class HaberSeridi : UserControl
         InitializeComponent();
         Goster(HaberMerkezi.Akis);
         _zamanlayici.Tick += (_, _) => Ilerle();
-        // Akış değişince bandı yenile.
-        HaberMerkezi.Degisti += (_, _) => Goster(HaberMerkezi.Akis);
+        // Akış değişince bandı yenile (yalnız denetim görünürken).
+        EventHandler yenile = (_, _) => Goster(HaberMerkezi.Akis);
         // Akışı denetim göründüğünde başlat.
-        Loaded += (_, _) => HaberMerkezi.Baslat();
-        Unloaded += (_, _) => _zamanlayici.Stop();
+        Loaded += (_, _) =>
+        {
+            HaberMerkezi.Degisti += yenile;
+            HaberMerkezi.Baslat();
+        };
+        Unloaded += (_, _) =>
+        {
+            HaberMerkezi.Degisti -= yenile;
+            _zamanlayici.Stop();
+        };
     }
 
     /// <summary>Akışı gösterir; haber yoksa yerleşik haberlere düşer.</summary>

@@ -48,7 +48,12 @@ public partial class MetinGoruntuleyici : UserControl
     public MetinGoruntuleyici()
     {
         InitializeComponent();
-        Loaded += (_, _) => KaplamayiKur();
+        Loaded += (_, _) =>
+        {
+            KaplamayiKur();
+            TemaYoneticisi.Degisti += TemaDegisti;
+        };
+        Unloaded += (_, _) => TemaYoneticisi.Degisti -= TemaDegisti;
         BosDurumuGuncelle();
     }
 
@@ -93,7 +98,7 @@ public partial class MetinGoruntuleyici : UserControl
     }
 
     /// <summary>
-    /// Vurgu katmanını bir kez kurar ve tema değiştiğinde fırçaları yeniler.
+    /// Vurgu katmanını bir kez kurar; tema değişikliğini <see cref="TemaDegisti"/> izler.
     /// </summary>
     private void KaplamayiKur()
     {
@@ -120,19 +125,20 @@ public partial class MetinGoruntuleyici : UserControl
             new ScrollChangedEventHandler((_, _) => _kaplama?.InvalidateVisual()));
         Metin.SizeChanged += (_, _) => _kaplama?.InvalidateVisual();
 
-        TemaYoneticisi.Degisti += (_, _) =>
-        {
-            if (_kaplama is null)
-            {
-                return;
-            }
-
-            _kaplama.TumFirca = Firca("TumEslesmeFircasi");
-            _kaplama.GecerliFirca = Firca("GecerliEslesmeFircasi");
-            _kaplama.InvalidateVisual();
-        };
-
         VurgulariYenile();
+    }
+
+    /// <summary>Tema değiştiğinde fırçaları yeniler; denetim görünürken bağlıdır.</summary>
+    private void TemaDegisti(object? sender, EventArgs e)
+    {
+        if (_kaplama is null)
+        {
+            return;
+        }
+
+        _kaplama.TumFirca = Firca("TumEslesmeFircasi");
+        _kaplama.GecerliFirca = Firca("GecerliEslesmeFircasi");
+        _kaplama.InvalidateVisual();
     }
 
     private static Brush Firca(string anahtar)

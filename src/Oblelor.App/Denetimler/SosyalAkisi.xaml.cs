@@ -25,16 +25,21 @@ public partial class SosyalAkisi : UserControl
         InitializeComponent();
         Goster(HaberMerkezi.Akis);
         _zamanlayici.Tick += (_, _) => Kaydir();
-        HaberMerkezi.Degisti += (_, _) => Goster(HaberMerkezi.Akis);
+        EventHandler yenile = (_, _) => Goster(HaberMerkezi.Akis);
         Loaded += (_, _) =>
         {
+            HaberMerkezi.Degisti += yenile;
             HaberMerkezi.Baslat();
             if (_kartlar.Count > 1)
             {
                 _zamanlayici.Start();
             }
         };
-        Unloaded += (_, _) => _zamanlayici.Stop();
+        Unloaded += (_, _) =>
+        {
+            HaberMerkezi.Degisti -= yenile;
+            _zamanlayici.Stop();
+        };
         MouseEnter += (_, _) => _zamanlayici.Stop();
         MouseLeave += (_, _) =>
         {
@@ -92,8 +97,11 @@ public partial class SosyalAkisi : UserControl
         DoubleAnimation silinis = new(1, 0, TimeSpan.FromMilliseconds(220));
         disariCikis.Completed += (_, _) =>
         {
-            _sira = sonraki;
-            Yaz(_sira);
+            if (sonraki < _kartlar.Count) // akış bu arada küçüldüyse Goster ilk kartı zaten yazdı
+            {
+                _sira = sonraki;
+                Yaz(_sira);
+            }
             DoubleAnimation girmeye = new(40, 0, TimeSpan.FromMilliseconds(320))
             {
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut },

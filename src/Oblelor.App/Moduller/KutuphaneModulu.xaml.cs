@@ -107,7 +107,9 @@ public partial class KutuphaneModulu : UserControl, IModul
         }
         catch (Exception ex)
         {
+            Suz();
             DurumMetni.Text = $"Klasör okunamadı: {ex.Message}";
+            return;
         }
 
         Suz();

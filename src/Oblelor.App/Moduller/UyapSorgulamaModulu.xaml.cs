@@ -205,6 +205,8 @@ public partial class UyapSorgulamaModulu : UserControl, IModul
             _ => $"{s.SorguTuru} sorgusundan haciz talebi üretilmez.",
         };
 
+        if (string.IsNullOrWhiteSpace(s.DosyaId) || string.IsNullOrWhiteSpace(s.KisiKurumId))
+            return "dosya/borçlu kimliği yok — sorguyu bu sürümle yeniden çalıştırın.";
         if (s.SorguTuru == SorguTuru.Sgk)
         {
             var tesciller = SgkTescilCikarici.Cikar(s.HamVeri);
@@ -215,8 +217,6 @@ public partial class UyapSorgulamaModulu : UserControl, IModul
             return "uygun.";
         }
 
-        if (string.IsNullOrWhiteSpace(s.DosyaId) || string.IsNullOrWhiteSpace(s.KisiKurumId))
-            return "dosya/borçlu kimliği yok — sorguyu bu sürümle yeniden çalıştırın.";
         if (EgmAracCikarici.Cikar(s.HamVeri).Count > 0) return "uygun.";
         return !string.IsNullOrWhiteSpace(s.HamVeri)
             ? "ham yanıtta şifreli plaka alanı bulunamadı — satıra çift tıklayıp ham yanıtı inceleyin."
