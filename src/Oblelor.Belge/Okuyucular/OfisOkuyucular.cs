@@ -17,8 +17,9 @@ internal static class OfisOkuyucular
     public static string Udf(string yol)
     {
         string xmlMetin;
-        if (BicimTanima.MetinCoz(File.ReadAllBytes(yol)).TrimStart().StartsWith("<?xml")) // zipsiz, düz XML UDF
-            xmlMetin = File.ReadAllText(yol);
+        string duzMetin = BicimTanima.MetinCoz(File.ReadAllBytes(yol));
+        if (duzMetin.TrimStart().StartsWith("<?xml")) // zipsiz, düz XML UDF (Windows-1254 ise de aynı çözümle)
+            xmlMetin = duzMetin;
         else
         using (var arsiv = ZipFile.OpenRead(yol))
         {

@@ -79,8 +79,8 @@ public static class DocxYazici
                 var rpr = new RunProperties();
                 if (parca.Kalin) rpr.Append(new Bold());
                 if (parca.Italik) rpr.Append(new Italic());
+                if (satir.Punto is { } punto) rpr.Append(new FontSize { Val = YarimPunto(punto) }); // şema sırası: sz, u'dan önce
                 if (parca.AltiCizili) rpr.Append(new Underline { Val = UnderlineValues.Single });
-                if (satir.Punto is { } punto) rpr.Append(new FontSize { Val = YarimPunto(punto) });
                 paragraf.Append(parca.Sekme
                     ? new Run(rpr, new TabChar())
                     : new Run(rpr, new Text(parca.Metin) { Space = SpaceProcessingModeValues.Preserve }));
