@@ -63,7 +63,10 @@ public sealed class EvrakArsivleyici
                         "UYAP belge yerine HTML sayfası döndürdü; oturum düşmüş olabilir.");
 
                 Directory.CreateDirectory(klasor);
-                await File.WriteAllBytesAsync(Path.Combine(klasor, govde + uzanti), belge, ct);
+                // Yarım kalan yazım devamda "zaten vardı" sayılmasın: önce gövdeyle başlamayan geçici adla yazılır.
+                var gecici = Path.Combine(klasor, "~" + govde + uzanti);
+                await File.WriteAllBytesAsync(gecici, belge, ct);
+                File.Move(gecici, Path.Combine(klasor, govde + uzanti), overwrite: true);
                 kayitlar.Add(new ArsivKaydi(
                     sira,
                     evrak,

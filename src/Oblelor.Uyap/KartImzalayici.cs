@@ -103,7 +103,7 @@ public sealed class KartImzalayici
     /// <summary>CAdES-BES: ayrık imza + imzalı nitelikler (imzalama zamanı, ESS signing-certificate-v2) + kartın imzası.</summary>
     private static byte[] CadesKur(byte[] icerik, byte[] sertifikaDer, KartRsa kartRsa)
     {
-        var sertifika = new X509Certificate2(sertifikaDer);
+        using var sertifika = new X509Certificate2(sertifikaDer);
         var contentInfo = new ContentInfo(icerik);
         var cms = new SignedCms(contentInfo, detached: true);
         var cmsSigner = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, sertifika, kartRsa)

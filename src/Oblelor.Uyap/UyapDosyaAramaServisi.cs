@@ -46,7 +46,7 @@ public sealed class UyapDosyaAramaServisi(UyapHttpIstemcisi istemci)
 
                 await File.WriteAllTextAsync(hamYanitYolu, kok.GetRawText(), ct);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // Ham yanıt kaydı isteğe bağlı; yazılamazsa liste yine de döner.
             }

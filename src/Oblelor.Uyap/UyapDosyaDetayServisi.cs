@@ -20,7 +20,7 @@ public sealed class UyapDosyaDetayServisi(UyapHttpIstemcisi istemci)
             using var doc = await istemci.PostAsync(UyapEndpoints.SorguDosyaKontrolu, new { dosyaId }, ct);
             return JsonOku.TamSayi(doc.RootElement, "ucretAlinacakDosyaSayisi");
         }
-        catch (Exception)
+        catch (Exception) when (!ct.IsCancellationRequested) // kullanıcı iptali akar
         {
             // Sorgu başarısızsa sonuç bilinmiyor sayılır.
             return null;

@@ -31,10 +31,11 @@ public sealed class UyapDurusmaServisi
         {
             try
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(hamYanitYolu)!);
+                if (System.IO.Path.GetDirectoryName(hamYanitYolu) is { Length: > 0 } klasor) // yalın dosya adında klasör yok
+                    System.IO.Directory.CreateDirectory(klasor);
                 await System.IO.File.WriteAllTextAsync(hamYanitYolu, belge.RootElement.ToString(), ct);
             }
-            catch (System.IO.IOException) { /* tanı dökümü başarısız olursa sorun değil — listeyi yine de göster */ }
+            catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException) { /* tanı dökümü başarısız olursa sorun değil — listeyi yine de göster */ }
         }
 
         var kayitlar = DiziyiBul(belge.RootElement);

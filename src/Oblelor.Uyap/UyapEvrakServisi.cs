@@ -34,7 +34,7 @@ public sealed class UyapEvrakServisi
                 if (!string.IsNullOrEmpty(klasor)) Directory.CreateDirectory(klasor);
                 await File.WriteAllTextAsync(hamYanitYolu, yanit.RootElement.GetRawText(), ct);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // Kayıt başarısız olsa bile liste dönsün; ham kayıt yardımcı.
             }
@@ -135,10 +135,8 @@ public sealed class UyapEvrakServisi
             ? d.ToString()
             : null;
 
-    private static int? Sayi(JsonElement oge, string ad) =>
-        oge.ValueKind == JsonValueKind.Object && oge.TryGetProperty(ad, out var d) && d.TryGetInt32(out var v)
-            ? v
-            : null;
+    private static int? Sayi(JsonElement oge, string ad) => // sayı ya da metin gelebilir
+        oge.ValueKind == JsonValueKind.Object ? JsonOku.TamSayi(oge, ad) : null;
 
     // ==================== İNDİRME ====================
 

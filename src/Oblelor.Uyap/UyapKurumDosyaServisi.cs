@@ -142,7 +142,7 @@ public sealed class UyapKurumDosyaServisi
                         Directory.CreateDirectory(klasor);
                     await File.WriteAllTextAsync(hamYanitYolu, kok.GetRawText(), ct);
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
                     // Teşhis dosyası yazılamadı — ayıklama kendi devam eder.
                 }

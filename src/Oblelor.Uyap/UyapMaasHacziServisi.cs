@@ -23,7 +23,7 @@ public sealed class UyapMaasHacziServisi(UyapHttpIstemcisi istemci)
             ham.Add("calismaDurumlari: " + durumYaniti.RootElement.ToString());
             durumlar = DurumlariCikar(durumYaniti.RootElement);
         }
-        catch (Exception ex) { ham.Add("calismaDurumlari HATA: " + ex.Message); }
+        catch (Exception ex) when (!ct.IsCancellationRequested) { ham.Add("calismaDurumlari HATA: " + ex.Message); }
 
         // 2) Maaş veren kurumlar — dosyanın taraflarından. getDosyaTarafListesiWithTarafRol.ajx
         //    için birkaç gövde biçimi sırayla denenir; kayıt dönen ilk biçim kullanılır.
@@ -56,7 +56,7 @@ public sealed class UyapMaasHacziServisi(UyapHttpIstemcisi istemci)
                     break;
                 }
             }
-            catch (Exception ex) { ham.Add($"taraflar [{ad}] HATA: " + ex.Message); }
+            catch (Exception ex) when (!ct.IsCancellationRequested) { ham.Add($"taraflar [{ad}] HATA: " + ex.Message); }
         }
 
         // 3) Talep türleri arasından maaş haczi talebini bul (kod + masraf).
@@ -69,7 +69,7 @@ public sealed class UyapMaasHacziServisi(UyapHttpIstemcisi istemci)
             ham.Add($"talep listesi ({talepler.Count} tür) → maaş haczi: " +
                     (talep == null ? "BULUNAMADI" : $"kod={talep.Kod}, masraf={talep.Masraf}"));
         }
-        catch (Exception ex) { ham.Add("talep listesi HATA: " + ex.Message); }
+        catch (Exception ex) when (!ct.IsCancellationRequested) { ham.Add("talep listesi HATA: " + ex.Message); }
 
         return new MaasHacziParametreleri(durumlar, kurumlar, string.Join("\n\n", ham))
         { Talep = talep };

@@ -42,10 +42,12 @@ public sealed class UyapTalepGonderimServisi(UyapHttpIstemcisi istemci)
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(hamYanitYolu)!);
-                await File.WriteAllTextAsync(hamYanitYolu, kok.GetRawText(), ct);
+                var klasor = Path.GetDirectoryName(hamYanitYolu);
+                if (!string.IsNullOrEmpty(klasor)) Directory.CreateDirectory(klasor);
+                // Gönderim yapıldı, geri alınamaz: iptal sonucu kaybettirmesin.
+                await File.WriteAllTextAsync(hamYanitYolu, kok.GetRawText(), CancellationToken.None);
             }
-            catch (IOException) { /* teşhis kaydı gönderimi etkilemez */ }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* teşhis kaydı gönderimi etkilemez */ }
         }
         var hataKodu = JsonOku.Metin(kok, "errorCode");
         var mesaj = JsonOku.Metin(kok, "message");
