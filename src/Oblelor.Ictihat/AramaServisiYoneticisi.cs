@@ -70,6 +70,7 @@ public sealed class AramaServisiYoneticisi : IAsyncDisposable
             if (_surec is { HasExited: false }) _surec.Kill(entireProcessTree: true);
         }
         catch (Exception) { }
+        _surec?.Dispose();
         _surec = null;
         DisaridakiOrnekleriKapat();
         await Task.Delay(1500, ct);
