@@ -85,7 +85,17 @@ public sealed class KopruAraclari : IAracYurutucu
     {
         var cerezler = await _baglam.UyapCerezleriAsync(ct) ?? throw new UyapBagliDegilHatasi();
         var istemci = await UyapHttpIstemcisi.OlusturAsync(cerezler, ct);
-        if (!await istemci.OturumAcikMiAsync(ct))
+        bool acik;
+        try
+        {
+            acik = await istemci.OturumAcikMiAsync(ct);
+        }
+        catch
+        {
+            istemci.Dispose(); // yoklama hata verirse de istemci bırakılır
+            throw;
+        }
+        if (!acik)
         {
             istemci.Dispose();
             throw new UyapBagliDegilHatasi();
