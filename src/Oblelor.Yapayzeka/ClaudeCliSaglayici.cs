@@ -148,14 +148,14 @@ public sealed class ClaudeCliSaglayici : IYapayzekaSaglayici
 		using Process surec = Process.Start(psi)
 			?? throw new InvalidOperationException("Claude Code CLI başlatılamadı.");
 
-		await surec.StandardInput.WriteAsync(istem.AsMemory(), ct);
-		surec.StandardInput.Close();
-
 		Task<string> ciktiGorevi = surec.StandardOutput.ReadToEndAsync(ct);
 		Task<string> hataGorevi = surec.StandardError.ReadToEndAsync(ct);
 
 		try
 		{
+			// İstem yazılırken iptal edilirse de çocuk süreç öldürülsün.
+			await surec.StandardInput.WriteAsync(istem.AsMemory(), ct);
+			surec.StandardInput.Close();
 			await surec.WaitForExitAsync(ct);
 		}
 		catch (OperationCanceledException)

@@ -160,7 +160,7 @@ public sealed class HttpYapayzekaSaglayici : IYapayzekaSaglayici
         var govde = await yanit.Content.ReadAsStringAsync(ct);
         string? mesaj = null;
         try { mesaj = (string?)JsonNode.Parse(govde)?["error"]?["message"]; }
-        catch (JsonException) { }
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { } // "error" metin ya da kök dizi olabilir
         throw new HttpRequestException($"HTTP {(int)yanit.StatusCode}: {mesaj ?? govde.Trim()}", null, yanit.StatusCode);
     }
 }
